@@ -1,7 +1,10 @@
 using System;
+using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Runtime.InteropServices;
+using System.Text;
+using System.Threading;
 using System.Windows.Forms;
 
 namespace NorneRia
@@ -243,5 +246,409 @@ namespace NorneRia
         /// flickering.
         /// </summary>
         public GpuOverlay() { DoubleBuffered = true; ResizeRedraw = true; }
+    }
+
+    /// <summary>
+    /// The stress window. It renders GpuGl's shaders on a GpuGlPanel as fast as it can, from the
+    /// application's idle time, until the time is up, the GPU reaches 90 °C, a driver error stops
+    /// it, or the user stops it (Esc, the close box or Stop). Result is complete when FormClosed
+    /// fires.
+    /// </summary>
+    internal class GpuStressForm : Form
+    {
+        const uint GL_QUADS = 0x0007, GL_DEPTH_TEST = 0x0B71, GL_DITHER = 0x0BD0, GL_PACK_ALIGNMENT = 0x0D05;
+        const uint GL_TEXTURE_2D = 0x0DE1, GL_TEXTURE_MAG_FILTER = 0x2800, GL_TEXTURE_MIN_FILTER = 0x2801, GL_NEAREST = 0x2600;
+        const uint GL_RGBA = 0x1908, GL_RGBA8 = 0x8058, GL_UNSIGNED_BYTE = 0x1401, GL_RENDERER = 0x1F01, GL_VERSION = 0x1F02;
+        const uint GL_FRAGMENT_SHADER = 0x8B30, GL_VERTEX_SHADER = 0x8B31, GL_COMPILE_STATUS = 0x8B81, GL_LINK_STATUS = 0x8B82;
+        const uint GL_FRAMEBUFFER = 0x8D40, GL_COLOR_ATTACHMENT0 = 0x8CE0, GL_FRAMEBUFFER_COMPLETE = 0x8CD5;
+        const uint ES_CONTINUOUS = 0x80000000, ES_SYSTEM_REQUIRED = 0x1, ES_DISPLAY_REQUIRED = 0x2;
+        /// <summary>The fixed check frame is this many pixels square, drawn at CheckTime.</summary>
+        const int CheckSize = 256;
+        const float CheckTime = 1.5f;
+        const int HeatStop = 90;
+
+        public readonly GpuStressResult Result = new GpuStressResult();
+        readonly GpuGlPanel panel = new GpuGlPanel { Dock = DockStyle.Fill };
+        readonly GpuOverlay overlay = new GpuOverlay { Dock = DockStyle.Top, Height = 30, BackColor = Brand.Text };
+        readonly Font font = Brand.F(10f, FontStyle.Bold);
+        readonly int steps, seconds;
+        readonly bool check;
+        readonly Stopwatch clock = new Stopwatch();
+        IntPtr dc, rc;
+        uint prog, fbo, tex;
+        int locRes, locTime, frames, winFrames;
+        double winStart, nextCheck = 1, fps;
+        byte[] refPix, pix;
+        volatile bool running, hot;
+        volatile int temp = -1, maxTemp = -1;
+        GpuGl.DU useProgram, deleteProgram;
+        GpuGl.DU1f uniform1f;
+        GpuGl.DU2f uniform2f;
+        GpuGl.DUU bindFramebuffer;
+        GpuGl.DDel deleteFramebuffers;
+
+        public GpuStressForm(Size size, Screen screen, int steps, int seconds, bool check)
+        {
+            this.steps = steps;
+            this.seconds = seconds;
+            this.check = check;
+            Text = "그래픽카드 부하 테스트 — Esc 키를 누르면 멈춥니다";
+            BackColor = Color.Black;
+            AutoScaleMode = AutoScaleMode.None;
+            StartPosition = FormStartPosition.Manual;
+            KeyPreview = true;
+            if (size.IsEmpty)
+            {
+                FormBorderStyle = FormBorderStyle.None;
+                Bounds = screen.Bounds;
+                TopMost = true;
+            }
+            else
+            {
+                FormBorderStyle = FormBorderStyle.FixedSingle;
+                MaximizeBox = false;
+                ClientSize = size;
+                Rectangle wa = screen.WorkingArea;
+                Location = new Point(wa.X + Math.Max(0, (wa.Width - Width) / 2), wa.Y + Math.Max(0, (wa.Height - Height) / 2));
+            }
+            // The overlay is a child of the GL panel, which clips its children, so the frames
+            // never draw over it.
+            overlay.Paint += delegate(object s, PaintEventArgs e) {
+                string t = "시간 " + Mmss(clock.Elapsed.TotalSeconds) + (seconds > 0 ? " / " + Mmss(seconds) : string.Empty)
+                    + "    FPS " + fps.ToString("0.0")
+                    + "    오류 " + (Result.CheckOn ? Result.Errors + " (검사 " + Result.Checks + "번)" : "검사 안 함")
+                    + (Result.GlErrors > 0 ? "    드라이버 오류 " + Result.GlErrors : string.Empty)
+                    + (temp >= 0 ? "    GPU " + temp + "°C" : string.Empty) + "    Esc: 중지";
+                TextRenderer.DrawText(e.Graphics, t, font, new Rectangle(12, 0, overlay.Width - 12, overlay.Height),
+                    Result.Errors + Result.GlErrors > 0 ? Color.FromArgb(0xFC, 0xA5, 0xA5) : Color.White, TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix);
+            };
+            panel.Controls.Add(overlay);
+            Controls.Add(panel);
+        }
+
+        /// <summary>Ends the run as a user stop (unless it already ended) and closes the window.</summary>
+        public void Stop()
+        {
+            if (IsDisposed) return;
+            running = false;
+            Close();
+        }
+
+        static string Mmss(double sec) { int s = (int)sec; return (s / 60).ToString("00") + ":" + (s % 60).ToString("00"); }
+
+        protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
+        {
+            if (keyData == Keys.Escape) { Stop(); return true; }
+            return base.ProcessCmdKey(ref msg, keyData);
+        }
+
+        protected override void OnShown(EventArgs e)
+        {
+            base.OnShown(e);
+            string err;
+            try { err = StartGl(); }
+            catch (Exception ex) { err = "OpenGL을 시작하지 못했습니다."; Result.Detail = ex.Message; }
+            if (err != null)
+            {
+                Result.Reason = "glfail";
+                Result.Message = err;
+                BeginInvoke((MethodInvoker)Close);
+                return;
+            }
+            // 테스트 중에는 절전·화면 꺼짐을 막는다.
+            GpuGl.SetThreadExecutionState(ES_CONTINUOUS | ES_SYSTEM_REQUIRED | ES_DISPLAY_REQUIRED);
+            running = true;
+            clock.Start();
+            new Thread(TempLoop) { IsBackground = true, Name = "GPU 온도" }.Start();
+            Application.Idle += OnIdle;
+        }
+
+        /// <summary>
+        /// Sets up the context, the shaders and, when asked, the check framebuffer. Returns null on
+        /// success, or the message of a glfail result.
+        /// </summary>
+        string StartGl()
+        {
+            dc = GpuGl.GetDC(panel.Handle);
+            if (dc == IntPtr.Zero) return "그래픽 장치(DC)를 열지 못했습니다.";
+            // PFD_DRAW_TO_WINDOW | PFD_SUPPORT_OPENGL | PFD_DOUBLEBUFFER, RGBA 32비트
+            GpuGl.PFD pfd = new GpuGl.PFD { nSize = 40, nVersion = 1, dwFlags = 0x04 | 0x20 | 0x01, cColorBits = 32, cAlphaBits = 8 };
+            int fmt = GpuGl.ChoosePixelFormat(dc, ref pfd);
+            if (fmt == 0 || !GpuGl.SetPixelFormat(dc, fmt, ref pfd)) return "OpenGL 화면 형식을 설정하지 못했습니다.";
+            rc = GpuGl.wglCreateContext(dc);
+            if (rc == IntPtr.Zero || !GpuGl.wglMakeCurrent(dc, rc)) return "OpenGL을 시작하지 못했습니다.";
+            Result.Renderer = GpuGl.Str(GL_RENDERER);
+            Result.GlVersion = GpuGl.Str(GL_VERSION);
+
+            GpuGl.DCreate createShader = GpuGl.Load<GpuGl.DCreate>("glCreateShader");
+            GpuGl.DSource shaderSource = GpuGl.Load<GpuGl.DSource>("glShaderSource");
+            GpuGl.DU compileShader = GpuGl.Load<GpuGl.DU>("glCompileShader");
+            GpuGl.DGetiv getShaderiv = GpuGl.Load<GpuGl.DGetiv>("glGetShaderiv");
+            GpuGl.DInfoLog shaderLog = GpuGl.Load<GpuGl.DInfoLog>("glGetShaderInfoLog");
+            GpuGl.DCreateP createProgram = GpuGl.Load<GpuGl.DCreateP>("glCreateProgram");
+            GpuGl.DUU attachShader = GpuGl.Load<GpuGl.DUU>("glAttachShader");
+            GpuGl.DU linkProgram = GpuGl.Load<GpuGl.DU>("glLinkProgram");
+            GpuGl.DGetiv getProgramiv = GpuGl.Load<GpuGl.DGetiv>("glGetProgramiv");
+            GpuGl.DInfoLog programLog = GpuGl.Load<GpuGl.DInfoLog>("glGetProgramInfoLog");
+            GpuGl.DUniLoc uniformLocation = GpuGl.Load<GpuGl.DUniLoc>("glGetUniformLocation");
+            useProgram = GpuGl.Load<GpuGl.DU>("glUseProgram");
+            deleteProgram = GpuGl.Load<GpuGl.DU>("glDeleteProgram");
+            uniform1f = GpuGl.Load<GpuGl.DU1f>("glUniform1f");
+            uniform2f = GpuGl.Load<GpuGl.DU2f>("glUniform2f");
+            if (createShader == null || shaderSource == null || compileShader == null || getShaderiv == null || shaderLog == null
+                || createProgram == null || attachShader == null || linkProgram == null || getProgramiv == null || programLog == null
+                || uniformLocation == null || useProgram == null || deleteProgram == null || uniform1f == null || uniform2f == null)
+                return "그래픽 드라이버가 OpenGL 2.0 셰이더를 지원하지 않습니다.";
+            // 수직 동기화를 꺼서 FPS가 모니터 주사율에 묶이지 않게 한다.
+            GpuGl.DSwapInt swapInterval = GpuGl.Load<GpuGl.DSwapInt>("wglSwapIntervalEXT");
+            if (swapInterval != null) swapInterval(0);
+
+            prog = createProgram();
+            string[] src = { GpuGl.Vertex, "#define OCT 5\n#define STEPS " + steps + "\n" + GpuGl.Fragment };
+            uint[] kind = { GL_VERTEX_SHADER, GL_FRAGMENT_SHADER };
+            int ok, len;
+            byte[] log = new byte[4096];
+            for (int i = 0; i < 2; i++)
+            {
+                uint sh = createShader(kind[i]);
+                shaderSource(sh, 1, new[] { src[i] }, IntPtr.Zero);
+                compileShader(sh);
+                getShaderiv(sh, GL_COMPILE_STATUS, out ok);
+                if (ok == 0)
+                {
+                    shaderLog(sh, log.Length, out len, log);
+                    Result.Detail = Encoding.ASCII.GetString(log, 0, Math.Max(0, Math.Min(len, log.Length))).Trim();
+                    return "셰이더를 컴파일하지 못했습니다.";
+                }
+                attachShader(prog, sh);
+            }
+            linkProgram(prog);
+            getProgramiv(prog, GL_LINK_STATUS, out ok);
+            if (ok == 0)
+            {
+                programLog(prog, log.Length, out len, log);
+                Result.Detail = Encoding.ASCII.GetString(log, 0, Math.Max(0, Math.Min(len, log.Length))).Trim();
+                return "셰이더를 연결하지 못했습니다.";
+            }
+            useProgram(prog);
+            locRes = uniformLocation(prog, "uRes");
+            locTime = uniformLocation(prog, "uTime");
+            // Dithering off keeps the check frames comparable byte for byte.
+            GpuGl.glDisable(GL_DEPTH_TEST);
+            GpuGl.glDisable(GL_DITHER);
+            Result.W = panel.ClientSize.Width;
+            Result.H = panel.ClientSize.Height;
+            GpuGl.glViewport(0, 0, Result.W, Result.H);
+            if (check) Result.CheckOn = StartCheck();
+            // 준비 중에 쌓인 오류는 세지 않는다.
+            for (int i = 0; i < 16 && GpuGl.glGetError() != 0; i++) { }
+            return null;
+        }
+
+        /// <summary>
+        /// Renders the reference check frame into a texture framebuffer, twice. The check needs both
+        /// to match; CheckNote says why it is off otherwise.
+        /// </summary>
+        bool StartCheck()
+        {
+            GpuGl.DGen genFramebuffers = GpuGl.Load<GpuGl.DGen>("glGenFramebuffers", "glGenFramebuffersEXT");
+            GpuGl.DFbTex framebufferTexture = GpuGl.Load<GpuGl.DFbTex>("glFramebufferTexture2D", "glFramebufferTexture2DEXT");
+            GpuGl.DStatus status = GpuGl.Load<GpuGl.DStatus>("glCheckFramebufferStatus", "glCheckFramebufferStatusEXT");
+            bindFramebuffer = GpuGl.Load<GpuGl.DUU>("glBindFramebuffer", "glBindFramebufferEXT");
+            deleteFramebuffers = GpuGl.Load<GpuGl.DDel>("glDeleteFramebuffers", "glDeleteFramebuffersEXT");
+            if (genFramebuffers == null || framebufferTexture == null || status == null || bindFramebuffer == null || deleteFramebuffers == null)
+            {
+                Result.CheckNote = "그래픽 드라이버가 프레임버퍼를 지원하지 않아 오류 검사를 할 수 없습니다.";
+                return false;
+            }
+            GpuGl.glGenTextures(1, out tex);
+            GpuGl.glBindTexture(GL_TEXTURE_2D, tex);
+            GpuGl.glTexParameteri(GL_TEXTURE_2D, GL_TEXTURE_MIN_FILTER, (int)GL_NEAREST);
+            GpuGl.glTexParameteri(GL_TEXTURE_2D, GL_TEXTURE_MAG_FILTER, (int)GL_NEAREST);
+            GpuGl.glTexImage2D(GL_TEXTURE_2D, 0, (int)GL_RGBA8, CheckSize, CheckSize, 0, GL_RGBA, GL_UNSIGNED_BYTE, IntPtr.Zero);
+            GpuGl.glBindTexture(GL_TEXTURE_2D, 0);
+            genFramebuffers(1, out fbo);
+            bindFramebuffer(GL_FRAMEBUFFER, fbo);
+            framebufferTexture(GL_FRAMEBUFFER, GL_COLOR_ATTACHMENT0, GL_TEXTURE_2D, tex, 0);
+            bool complete = status(GL_FRAMEBUFFER) == GL_FRAMEBUFFER_COMPLETE;
+            bindFramebuffer(GL_FRAMEBUFFER, 0);
+            if (!complete)
+            {
+                Result.CheckNote = "검사용 프레임버퍼를 만들지 못해 오류 검사를 할 수 없습니다.";
+                return false;
+            }
+            GpuGl.glPixelStorei(GL_PACK_ALIGNMENT, 1);
+            refPix = new byte[CheckSize * CheckSize * 4];
+            pix = new byte[refPix.Length];
+            RenderCheck(refPix);
+            RenderCheck(pix);
+            if (Differ(refPix, pix) > 0)
+            {
+                Result.CheckNote = "이 드라이버는 같은 화면을 매번 똑같이 그리지 않아 오류 검사를 할 수 없습니다.";
+                return false;
+            }
+            return true;
+        }
+
+        void RenderCheck(byte[] into)
+        {
+            bindFramebuffer(GL_FRAMEBUFFER, fbo);
+            GpuGl.glViewport(0, 0, CheckSize, CheckSize);
+            uniform2f(locRes, CheckSize, CheckSize);
+            uniform1f(locTime, CheckTime);
+            Quad();
+            GpuGl.glReadPixels(0, 0, CheckSize, CheckSize, GL_RGBA, GL_UNSIGNED_BYTE, into);
+            bindFramebuffer(GL_FRAMEBUFFER, 0);
+            GpuGl.glViewport(0, 0, Result.W, Result.H);
+        }
+
+        /// <summary>Counts the pixels whose bytes differ between the two frames.</summary>
+        static int Differ(byte[] a, byte[] b)
+        {
+            int n = 0;
+            for (int i = 0; i < a.Length; i += 4)
+                if (a[i] != b[i] || a[i + 1] != b[i + 1] || a[i + 2] != b[i + 2] || a[i + 3] != b[i + 3]) n++;
+            return n;
+        }
+
+        static void Quad()
+        {
+            GpuGl.glBegin(GL_QUADS);
+            GpuGl.glVertex2f(-1f, -1f); GpuGl.glVertex2f(1f, -1f); GpuGl.glVertex2f(1f, 1f); GpuGl.glVertex2f(-1f, 1f);
+            GpuGl.glEnd();
+        }
+
+        /// <summary>Draws frames until a window message is waiting (PM_NOREMOVE peek).</summary>
+        void OnIdle(object sender, EventArgs e)
+        {
+            GpuGl.MSG m;
+            try
+            {
+                while (running && !GpuGl.PeekMessage(out m, IntPtr.Zero, 0, 0, 0)) Frame();
+            }
+            catch (Exception ex)
+            {
+                Result.Detail = ex.Message;
+                Finish("error", "그래픽 처리 중 오류가 나서 멈췄습니다.");
+            }
+        }
+
+        void Frame()
+        {
+            double t = clock.Elapsed.TotalSeconds;
+            if (hot)
+            {
+                Result.Events.Add(Mmss(t) + " GPU 온도 " + maxTemp + "°C — " + HeatStop + "°C 이상이라 멈춤");
+                Finish("heat", "온도가 " + HeatStop + "°C 이상이라 자동으로 멈췄습니다.");
+                return;
+            }
+            if (seconds > 0 && t >= seconds) { Finish("done", string.Empty); return; }
+            if (Result.CheckOn && t >= nextCheck)
+            {
+                nextCheck = t + 2;
+                RenderCheck(pix);
+                int bad = Differ(refPix, pix);
+                Result.Checks++;
+                if (bad > 0)
+                {
+                    Result.Errors++;
+                    if (Result.Events.Count < 30) Result.Events.Add(Mmss(t) + " 화면 깨짐: 기준 화면과 다른 점 " + bad + "개");
+                }
+            }
+            uniform2f(locRes, Result.W, Result.H);
+            uniform1f(locTime, (float)t);
+            Quad();
+            if (!GpuGl.SwapBuffers(dc)) { Finish("error", "화면에 내보내지(SwapBuffers) 못해 멈췄습니다."); return; }
+            GpuGl.glFinish();
+            uint err = GpuGl.glGetError();
+            if (err != 0)
+            {
+                Result.GlErrors++;
+                if (Result.Events.Count < 30) Result.Events.Add(Mmss(t) + " 드라이버 오류 0x" + err.ToString("X4"));
+                // GL_OUT_OF_MEMORY, GL_CONTEXT_LOST: 드라이버가 더 그릴 수 없는 상태
+                if (err == 0x0505 || err == 0x0507) { Finish("error", "그래픽 드라이버 오류(0x" + err.ToString("X4") + ")로 멈췄습니다."); return; }
+            }
+            frames++;
+            winFrames++;
+            double now = clock.Elapsed.TotalSeconds;
+            if (now - winStart >= 1)
+            {
+                fps = winFrames / (now - winStart);
+                // The first second includes warm-up, so it does not count toward the lowest FPS.
+                if (winStart > 0 && (Result.MinFps == 0 || fps < Result.MinFps)) Result.MinFps = fps;
+                winStart = now;
+                winFrames = 0;
+                overlay.Invalidate();
+            }
+        }
+
+        void Finish(string reason, string message)
+        {
+            if (!running) return;
+            running = false;
+            Result.Reason = reason;
+            Result.Message = message;
+            BeginInvoke((MethodInvoker)Close);
+        }
+
+        /// <summary>Reads temperature.gpu every 2 s; gives up after three failed reads (no NVIDIA GPU).</summary>
+        void TempLoop()
+        {
+            int fails = 0;
+            while (running && fails < 3)
+            {
+                int t = ReadTemp();
+                if (t < 0) fails++;
+                else
+                {
+                    fails = 0;
+                    temp = t;
+                    if (t > maxTemp) maxTemp = t;
+                    if (t >= HeatStop) hot = true;
+                }
+                for (int i = 0; i < 10 && running; i++) Thread.Sleep(200);
+            }
+        }
+
+        /// <summary>The hottest GPU that nvidia-smi lists, or -1.</summary>
+        static int ReadTemp()
+        {
+            int max = -1, v;
+            try
+            {
+                CmdResult r = Sys.Run("nvidia-smi", "--query-gpu=temperature.gpu --format=csv,noheader,nounits", 5000);
+                if (r.Ok)
+                    foreach (string line in r.Output.Split('\n'))
+                        if (int.TryParse(line.Trim(), out v) && v > max) max = v;
+            }
+            catch { }
+            return max;
+        }
+
+        protected override void OnFormClosed(FormClosedEventArgs e)
+        {
+            running = false;
+            clock.Stop();
+            Application.Idle -= OnIdle;
+            Result.Seconds = clock.Elapsed.TotalSeconds;
+            if (Result.Seconds > 0) Result.AvgFps = frames / Result.Seconds;
+            Result.MaxTemp = maxTemp;
+            if (rc != IntPtr.Zero)
+            {
+                GpuGl.SetThreadExecutionState(ES_CONTINUOUS);
+                if (GpuGl.wglMakeCurrent(dc, rc))
+                {
+                    if (fbo != 0) deleteFramebuffers(1, ref fbo);
+                    if (tex != 0) GpuGl.glDeleteTextures(1, ref tex);
+                    if (prog != 0) deleteProgram(prog);
+                }
+                GpuGl.wglMakeCurrent(IntPtr.Zero, IntPtr.Zero);
+                GpuGl.wglDeleteContext(rc);
+                rc = IntPtr.Zero;
+            }
+            if (dc != IntPtr.Zero) { GpuGl.ReleaseDC(panel.Handle, dc); dc = IntPtr.Zero; }
+            font.Dispose();
+            base.OnFormClosed(e);
+        }
     }
 }

@@ -252,7 +252,7 @@ namespace NorneRia
             // The update check runs on a background thread started on Shown. The window handle
             // exists by then for BeginInvoke, and a slow check neither blocks the UI nor keeps the
             // process alive.
-            Shown += delegate { new Thread(delegate {
+            Shown += delegate { new Thread(delegate() {
                 RalteVel.UpdateInfo u = RalteVel.Updater.Check("utility", new Version(Program.Version), false);
                 if (u != null) BeginInvoke(new Action(delegate { if (RalteVel.Updater.Prompt(this, Program.AppName, u)) Application.Exit(); }));
             }) { IsBackground = true }.Start(); };

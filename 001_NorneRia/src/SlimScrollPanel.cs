@@ -51,7 +51,10 @@ namespace NorneRia {
         /// The content always takes the panel width. ScrollTo(offset) re-clamps the old offset
         /// after a height change.
         /// </summary>
-        void Relayout() { Content.Width = ClientSize.Width; ScrollTo(offset); }
+        // Under Mono an AutoSize content snaps back to its own width, which raises SizeChanged
+        // again; the flag keeps that from recursing without end.
+        void Relayout() { if (relayout) return; relayout = true; try { Content.Width = ClientSize.Width; ScrollTo(offset); } finally { relayout = false; } }
+        bool relayout;
         void UpdateThumb() {
             int h = ClientSize.Height;
             if (Content.Height <= h || h <= 0) { thumb.Visible = false; return; }

@@ -48,7 +48,7 @@ namespace RalteVel
             catch { }
         }
 
-        public static void Install(string appName, string version, Func<string> ctx)
+        public static void Install(string appName, string version, Func<string> ctx = null)
         {
             app = appName; ver = version; context = ctx;
             // Routes UI-thread exceptions to ThreadException instead of ending the app. Calling

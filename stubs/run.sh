@@ -1,0 +1,49 @@
+#!/usr/bin/env bash
+# Runs a program of the project on the fake PC (Windows stand-ins, see the README):
+#   stubs/run.sh NorneRia [args] | PelneLin [args] | test [xunit args]
+# Copies stubs/machine to a fresh folder ($FAKEPC; kept if the caller named it, else removed at the
+# end), points the Windows folders, the registry and PATH into it, starts Xvfb if DISPLAY is unset.
+set -u
+S=$(cd "$(dirname "$0")" && pwd); ROOT=$(dirname "$S")
+case "${1:-}" in
+  NorneRia) exe=$ROOT/001_NorneRia/src/bin/Debug/net48/NorneRia.exe ;;
+  PelneLin) exe=$ROOT/002_RalteVel/src/PelneLin/bin/Debug/net48/PelneLin.exe ;;
+  test) exe=${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe ;;
+  *) echo "usage: $0 NorneRia|PelneLin|test [args]" >&2; exit 2 ;;
+esac
+shift
+
+# pwsh (PowerShell dotnet tool) is found on PATH or in the real user's ~/.dotnet/tools.
+export PATH="$S/bin:$PATH:$HOME/.dotnet/tools"
+if [ -n "${FAKEPC:-}" ]; then keep=1; mkdir -p "$FAKEPC"; else keep=; FAKEPC=$(mktemp -d "${TMPDIR:-/tmp}/fakepc.XXXXXX"); fi
+export FAKEPC=$(cd "$FAKEPC" && pwd)
+cp -a "$S/machine/." "$FAKEPC/"
+
+# The Windows environment: Mono's special folders follow HOME and the XDG variables.
+export HOME=$FAKEPC/home
+export USERPROFILE=$HOME LOCALAPPDATA=$HOME/AppData/Local APPDATA=$HOME/AppData/Roaming
+export XDG_DATA_HOME=$LOCALAPPDATA XDG_CONFIG_HOME=$APPDATA TEMP=$LOCALAPPDATA/Temp
+export TMP=$TEMP TMPDIR=$TEMP
+export SystemDrive=C: SystemRoot=$FAKEPC/C/Windows windir=$FAKEPC/C/Windows ProgramData=$FAKEPC/C/ProgramData
+export ProgramFiles="$FAKEPC/C/Program Files" ProgramW6432="$FAKEPC/C/Program Files"
+while IFS='=' read -r k v; do [ -n "$k" ] && [ "${k#\#}" = "$k" ] && export "$k=$v"; done < "$S/machine/env.txt"
+mkdir -p "$HOME/Desktop" "$HOME/Documents" "$TEMP" "$APPDATA" "$ProgramData"
+export MONO_IOMAP=all MONO_REGISTRY_PATH=$FAKEPC/registry SHELL_LOG=$FAKEPC/shell.log
+
+# Mono config: the system one plus the dllmaps of stubs/mono.config.
+export MONO_CONFIG=$FAKEPC/mono.config
+{ sed '/<\/configuration>/d' /etc/mono/config; sed '/<\/\?configuration>/d' "$S/mono.config"; echo '</configuration>'; } > "$MONO_CONFIG"
+
+xvfb=
+if [ -z "${DISPLAY:-}" ]; then
+  n=90; while [ -e /tmp/.X11-unix/X$n ] || [ -e /tmp/.X$n-lock ]; do n=$((n + 1)); done
+  Xvfb :$n -screen 0 1600x1000x24 -nolisten tcp >/dev/null 2>&1 & xvfb=$!
+  export DISPLAY=:$n
+  for _ in $(seq 50); do [ -e /tmp/.X11-unix/X$n ] && break; sleep 0.1; done
+fi
+
+# (A name with parentheses can only be set through env.)
+env "ProgramFiles(x86)=$FAKEPC/C/Program Files (x86)" mono --config "$MONO_CONFIG" "$exe" "$@"; rc=$?
+[ -n "$xvfb" ] && kill "$xvfb"
+[ -z "$keep" ] && rm -rf "$FAKEPC"
+exit $rc
