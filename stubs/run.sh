@@ -28,6 +28,8 @@ export SystemDrive=C: SystemRoot=$FAKEPC/C/Windows windir=$FAKEPC/C/Windows Prog
 export ProgramFiles="$FAKEPC/C/Program Files" ProgramW6432="$FAKEPC/C/Program Files"
 while IFS='=' read -r k v; do [ -n "$k" ] && [ "${k#\#}" = "$k" ] && export "$k=$v"; done < "$S/machine/env.txt"
 mkdir -p "$HOME/Desktop" "$HOME/Documents" "$TEMP" "$APPDATA" "$ProgramData"
+# The native stand-in (libwinstub.so) is built next to NorneRia.exe; test runs load it from there.
+export LD_LIBRARY_PATH="$ROOT/001_NorneRia/src/bin/Debug/net48${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 export MONO_IOMAP=all MONO_REGISTRY_PATH=$FAKEPC/registry SHELL_LOG=$FAKEPC/shell.log
 
 # Mono config: the system one plus the dllmaps of stubs/mono.config.
@@ -43,7 +45,17 @@ if [ -z "${DISPLAY:-}" ]; then
 fi
 
 # (A name with parentheses can only be set through env.)
-env "ProgramFiles(x86)=$FAKEPC/C/Program Files (x86)" mono --config "$MONO_CONFIG" "$exe" "$@"; rc=$?
+# 자료 백업: the fake PC's folder E/ is presented as an external drive. Mono lists mount points as
+# drives (none is DriveType.Removable on Linux); a bind mount shows as a fixed drive other than the
+# Windows one. It is made in a mount namespace of this run only, so the real machine never sees it.
+mkdir -p "$FAKEPC/E"
+# The update server stand-in and the run's namespaces (stubs/updates/up.sh, stubs/ns.sh). A program
+# starts in System32 (Mono's Environment.SystemDirectory is empty, so System32 paths are relative).
+. "$S/updates/up.sh"; . "$S/ns.sh"
+case "$exe" in *xunit*) ;; *) cd "$FAKEPC/C/Windows/System32" ;; esac
+fakepc_ns sh -c 'mount --bind "$FAKEPC/E" "$FAKEPC/E" && exec "$@"' sh \
+  env "ProgramFiles(x86)=$FAKEPC/C/Program Files (x86)" mono --config "$MONO_CONFIG" "$exe" "$@"; rc=$?
+updates_down
 [ -n "$xvfb" ] && kill "$xvfb"
 [ -z "$keep" ] && rm -rf "$FAKEPC"
 exit $rc

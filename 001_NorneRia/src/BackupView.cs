@@ -216,7 +216,7 @@ namespace NorneRia
         /// 1610612736 gives "1.5 GB", 524288000 gives "500 MB", 2048 gives "2 KB"; a file of a
         /// few bytes counts as 1 KB, so only nothing at all shows as 0 KB.
         /// </summary>
-        public static string SizeText(long b)
+        static string SizeText(long b)
         {
             if (b >= 1073741824L) return (b / 1073741824.0).ToString("0.0") + " GB";
             if (b >= 1048576L) return (b / 1048576.0).ToString("0") + " MB";
@@ -353,13 +353,15 @@ namespace NorneRia
             // 3) 와이파이 암호·드라이버는 관리자 권한으로 한 번에 내보낸다
             var wifi = parts.FirstOrDefault(p => p.Kind == "W");
             var drv = parts.FirstOrDefault(p => p.Kind == "D");
+            bool exportFailed = false;
             if (wifi != null || drv != null)
             {
                 string w = wifi == null ? null : Path.Combine(dest, wifi.Dest);
                 string d = drv == null ? null : Path.Combine(dest, drv.Dest);
                 log("  와이파이·드라이버 내보내는 중" + (Sys.IsAdmin() ? "…" : " — 관리자 권한 확인 창이 뜨면 [예]를 누르세요"));
                 var res = Sys.PowerShellElevated(ExportScript(w, d), 1800000);
-                if (!res.Output.Contains("DONE"))
+                exportFailed = !res.Output.Contains("DONE");
+                if (exportFailed)
                     log("✗ 와이파이·드라이버를 내보내지 못했습니다. (취소했거나 시간 초과) " + Short(res.Output));
                 else
                 {
@@ -368,7 +370,7 @@ namespace NorneRia
                 }
             }
 
-            log("✓ 백업을 마쳤습니다: " + dest + " (" + (int)(DateTime.Now - started).TotalMinutes + "분)"
+            log((failedAll > 0 || exportFailed ? "⚠" : "✓") + " 백업을 마쳤습니다: " + dest + " (" + (int)(DateTime.Now - started).TotalMinutes + "분)"
                 + (failedAll > 0 ? " ⚠ 복사하지 못한 파일 " + failedAll + "개가 있습니다. 열려 있는 프로그램을 닫고 다시 해 보세요." : string.Empty));
             return dest;
         }

@@ -741,7 +741,7 @@ namespace NorneRia
 
             string userSid;
             try { userSid = WindowsIdentity.GetCurrent().User.Value; }
-            catch { Info("현재 사용자 정보를 확인하지 못했습니다."); return; }
+            catch { userSid = Sys.PowerShell("[Security.Principal.WindowsIdentity]::GetCurrent().User.Value", 30000).Output.Trim(); }
             // The SID is pasted into script text, so it must consist only of S, digits and
             // hyphens.
             if (!Regex.IsMatch(userSid, @"^S-[\d-]+$")) { Info("현재 사용자 정보를 확인하지 못했습니다."); return; }

@@ -12,7 +12,7 @@ namespace NorneRia {
     public class CleanupView : ToolView {
         public CleanupView() {
             var main = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 2 };
-            main.RowStyles.Add(new RowStyle(SizeType.Absolute, 300f));
+            main.RowStyles.Add(new RowStyle(SizeType.Absolute, 250f));
             main.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
 
             var box = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true };

@@ -296,7 +296,6 @@ namespace NorneRia
             BackColor = Color.Black;
             AutoScaleMode = AutoScaleMode.None;
             StartPosition = FormStartPosition.Manual;
-            KeyPreview = true;
             if (size.IsEmpty)
             {
                 FormBorderStyle = FormBorderStyle.None;
@@ -358,6 +357,7 @@ namespace NorneRia
             // 테스트 중에는 절전·화면 꺼짐을 막는다.
             GpuGl.SetThreadExecutionState(ES_CONTINUOUS | ES_SYSTEM_REQUIRED | ES_DISPLAY_REQUIRED);
             running = true;
+            overlay.Refresh();
             clock.Start();
             new Thread(TempLoop) { IsBackground = true, Name = "GPU 온도" }.Start();
             Application.Idle += OnIdle;
@@ -578,7 +578,8 @@ namespace NorneRia
                 if (winStart > 0 && (Result.MinFps == 0 || fps < Result.MinFps)) Result.MinFps = fps;
                 winStart = now;
                 winFrames = 0;
-                overlay.Invalidate();
+                // Painted at once: a frame can take long enough that a queued paint would lag.
+                overlay.Refresh();
             }
         }
 

@@ -357,6 +357,8 @@ namespace NorneRia
             // an empty category is stored as null.
             if (cat.Length > 0 && !colCat.Items.Contains(cat)) colCat.Items.Add(cat);
             dgv.Rows.Add(new object[] { cat.Length > 0 ? cat : null, name, qty, price, string.Empty });
+            // 첫 줄은 값이 들어가기 전에 편집이 시작될 수 있어 분류 콤보가 빈 채로 열린다 — 편집을 마칠 때 분류가 지워지지 않게 칸 값으로 다시 연다
+            if (dgv.IsCurrentCellInEditMode) dgv.RefreshEdit();
         }
 
         // 빈 줄을 따로 넣는 칸이 없는 대신, 지우고 싶은 줄을 고른 채로 이 버튼을 누른다
@@ -412,8 +414,8 @@ namespace NorneRia
 
         bool OkToDiscard()
         {
-            try { dgv.EndEdit(); } catch { }
             if (!dirty) return true;
+            try { dgv.EndEdit(); } catch { }
             var q = Snapshot();
             // A quote with no items, name or phone is discarded without asking, even if it is
             // marked dirty. Discount, bank and note alone do not trigger the prompt.

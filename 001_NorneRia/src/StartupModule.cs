@@ -38,7 +38,7 @@ namespace NorneRia {
             main.RowStyles.Add(new RowStyle(SizeType.Percent, 34f));
 
             var top = new Panel();
-            var bottom = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 74, FlowDirection = FlowDirection.TopDown, WrapContents = false, Padding = new Padding(0, 8, 0, 0) };
+            var bottom = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 88, FlowDirection = FlowDirection.TopDown, WrapContents = false, Padding = new Padding(0, 8, 0, 0) };
             var buttons = new FlowLayoutPanel { AutoSize = true, WrapContents = false, Margin = new Padding(0) };
             buttons.Controls.Add(Btn("사용 안 함", true, delegate { SetSelected(false); }));
             buttons.Controls.Add(Btn("사용", false, delegate { SetSelected(true); }));

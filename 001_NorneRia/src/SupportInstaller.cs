@@ -78,7 +78,6 @@ namespace NorneRia
                 k.SetValue("NoModify", 1, RegistryValueKind.DWord);
                 k.SetValue("NoRepair", 1, RegistryValueKind.DWord);
             }
-            Sys.WriteLogFile("지원 앱 설치: " + Exe + "\r\n");
             return null;
         }
 
@@ -89,7 +88,6 @@ namespace NorneRia
                 try { File.Delete(lnk); } catch { }
             try { Registry.CurrentUser.DeleteSubKeyTree(Key, false); } catch { }
             try { Directory.Delete(Dir, true); } catch { }
-            Sys.WriteLogFile("지원 앱 제거: " + Dir + "\r\n");
         }
     }
 }

@@ -102,7 +102,12 @@ namespace NorneRia
             try {
                 ProcessStartInfo si = new ProcessStartInfo(target) { UseShellExecute = true };
                 if (!string.IsNullOrEmpty(args)) si.Arguments = args;
-                Process.Start(si);
+                try { Process.Start(si); }
+                catch (System.ComponentModel.Win32Exception) {
+                    // Mono(리눅스)는 실행 파일이 아닌 대상(주소·문서·설정 화면)을 열지 못한다: xdg-open 에 직접 넘긴다.
+                    if (Environment.OSVersion.Platform != PlatformID.Unix) throw;
+                    Process.Start(new ProcessStartInfo("xdg-open", "\"" + target + "\"" + (string.IsNullOrEmpty(args) ? string.Empty : " " + args)) { UseShellExecute = false });
+                }
             } catch (Exception ex) {
                 WriteLogFile("Sys 열기 실패: " + target + " — " + ex.Message + "\r\n");
             }

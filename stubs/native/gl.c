@@ -1,10 +1,11 @@
 /* Stand-in for the Windows OpenGL window plumbing: user32 GetDC/ReleaseDC/PeekMessage, gdi32
  * ChoosePixelFormat/SetPixelFormat/SwapBuffers and opengl32 wgl*, done with GLX on the control's
  * X window (under Mono's X11 WinForms a control's handle is its X client window). The gl* calls
- * themselves go straight to Mesa's libGL through the dllmap, except glReadPixels, which passes
- * through winstub_glReadPixels so a fake GPU with "artifacts" in $FAKEPC/gpus.json breaks that many
- * pixels of each read-back after the first two (a card that renders wrongly once under load). Also kernel32 SetThreadExecutionState,
- * which the stress window calls to keep the PC awake: kept as a value, there is no power manager. */
+ * go straight to Mesa's libGL through the dllmap, except glReadPixels: it passes through
+ * winstub_glReadPixels, so a fake GPU with "artifacts": N in $FAKEPC/gpus.json breaks N pixels of
+ * each read-back after the first two (a card that renders wrongly once under load).
+ * Also kernel32 SetThreadExecutionState, which the stress window calls to keep the PC awake:
+ * kept as a value, there is no power manager here. */
 #include <X11/Xlib.h>
 #include <GL/glx.h>
 #include <stdio.h>

@@ -39,6 +39,9 @@ $script:AdminOnlyClasses = @('Win32_Tpm', 'BatteryStaticData', 'MSFT_StorageReli
 # Methods by "Class.Method" => scriptblock param($Instance, $Arguments); areas register theirs.
 $script:CimMethods = @{}
 function Register-FakeCimMethod([string]$Class, [string]$Method, [scriptblock]$Body) { $script:CimMethods["$Class.$Method"] = $Body }
+# Classes an area computes at each read (a scriptblock giving the instances) instead of cim/<Class>.json.
+$script:CimClasses = @{}
+function Register-FakeCimClass([string]$Class, [scriptblock]$Get) { $script:CimClasses[$Class] = $Get }
 
 # WQL condition (as in -Filter or WHERE) to a predicate over one instance: comparisons
 # (= <> != < > <= >=, LIKE, IS [NOT] NULL) joined by AND, OR, NOT and parentheses.
@@ -84,10 +87,11 @@ function Get-FakeCimInstances([string]$Class, [string]$Filter, [string]$Query) {
         $Class = $Matches[1]; $Filter = $Matches[2]
     }
     $file = Get-FakePCPath "cim/$Class.json"
-    if (-not [IO.File]::Exists($file)) { Write-Error "Invalid class `"$Class`"" -Category MetadataError -ErrorId 'HRESULT 0x80041010'; return }
+    $gen = $script:CimClasses[$Class]
+    if (-not $gen -and -not [IO.File]::Exists($file)) { Write-Error "Invalid class `"$Class`"" -Category MetadataError -ErrorId 'HRESULT 0x80041010'; return }
     if ($Class -in $script:AdminOnlyClasses -and -not (Test-FakeAdmin)) { Write-Error 'Access denied' -Category PermissionDenied -ErrorId 'HRESULT 0x80041003'; return }
     $test = if ($Filter) { ConvertFrom-FakeWql $Filter }
-    foreach ($o in Get-FakeCim $Class) {
+    foreach ($o in $(if ($gen) { & $gen } else { Get-FakeCim $Class })) {
         if ($test -and -not (& $test $o)) { continue }
         $o.PSObject.TypeNames.Insert(0, "FakeCim#$Class")
         $o | Add-Member -NotePropertyName CimClassName -NotePropertyValue $Class -Force

@@ -17,7 +17,12 @@ if (-not (Get-Command Register-FakeComObject -CommandType Function -EA SilentlyC
             [Parameter(ParameterSetName = 'Com', Mandatory)][string]$ComObject,
             [Parameter(ParameterSetName = 'Com')][switch]$Strict,
             [System.Collections.IDictionary]$Property)
-        if ($PSCmdlet.ParameterSetName -eq 'Net') { return Microsoft.PowerShell.Utility\New-Object @PSBoundParameters }
+        if ($PSCmdlet.ParameterSetName -eq 'Net') {
+            # .NET types that pwsh on Linux lacks come from an area's stand-in in $script:NetTypes.
+            $t = if ($script:NetTypes) { $script:NetTypes[$TypeName -replace '^System\.', ''] }
+            if ($t) { return & $t @ArgumentList }
+            return Microsoft.PowerShell.Utility\New-Object @PSBoundParameters
+        }
         $make = $script:ComObjects[$ComObject]
         if (-not $make) { Write-Error "Retrieving the COM class factory for component $ComObject failed: 80040154 Class not registered (0x80040154 (REGDB_E_CLASSNOTREG))." -Category ResourceUnavailable; return }
         $o = & $make

@@ -1,16 +1,17 @@
 # Starts the update server stand-in (server.py) for one run; sourced by stubs/run.sh once FAKEPC
 # and HOME are set. The run gets its own loopback address for shop.example and
-# support-shop.example: $FAKEPC/net/hosts, bind-mounted on /etc/hosts in a mount namespace of the
-# run's own (updates_run), so the machine's files stay as they are. A stand-in CA made for the run
+# support-shop.example in $FAKEPC/net/hosts, which stubs/ns.sh (fakepc_ns) shows the run as
+# /etc/hosts, so the machine's files stay as they are. A stand-in CA made for the run
 # is trusted in Mono's per-user store (ApplicationData/.mono/new-certs, what `cert-sync --user`
 # writes).
 # Sets UPDATES_SITE (the server's state: releases.json and the files it publishes, the current
-# builds) and UPDATES_PID; updates_run CMD... runs a command with those names; updates_down stops it.
+# builds) and UPDATES_PID; updates_down stops the server.
 _up_repo=$(cd "$(dirname "${BASH_SOURCE[0]}")/../.." && pwd)
 _up_net="$FAKEPC/net"
 mkdir -p "$_up_net/tls"
-UPDATES_SITE="$_up_net/updates"
-cp -r "$_up_repo/stubs/updates/site" "$UPDATES_SITE"
+export UPDATES_SITE="$_up_net/updates"
+# A releases.json already in a kept fake PC folder stays (to start with a newer version published).
+mkdir -p "$UPDATES_SITE" && cp -rn "$_up_repo/stubs/updates/site/." "$UPDATES_SITE/"
 for _f in 001_NorneRia/src/bin/Debug/net48/NorneRia.exe 002_RalteVel/src/PelneLin/bin/Debug/net48/PelneLin.exe; do
   [ -f "$_up_repo/$_f" ] && cp "$_up_repo/$_f" "$UPDATES_SITE/"
 done
@@ -30,5 +31,4 @@ python3 "$_up_repo/stubs/updates/server.py" "$UPDATES_SITE" "$_up_addr" "$_up_ne
 UPDATES_PID=$!
 for _i in $(seq 50); do (exec 3<>"/dev/tcp/$_up_addr/443") 2>/dev/null && break; sleep 0.1; done
 
-updates_run() { unshare -m sh -c 'mount --bind "$0" /etc/hosts && exec "$@"' "$FAKEPC/net/hosts" "$@"; }
 updates_down() { kill "$UPDATES_PID" 2>/dev/null; }

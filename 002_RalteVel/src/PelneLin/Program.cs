@@ -205,7 +205,9 @@ namespace PelneLin
         {
             // Shell execute opens a web or ms-windows-store link in its registered handler. Any
             // failure is ignored.
-            try { Process.Start(new ProcessStartInfo(target) { UseShellExecute = true }); } catch { }
+            try { Process.Start(new ProcessStartInfo(target) { UseShellExecute = true }); }
+            // Mono on Linux cannot shell-open an address itself; xdg-open can.
+            catch { try { if (Environment.OSVersion.Platform == PlatformID.Unix) Process.Start("xdg-open", "\"" + target + "\""); } catch { } }
         }
 
         private void RemoteSupport()

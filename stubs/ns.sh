@@ -1,0 +1,18 @@
+# The run's own namespaces; sourced by stubs/run.sh. `fakepc_ns CMD...` runs CMD (and all it
+# starts) with the fake PC's host name (COMPUTERNAME, what Environment.MachineName reads), its
+# memory (/proc/meminfo with MemTotal/MemFree/MemAvailable from cim/Win32_OperatingSystem.json,
+# what Mono's ComputerInfo reads) and, when stubs/updates/up.sh made it, $FAKEPC/net/hosts as
+# /etc/hosts (the update server's names). Only the run's namespace sees these; the machine's stay.
+fakepc_ns() {
+  mkdir -p "$FAKEPC/net"
+  python3 - "$FAKEPC" > "$FAKEPC/net/meminfo" <<'EOF'
+import json, re, sys
+os_ = json.load(open(sys.argv[1] + "/cim/Win32_OperatingSystem.json", encoding="utf-8"))[0]
+kb = {"MemTotal": os_["TotalVisibleMemorySize"], "MemFree": os_["FreePhysicalMemory"], "MemAvailable": os_["FreePhysicalMemory"]}
+for line in open("/proc/meminfo"):
+    k = line.split(":")[0]
+    print("%-16s%8d kB" % (k + ":", kb[k]) if k in kb else line, end="" if k not in kb else "\n")
+EOF
+  unshare -mu sh -c 'hostname "${COMPUTERNAME:-PC}" && mount --bind "$FAKEPC/net/meminfo" /proc/meminfo &&
+    { [ ! -f "$FAKEPC/net/hosts" ] || mount --bind "$FAKEPC/net/hosts" /etc/hosts; } && exec "$@"' sh "$@"
+}
