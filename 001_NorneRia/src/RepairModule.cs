@@ -49,7 +49,7 @@ namespace NorneRia
             g.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 66));
             g.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 34));
             g.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
-            g.RowStyles.Add(new RowStyle(SizeType.Absolute, 100));
+            g.RowStyles.Add(new RowStyle(SizeType.Absolute, 122));
             g.RowStyles.Add(new RowStyle(SizeType.Absolute, 112));
 
             var info = new TableLayoutPanel { ColumnCount = 4, RowCount = 5 };
@@ -173,7 +173,8 @@ namespace NorneRia
             {
                 txtNo.Text = r.No; txtDate.Text = r.Date;
                 txtName.Text = r.Name; txtPhone.Text = r.Phone; txtModel.Text = r.Model;
-                txtSymptom.Text = r.Symptom; txtNote.Text = r.Note;
+                // XML은 줄바꿈을 \n 으로 읽어 오므로 여러 줄 칸에 맞게 \r\n 으로
+                txtSymptom.Text = r.Symptom.Replace("\r\n", "\n").Replace("\n", "\r\n"); txtNote.Text = r.Note.Replace("\r\n", "\n").Replace("\n", "\r\n");
                 // 목록에 없는 상태는 '접수'로
                 cboState.SelectedIndex = Math.Max(0, Array.IndexOf(States, r.State));
             }
