@@ -2,7 +2,8 @@
 # starts) with the fake PC's host name (COMPUTERNAME, what Environment.MachineName reads), its
 # memory (/proc/meminfo with MemTotal/MemFree/MemAvailable from cim/Win32_OperatingSystem.json,
 # what Mono's ComputerInfo reads) and, when stubs/updates/up.sh made it, $FAKEPC/net/hosts as
-# /etc/hosts (the update server's names). Only the run's namespace sees these; the machine's stay.
+# /etc/hosts (the update server's names) and $FAKEPC/net/resolv.conf as /etc/resolv.conf; inside the
+# network lab's namespace LAB_PCNS when stubs/lab.sh made it. Only the run's namespace sees these.
 fakepc_ns() {
   mkdir -p "$FAKEPC/net"
   python3 - "$FAKEPC" > "$FAKEPC/net/meminfo" <<'EOF'
@@ -13,6 +14,7 @@ for line in open("/proc/meminfo"):
     k = line.split(":")[0]
     print("%-16s%8d kB" % (k + ":", kb[k]) if k in kb else line, end="" if k not in kb else "\n")
 EOF
-  unshare -mu sh -c 'hostname "${COMPUTERNAME:-PC}" && mount --bind "$FAKEPC/net/meminfo" /proc/meminfo &&
-    { [ ! -f "$FAKEPC/net/hosts" ] || mount --bind "$FAKEPC/net/hosts" /etc/hosts; } && exec "$@"' sh "$@"
+  ${LAB_PCNS:+ip netns exec "$LAB_PCNS"} unshare -mu sh -c 'hostname "${COMPUTERNAME:-PC}" && mount --bind "$FAKEPC/net/meminfo" /proc/meminfo &&
+    { [ ! -f "$FAKEPC/net/hosts" ] || mount --bind "$FAKEPC/net/hosts" /etc/hosts; } &&
+    { [ ! -f "$FAKEPC/net/resolv.conf" ] || mount --bind "$FAKEPC/net/resolv.conf" /etc/resolv.conf; } && exec "$@"' sh "$@"
 }

@@ -51,11 +51,14 @@ fi
 mkdir -p "$FAKEPC/E"
 # The update server stand-in and the run's namespaces (stubs/updates/up.sh, stubs/ns.sh). A program
 # starts in System32 (Mono's Environment.SystemDirectory is empty, so System32 paths are relative).
-. "$S/updates/up.sh"; . "$S/ns.sh"
+# The network lab (stubs/lab.sh) goes first: the update server is one of its hosts. Its internet host
+# stands for the fixed addresses of the program's internet check (its .config, or the tests' one).
+. "$S/lab.sh"; . "$S/updates/up.sh"; . "$S/ns.sh"
+case "$exe" in *xunit*) [ -n "${1:-}" ] && lab_settings "$1.config" ;; *NorneRia.exe) lab_settings "$exe.config" ;; esac
 case "$exe" in *xunit*) ;; *) cd "$FAKEPC/C/Windows/System32" ;; esac
 fakepc_ns sh -c 'mount --bind "$FAKEPC/E" "$FAKEPC/E" && exec "$@"' sh \
   env "ProgramFiles(x86)=$FAKEPC/C/Program Files (x86)" mono --config "$MONO_CONFIG" "$exe" "$@"; rc=$?
-updates_down
+updates_down; lab_down
 [ -n "$xvfb" ] && kill "$xvfb"
 [ -z "$keep" ] && rm -rf "$FAKEPC"
 exit $rc

@@ -168,6 +168,7 @@ namespace NorneRia
             layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 96f));
             layout.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
             layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 96f));
+            layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
 
             var ctrl = new FlowLayoutPanel { AutoSize = true, Width = 900, WrapContents = true, Dock = DockStyle.Fill, BackColor = Color.White, Padding = new Padding(12, 10, 12, 4), Margin = new Padding(0, 0, 10, 10) };
             cboMode.Items.AddRange(new object[] { "CPU (전체 스레드)", "CPU+메모리", "메모리" });

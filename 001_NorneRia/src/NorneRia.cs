@@ -189,14 +189,14 @@ namespace NorneRia
 
                 // Two public DNS resolvers are tried in turn, so an outage of one does not read as
                 // a failed connection.
-                long wms = PingMs("8.8.8.8", 1500);
-                if (wms < 0) wms = PingMs("1.1.1.1", 1500);
+                long wms = PingMs(System.Configuration.ConfigurationManager.AppSettings["InternetTestHost1"] ?? "8.8.8.8", 1500);
+                if (wms < 0) wms = PingMs(System.Configuration.ConfigurationManager.AppSettings["InternetTestHost2"] ?? "1.1.1.1", 1500);
                 bool inetOk = wms >= 0;
                 if (!inetOk)
                 {
                     // When ping is blocked, a TCP connect on port 53 or 443 still proves the
                     // internet can be reached.
-                    bool tcp = TcpOk("8.8.8.8", 53) || TcpOk("1.1.1.1", 443);
+                    bool tcp = TcpOk(System.Configuration.ConfigurationManager.AppSettings["InternetTestHost1"] ?? "8.8.8.8", 53) || TcpOk(System.Configuration.ConfigurationManager.AppSettings["InternetTestHost2"] ?? "1.1.1.1", 443);
                     if (tcp) { AddStep("인터넷 연결", 0, "연결됨 (핑은 막혀 있음)"); inetOk = true; }
                     else AddStep("인터넷 연결", 2, "공유기까지는 되지만 인터넷이 안 됩니다. 모뎀/공유기 재시작, 통신사 장애, 공유기 WAN 연결을 확인하세요.");
                 }

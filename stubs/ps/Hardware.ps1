@@ -6,21 +6,27 @@
 #       load of the program itself (its running threads, /proc/<pid>/task of the process that started
 #       PowerShell, read only), so a stress test run by the program shows as load
 #   Win32_PerfFormattedData_GPUPerformanceCounters_GPUEngine   perf.json's GpuEngines, moving by their jitter
+#   Win32_OperatingSystem  cim/Win32_OperatingSystem.json, its free memory less the program's own growth
 #   [Security.Principal.WindowsPrincipal]  IsInRole(Administrator) answers as Test-FakeAdmin
 
 function Get-FakeJitter([double]$Base, [double]$Jitter) { $Base + (Get-Random -Minimum (-$Jitter) -Maximum ($Jitter + 0.001)) }
 
-# The load the program that started this PowerShell (the tool, or the test runner) puts on the
-# processors: its threads that are running or ready to run, as a share of this machine's processors.
+# The program that started this PowerShell (the tool, or the test runner); pwsh's launcher (a process
+# named pwsh) stands between them.
 $script:PerfOwner = $null
-function Get-FakeProgramLoad {
+function Get-FakeProgramId {
     if (-not $script:PerfOwner) {
-        # pwsh's launcher (a process named pwsh) stands between the program and this PowerShell.
         $p = (Get-Process -Id $PID).Parent; while ($p -and $p.Name -eq 'pwsh') { $p = $p.Parent }
         $script:PerfOwner = $p.Id
     }
+    $script:PerfOwner
+}
+
+# The load the program puts on the processors: its threads that are running or ready to run, as a
+# share of this machine's processors.
+function Get-FakeProgramLoad {
     $run = 0
-    foreach ($t in [IO.Directory]::GetDirectories("/proc/$script:PerfOwner/task")) {
+    foreach ($t in [IO.Directory]::GetDirectories("/proc/$(Get-FakeProgramId)/task")) {
         try { if (([IO.File]::ReadAllText("$t/stat") -split '\) ')[1][0] -eq 'R') { $run++ } } catch { }
     }
     [Math]::Min(100, 100 * $run / [Environment]::ProcessorCount)
@@ -65,6 +71,19 @@ Register-FakeCimClass Win32_PerfFormattedData_GPUPerformanceCounters_GPUEngine {
             UtilizationPercentage = [int][Math]::Max(0, [Math]::Round((Get-FakeJitter $e.Load $e.Jitter))) }
         $i++
     }
+}
+
+# Win32_OperatingSystem as its cim file, FreePhysicalMemory less what the program's memory grew since
+# this PowerShell first read it (the memory a stress test of the program takes).
+$script:PerfRss0 = $null
+Register-FakeCimClass Win32_OperatingSystem {
+    $grew = 0
+    try {
+        $rss = [double]([IO.File]::ReadAllText("/proc/$(Get-FakeProgramId)/statm") -split ' ')[1] * [Environment]::SystemPageSize / 1024
+        if ($null -eq $script:PerfRss0) { $script:PerfRss0 = $rss }
+        $grew = [Math]::Max(0, $rss - $script:PerfRss0)
+    } catch { }
+    foreach ($o in Get-FakeCim Win32_OperatingSystem) { if ($null -ne $o.FreePhysicalMemory) { $o.FreePhysicalMemory = [long][Math]::Max(0, $o.FreePhysicalMemory - $grew) }; $o }
 }
 
 if (-not ([AppDomain]::CurrentDomain.GetAssemblies() | ForEach-Object { $_.GetType('Security.Principal.WindowsPrincipal') } | Where-Object { $_ })) {

@@ -19,7 +19,7 @@ function Get-StorageReliabilityCounter {
 
 function Get-NetAdapter {
     [CmdletBinding()] param([Parameter(Position = 0)][string[]]$Name = '*', [switch]$Physical)
-    Get-CimInstance MSFT_NetAdapter | Where-Object { (-not $Physical -or -not $_.Virtual) -and ($Name | Where-Object { $_.Name -like $_ }) }
+    Get-CimInstance MSFT_NetAdapter | Where-Object { $a = $_; (-not $Physical -or -not $a.Virtual) -and ($Name | Where-Object { $a.Name -like $_ }) }
 }
 
 # One object per adapter that is up (every adapter with -All): its addresses, gateways and DNS servers.

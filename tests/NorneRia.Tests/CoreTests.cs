@@ -6,6 +6,8 @@ using System.Windows.Forms;
 using NorneRia;
 using Xunit;
 
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace NorneRia.Tests
 {
     /// <summary>Both programs start; the menu search and the --tool clamp of the main window.</summary>
