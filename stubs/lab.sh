@@ -1,11 +1,11 @@
 # The network lab of one run; sourced by stubs/run.sh once FAKEPC is set, before stubs/updates/up.sh.
-# Two network namespaces joined by a veth pair, with only private addresses and no link to this
+# Three network namespaces joined by veth pairs, with only private addresses and no link to this
 # machine's own network, so no packet of the run leaves them:
 #   LAB_PCNS  the program's: its one adapter (named, addressed and routed as the fake PC's adapter
 #             with a gateway in cim/MSFT_NetIPAddress.json and MSFT_NetRoute.json) and this PC's port 445;
-#   LAB_NS    the lab: the gateway, the peer PCs of lan.json on port 445 (stubs/lab.py) and, behind
-#             the gateway on wan0, the "internet": $LAB_INET (TCP 53 and 443; the nameserver), www.naver.com
-#             and the update server's names (UPDATES_ADDR, UPDATES_NS for up.sh).
+#   LAB_NS    the lab: the gateway and the peer PCs of lan.json on port 445 (stubs/lab.py);
+#   nr-net-*  behind the gateway's wan0, the "internet": $LAB_INET (TCP 53 and 443; the nameserver),
+#             www.naver.com and the update server's names (UPDATES_ADDR, UPDATES_NS for up.sh).
 # $FAKEPC/net/hosts and resolv.conf name them (stubs/ns.sh shows them to the run); lab_settings
 # points a .config's internet test hosts at $LAB_INET. LAB_INTERNET=down starts with the internet down
 # (as `ip -n $LAB_NS link set wan0 down` does later); LAB_PCAP=FILE captures the program's traffic.
@@ -22,31 +22,34 @@ EOF
 )
 # Labs of runs that ended without lab_down (killed) go first.
 for _n in $(ip netns list 2>/dev/null | grep -o '^nr-[a-z]*-[0-9]*'); do kill -0 "${_n##*-}" 2>/dev/null || ip netns del "$_n"; done
-LAB_NS=nr-lab-$$ LAB_PCNS=nr-pc-$$ _lab_pids=
-if ip netns add "$LAB_NS" 2>/dev/null && ip netns add "$LAB_PCNS"; then
-  LAB_INET=10.77.0.53 _lab_naver=10.77.0.80 UPDATES_ADDR=10.77.0.90 UPDATES_NS=$LAB_NS
+LAB_NS=nr-lab-$$ LAB_PCNS=nr-pc-$$ _lab_net=nr-net-$$ _lab_pids=
+if ip netns add "$LAB_NS" 2>/dev/null && ip netns add "$LAB_PCNS" && ip netns add "$_lab_net"; then
+  LAB_INET=10.77.0.53 _lab_naver=10.77.0.80 UPDATES_ADDR=10.77.0.90 UPDATES_NS=$_lab_net
   ip -n "$LAB_PCNS" link add "$_lab_if" type veth peer name lan0 netns "$LAB_NS"
-  ip -n "$LAB_NS" link add wan0 type veth peer name wan1
+  ip -n "$LAB_NS" link add wan0 type veth peer name wan1 netns "$_lab_net"
   ip -n "$LAB_PCNS" addr add "$_lab_ip/$_lab_len" dev "$_lab_if"
   ip -n "$LAB_NS" addr add "$_lab_gw/$_lab_len" dev lan0
-  _lab_listen="$LAB_INET:53 $LAB_INET:443 $_lab_naver:443"
-  for _p in ${_lab_peers//,/ }; do ip -n "$LAB_NS" addr add "${_p%%=*}/32" dev lan0; _lab_listen+=" ${_p%%=*}:445"; done
-  for _a in $LAB_INET $_lab_naver $UPDATES_ADDR; do ip -n "$LAB_NS" addr add "$_a/24" dev wan0 2>/dev/null; done
+  ip -n "$LAB_NS" addr add 10.77.0.1/24 dev wan0
+  _lab_peer445=
+  for _p in ${_lab_peers//,/ }; do ip -n "$LAB_NS" addr add "${_p%%=*}/32" dev lan0; _lab_peer445+=" ${_p%%=*}:445"; done
+  for _a in $LAB_INET $_lab_naver $UPDATES_ADDR; do ip -n "$_lab_net" addr add "$_a/24" dev wan1; done
   for _l in lo "$_lab_if"; do ip -n "$LAB_PCNS" link set "$_l" up; done
-  for _l in lo lan0 wan0 wan1; do ip -n "$LAB_NS" link set "$_l" up; done
+  for _l in lo lan0 wan0; do ip -n "$LAB_NS" link set "$_l" up; done
+  for _l in lo wan1; do ip -n "$_lab_net" link set "$_l" up; done
   ip -n "$LAB_PCNS" route add default via "$_lab_gw"
-  # The gateway answers "unreachable" for what it has no route to; servers may bind while wan0 is down.
-  ip netns exec "$LAB_NS" sysctl -qw net.ipv4.ip_forward=1 net.ipv4.ip_nonlocal_bind=1
+  ip -n "$_lab_net" route add default via 10.77.0.1
+  # The gateway answers "unreachable" for what it has no route to (all but the lab, or the internet
+  # while wan0 is down).
+  ip netns exec "$LAB_NS" sysctl -qw net.ipv4.ip_forward=1
   [ -n "${LAB_PCAP:-}" ] && { ip netns exec "$LAB_PCNS" tcpdump -U -q -i any -w "$LAB_PCAP" 2>/dev/null & _lab_pids+=" $!"; sleep 1; }
-  for _ns in "$LAB_NS" "$LAB_PCNS"; do
-    [ "$_ns" = "$LAB_NS" ] && _l=$_lab_listen || _l="$_lab_ip:445"
-    ip netns exec "$_ns" python3 "$_lab_dir/lab.py" $_l > "$FAKEPC/net/lab-$_ns.out" 2>&1 & _lab_pids+=" $!"
+  for _l in "$LAB_NS$_lab_peer445" "$LAB_PCNS $_lab_ip:445" "$_lab_net $LAB_INET:53 $LAB_INET:443 $_lab_naver:443"; do
+    ip netns exec "${_l%% *}" python3 "$_lab_dir/lab.py" ${_l#* } > "$FAKEPC/net/lab-${_l%% *}.out" 2>&1 & _lab_pids+=" $!"
   done
-  for _i in $(seq 50); do [ "$(cat "$FAKEPC"/net/lab-*.out 2>/dev/null | grep -c ready)" = 2 ] && break; sleep 0.1; done
+  for _i in $(seq 50); do [ "$(cat "$FAKEPC"/net/lab-*.out 2>/dev/null | grep -c ready)" = 3 ] && break; sleep 0.1; done
   [ "${LAB_INTERNET:-up}" = down ] && ip -n "$LAB_NS" link set wan0 down
   export LAB_NS LAB_PCNS
 else
-  ip netns del "$LAB_NS" 2>/dev/null
+  ip netns del "$LAB_NS" 2>/dev/null; ip netns del "$LAB_PCNS" 2>/dev/null
   LAB_NS= LAB_PCNS= _lab_ip=127.0.1.1 LAB_INET=127.77.0.53 _lab_naver=127.77.0.80 UPDATES_ADDR= UPDATES_NS=
 fi
 export LAB_INET UPDATES_ADDR UPDATES_NS
@@ -75,7 +78,7 @@ EOF
 lab_down() {
   for _p in $_lab_pids; do kill "$_p" 2>/dev/null; done
   wait $_lab_pids 2>/dev/null
-  [ -n "$LAB_NS" ] && ip netns del "$LAB_NS" && ip netns del "$LAB_PCNS"
+  [ -n "$LAB_NS" ] && ip netns del "$LAB_NS" && ip netns del "$LAB_PCNS" && ip netns del "$_lab_net"
   LAB_NS= _lab_pids=
 }
 trap lab_down EXIT

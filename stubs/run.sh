@@ -8,7 +8,9 @@ S=$(cd "$(dirname "$0")" && pwd); ROOT=$(dirname "$S")
 case "${1:-}" in
   NorneRia) exe=$ROOT/001_NorneRia/src/bin/Debug/net48/NorneRia.exe ;;
   PelneLin) exe=$ROOT/002_RalteVel/src/PelneLin/bin/Debug/net48/PelneLin.exe ;;
-  test) exe=${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe ;;
+  # xunit runs the tests in a second AppDomain, where Mono's X input method crashes on keys like 한/영.
+  test) exe=${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe
+        export MONO_WINFORMS_XIM_STYLE=disabled ;;
   *) echo "usage: $0 NorneRia|PelneLin|test [args]" >&2; exit 2 ;;
 esac
 shift
@@ -42,6 +44,7 @@ if [ -z "${DISPLAY:-}" ]; then
   Xvfb :$n -screen 0 1600x1000x24 -nolisten tcp >/dev/null 2>&1 & xvfb=$!
   export DISPLAY=:$n
   for _ in $(seq 50); do [ -e /tmp/.X11-unix/X$n ] && break; sleep 0.1; done
+  python3 "$S/wm.py" 2>/dev/null &   # maximize on this bare display (stubs/wm.py); ends with it
 fi
 
 # (A name with parentheses can only be set through env.)

@@ -400,7 +400,7 @@ namespace NorneRia
                 {
                     var a = addr;
                     sem.Wait();
-                    ThreadPool.QueueUserWorkItem(delegate(object _)
+                    new Thread(delegate(object _)
                     {
                         try
                         {
@@ -435,7 +435,7 @@ namespace NorneRia
                         }
                         catch { }
                         finally { sem.Release(); done.Signal(); }
-                    });
+                    }).Start();
                 }
                 // The wait gives up after 30 seconds. Probes still running after that can add rows
                 // to the list after the summary is logged, and those rows are not counted in

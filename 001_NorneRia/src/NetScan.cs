@@ -10,7 +10,7 @@ using System.Threading;
 namespace NorneRia {
     /// <summary>교실 네트워크 스캔 — 같은 공유기(기본게이트웨이가 있는 IPv4 인터페이스) 대역의 다른 PC를 찾기.
     /// ① 각 인터페이스 IPv4+서브넷 마스크 → 스캔 범위(기본게이트웨이 있는 인터페이스 기준)
-    /// ② TCP 445(SMB) 동시 연결 시도(700ms 타임아웃, 스레드풀)로 살아있는 PC 탐색
+    /// ② TCP 445(SMB) 동시 연결 시도(700ms 타임아웃, 스레드)로 살아있는 PC 탐색
     /// ③ 각 IP에 NetServerGetInfo(NetBIOS) → DNS 역방향 조회 순으로 컴퓨터 이름 해석
     /// </summary>
     public static class NetScan {
@@ -121,7 +121,7 @@ namespace NorneRia {
                 // Waiting before queueing caps in-flight probes at 64 and blocks this loop
                 // meanwhile.
                 sem.Wait();
-                ThreadPool.QueueUserWorkItem(delegate(object _) {
+                new Thread(delegate(object _) {
                     try {
                         bool alive = false;
                         using (TcpClient tc = new TcpClient()) {
@@ -138,7 +138,7 @@ namespace NorneRia {
                             lock (found) found.Add(new KeyValuePair<string, string>(a.ToString(), name));
                         }
                     } catch { } finally { sem.Release(); done.Signal(); }
-                });
+                }).Start();
             }
             // This returns after at most 30 seconds with whatever has been found by then.
             done.Wait(30000);

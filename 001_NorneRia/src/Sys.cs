@@ -23,7 +23,7 @@ namespace NorneRia
         {
             CmdResult r = new CmdResult();
             try {
-                ProcessStartInfo si = new ProcessStartInfo(exe, args ?? string.Empty) {
+                ProcessStartInfo si = new ProcessStartInfo(exe, MonoArgs(args ?? string.Empty)) {
                     UseShellExecute = false, CreateNoWindow = true,
                     RedirectStandardOutput = true, RedirectStandardError = true,
                     StandardOutputEncoding = Encoding.UTF8, StandardErrorEncoding = Encoding.UTF8
@@ -101,16 +101,23 @@ namespace NorneRia
         {
             try {
                 ProcessStartInfo si = new ProcessStartInfo(target) { UseShellExecute = true };
-                if (!string.IsNullOrEmpty(args)) si.Arguments = args;
+                if (!string.IsNullOrEmpty(args)) si.Arguments = MonoArgs(args);
                 try { Process.Start(si); }
                 catch (System.ComponentModel.Win32Exception) {
                     // Mono(리눅스)는 실행 파일이 아닌 대상(주소·문서·설정 화면)을 열지 못한다: xdg-open 에 직접 넘긴다.
                     if (Environment.OSVersion.Platform != PlatformID.Unix) throw;
-                    Process.Start(new ProcessStartInfo("xdg-open", "\"" + target + "\"" + (string.IsNullOrEmpty(args) ? string.Empty : " " + args)) { UseShellExecute = false });
+                    Process.Start(new ProcessStartInfo("xdg-open", MonoArgs("\"" + target + "\"" + (string.IsNullOrEmpty(args) ? string.Empty : " " + args))) { UseShellExecute = false });
                 }
             } catch (Exception ex) {
                 WriteLogFile("Sys 열기 실패: " + target + " — " + ex.Message + "\r\n");
             }
+        }
+
+        /// <summary>Mono(리눅스)는 명령줄을 셸 규칙으로 나눠 역슬래시를 이스케이프로 읽는다(\\PC\공유 → \PC공유).
+        /// 윈도우처럼 글자 그대로 넘어가도록 두 번 쓴다.</summary>
+        static string MonoArgs(string args)
+        {
+            return Environment.OSVersion.Platform == PlatformID.Unix ? args.Replace("\\", "\\\\") : args;
         }
 
         public static bool IsAdmin()

@@ -103,7 +103,7 @@ Register-FakeCimMethod 'Win32_Printer' 'PrintTestPage' {
     if (-not $Instance) { return [pscustomobject]@{ ReturnValue = 5 } }
     $spool = Join-Path $env:SystemRoot 'System32/spool/PRINTERS'
     $null = New-Item -ItemType Directory $spool -Force
-    $id = 1 + (@(12) + @(Get-ChildItem $spool -File | ForEach-Object { $_.BaseName -replace '\D', '' } | Where-Object { $_ } | ForEach-Object { [int]$_ }) | Measure-Object -Maximum).Maximum
+    $id = 1 + [int](@(12) + @(Get-ChildItem $spool -File | ForEach-Object { $_.BaseName -replace '\D', '' } | Where-Object { $_ } | ForEach-Object { [int]$_ }) | Measure-Object -Maximum).Maximum
     $all = Get-FakePrinters
     $p = $all | Where-Object Name -eq $Instance.Name
     if ($p.PrinterStatus -eq 'Normal') {
