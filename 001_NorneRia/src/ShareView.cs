@@ -678,9 +678,10 @@ function Save($l){ Set-Content -Path $tmp -Value $l -Encoding Unicode; secedit /
         /// <summary>
         /// This turns off password protection. Guest is enabled with an empty password, anonymous
         /// users count as Everyone, and null-session access is allowed. Guest is removed from
-        /// SeDenyNetworkLogonRight by SID and by name, and the line is dropped entirely when
-        /// nothing else is left in it. The edited policy file is written back as Unicode and
-        /// applied with secedit, and the temporary files are then deleted.
+        /// SeDenyNetworkLogonRight by SID and by name; the line stays, empty when nothing else is
+        /// left in it (secedit leaves a right the file does not name as it was). The edited policy
+        /// file is written back as Unicode and applied with secedit, and the temporary files are
+        /// then deleted.
         /// </summary>
         const string PsPwOff = @"
 $g = Get-LocalUser | Where-Object { $_.SID.Value -like '*-501' } | Select-Object -First 1
@@ -693,7 +694,7 @@ function Save($l){ Set-Content -Path $tmp -Value $l -Encoding Unicode; secedit /
 Enable-LocalUser $g; $g | Set-LocalUser -Password (New-Object System.Security.SecureString) -ErrorAction SilentlyContinue
 Set-ItemProperty 'HKLM:\SYSTEM\CurrentControlSet\Control\Lsa' -Name everyoneincludesanonymous -Value 1 -Type DWord
 Set-ItemProperty 'HKLM:\SYSTEM\CurrentControlSet\Services\LanmanServer\Parameters' -Name restrictnullsessaccess -Value 0 -Type DWord
-$new = $lines | ForEach-Object { if($_ -match '^SeDenyNetworkLogonRight'){ $v = @((($_ -split '=',2)[1]).Split(',') | ForEach-Object { $_.Trim() } | Where-Object { $_ -and $_ -ne $sid -and $_ -ne $g.Name }); if($v.Count -gt 0){ 'SeDenyNetworkLogonRight = ' + ($v -join ',') } } else { $_ } }
+$new = $lines | ForEach-Object { if($_ -match '^SeDenyNetworkLogonRight'){ $v = @((($_ -split '=',2)[1]).Split(',') | ForEach-Object { $_.Trim() } | Where-Object { $_ -and $_ -ne $sid -and $_ -ne $g.Name }); 'SeDenyNetworkLogonRight = ' + ($v -join ',') } else { $_ } }
 Save $new
 '  Guest 계정 사용, 네트워크 거부 목록에서 Guest 제거'
 ";
