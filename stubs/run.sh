@@ -59,8 +59,14 @@ mkdir -p "$FAKEPC/E"
 . "$S/lab.sh"; . "$S/updates/up.sh"; . "$S/ns.sh"
 case "$exe" in *xunit*) [ -n "${1:-}" ] && lab_settings "$1.config" ;; *NorneRia.exe) lab_settings "$exe.config" ;; esac
 case "$exe" in *xunit*) ;; *) cd "$FAKEPC/C/Windows/System32" ;; esac
-fakepc_ns sh -c 'mount --bind "$FAKEPC/E" "$FAKEPC/E" && exec "$@"' sh \
+# FAKEPC_ADMIN=0: the program runs as a plain user (Mono counts root as an administrator) in a user
+# namespace of this run, so its not-admin branches show; the stand-ins then refuse admin work.
+asuser=; [ "${FAKEPC_ADMIN:-}" = 0 ] && asuser="unshare --user --map-user=1000 --map-group=1000"
+fakepc_ns sh -c 'mount --bind "$FAKEPC/E" "$FAKEPC/E" && exec "$@"' sh $asuser \
   env "ProgramFiles(x86)=$FAKEPC/C/Program Files (x86)" mono --config "$MONO_CONFIG" "$exe" "$@"; rc=$?
+# A program the run's program started (a restart as admin, an update's new exe) keeps the run.
+left() { for p in $(ip netns pids "${LAB_PCNS:-none}" 2>/dev/null); do case " $_lab_pids " in *" $p "*) ;; *) return 0 ;; esac; done; return 1; }
+case "$exe" in *xunit*) ;; *) while left; do sleep 1; done ;; esac
 updates_down; lab_down
 [ -n "$xvfb" ] && kill "$xvfb"
 [ -z "$keep" ] && rm -rf "$FAKEPC"
