@@ -162,13 +162,13 @@ namespace NorneRia
         static string BankPath { get { return Path.Combine(Folder, "입금계좌.txt"); } }
 
         // ---------- 화면 ----------
-        static void Pair(TableLayoutPanel t, string l1, Control c1, string l2, Control c2)
+        internal static void Pair(TableLayoutPanel t, string l1, Control c1, string l2, Control c2)
         {
             t.Controls.Add(Lbl(l1)); c1.Dock = DockStyle.Fill; t.Controls.Add(c1);
             t.Controls.Add(Lbl(l2)); c2.Dock = DockStyle.Fill; t.Controls.Add(c2);
         }
 
-        static Label Lbl(string s) { return new Label { Text = s, AutoSize = true, ForeColor = Brand.Muted, Margin = new Padding(0, 6, 4, 0) }; }
+        internal static Label Lbl(string s) { return new Label { Text = s, AutoSize = true, ForeColor = Brand.Muted, Margin = new Padding(0, 6, 4, 0) }; }
 
         void BuildGrid()
         {
@@ -507,13 +507,13 @@ namespace NorneRia
         }
 
         // ---------- XML 저장소 ----------
-        static string Clean(string s) { return Regex.Replace(s ?? string.Empty, @"[\x00-\x08\x0B\x0C\x0E-\x1F\uFFFE\uFFFF]|(?<![\uD800-\uDBFF])[\uDC00-\uDFFF]|[\uD800-\uDBFF](?![\uDC00-\uDFFF])", string.Empty); }
+        internal static string Clean(string s) { return Regex.Replace(s ?? string.Empty, @"[\x00-\x08\x0B\x0C\x0E-\x1F\uFFFE\uFFFF]|(?<![\uD800-\uDBFF])[\uDC00-\uDFFF]|[\uD800-\uDBFF](?![\uDC00-\uDFFF])", string.Empty); }
 
         /// <summary>
         /// Keeps only ASCII letters, digits and '-', because the number becomes a file name. A
         /// timestamp number such as "250101-093000" passes through unchanged.
         /// </summary>
-        static string SafeNo(string s) { return Regex.Replace(s ?? string.Empty, @"[^0-9A-Za-z\-]", string.Empty); }
+        internal static string SafeNo(string s) { return Regex.Replace(s ?? string.Empty, @"[^0-9A-Za-z\-]", string.Empty); }
 
         static string D(decimal v) { return v.ToString(CultureInfo.InvariantCulture); }
 
@@ -771,7 +771,7 @@ namespace NorneRia
         /// The text is encoded before the newlines are turned into &lt;br&gt;, so the inserted tags
         /// are not escaped themselves.
         /// </summary>
-        static string H(string s) { return WebUtility.HtmlEncode(s ?? string.Empty).Replace("\r\n", "<br>").Replace("\n", "<br>"); }
+        internal static string H(string s) { return WebUtility.HtmlEncode(s ?? string.Empty).Replace("\r\n", "<br>").Replace("\n", "<br>"); }
 
         void Print()
         {

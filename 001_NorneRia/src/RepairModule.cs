@@ -60,13 +60,13 @@ namespace NorneRia
             for (int i = 0; i < 3; i++) info.RowStyles.Add(new RowStyle(SizeType.AutoSize));
             info.RowStyles.Add(new RowStyle(SizeType.Percent, 60));
             info.RowStyles.Add(new RowStyle(SizeType.Percent, 40));
-            Pair(info, "접수 번호", txtNo, "상태", cboState);
-            Pair(info, "고객명", txtName, "연락처", txtPhone);
-            Pair(info, "제품·모델", txtModel, "접수일", txtDate);
+            QuoteView.Pair(info, "접수 번호", txtNo, "상태", cboState);
+            QuoteView.Pair(info, "고객명", txtName, "연락처", txtPhone);
+            QuoteView.Pair(info, "제품·모델", txtModel, "접수일", txtDate);
             // 증상·메모는 넓게 (세 칸을 합침)
             foreach (var p in new[] { new KeyValuePair<string, TextBox>("증상", txtSymptom), new KeyValuePair<string, TextBox>("메모", txtNote) })
             {
-                info.Controls.Add(Lbl(p.Key)); p.Value.Dock = DockStyle.Fill; p.Value.Margin = new Padding(3, 3, 3, 6);
+                info.Controls.Add(QuoteView.Lbl(p.Key)); p.Value.Dock = DockStyle.Fill; p.Value.Margin = new Padding(3, 3, 3, 6);
                 info.Controls.Add(p.Value); info.SetColumnSpan(p.Value, 3);
             }
 
@@ -125,14 +125,6 @@ namespace NorneRia
         static string Folder { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "cytanex 수리기록", "접수"); } }
 
         // ---------- 화면 ----------
-        static void Pair(TableLayoutPanel t, string l1, Control c1, string l2, Control c2)
-        {
-            t.Controls.Add(Lbl(l1)); c1.Dock = DockStyle.Fill; t.Controls.Add(c1);
-            t.Controls.Add(Lbl(l2)); c2.Dock = DockStyle.Fill; t.Controls.Add(c2);
-        }
-
-        static Label Lbl(string s) { return new Label { Text = s, AutoSize = true, ForeColor = Brand.Muted, Margin = new Padding(0, 6, 4, 0) }; }
-
         Repair Snapshot()
         {
             return new Repair
@@ -207,10 +199,6 @@ namespace NorneRia
         }
 
         // ---------- XML 저장소 ----------
-        static string Clean(string s) { return Regex.Replace(s ?? string.Empty, @"[\x00-\x08\x0B\x0C\x0E-\x1F\uFFFE\uFFFF]|(?<![\uD800-\uDBFF])[\uDC00-\uDFFF]|[\uD800-\uDBFF](?![\uDC00-\uDFFF])", string.Empty); }
-
-        static string SafeNo(string s) { return Regex.Replace(s ?? string.Empty, @"[^0-9A-Za-z\-]", string.Empty); }
-
         /// <summary>견적과 같이 .tmp에 쓴 뒤 바꿔 넣어, 실패해도 이전 파일이 남습니다.</summary>
         static void WriteRepair(Repair r)
         {
@@ -221,13 +209,13 @@ namespace NorneRia
             {
                 w.WriteStartElement("repair");
                 w.WriteAttributeString("no", r.No);
-                w.WriteAttributeString("date", Clean(r.Date));
-                w.WriteAttributeString("state", Clean(r.State));
-                w.WriteElementString("name", Clean(r.Name));
-                w.WriteElementString("phone", Clean(r.Phone));
-                w.WriteElementString("model", Clean(r.Model));
-                w.WriteElementString("symptom", Clean(r.Symptom));
-                w.WriteElementString("note", Clean(r.Note));
+                w.WriteAttributeString("date", QuoteView.Clean(r.Date));
+                w.WriteAttributeString("state", QuoteView.Clean(r.State));
+                w.WriteElementString("name", QuoteView.Clean(r.Name));
+                w.WriteElementString("phone", QuoteView.Clean(r.Phone));
+                w.WriteElementString("model", QuoteView.Clean(r.Model));
+                w.WriteElementString("symptom", QuoteView.Clean(r.Symptom));
+                w.WriteElementString("note", QuoteView.Clean(r.Note));
                 w.WriteEndElement();
             }
             if (File.Exists(path)) File.Replace(tmp, path, null);
@@ -244,10 +232,10 @@ namespace NorneRia
             Func<string, string> name = n => { var e = root.SelectSingleNode(n); return e == null ? string.Empty : e.InnerText; };
             var r = new Repair
             {
-                No = SafeNo(root.GetAttribute("no")), Date = root.GetAttribute("date"), State = root.GetAttribute("state"),
+                No = QuoteView.SafeNo(root.GetAttribute("no")), Date = root.GetAttribute("date"), State = root.GetAttribute("state"),
                 Name = name("name"), Phone = name("phone"), Model = name("model"), Symptom = name("symptom"), Note = name("note")
             };
-            if (r.No.Length == 0) r.No = SafeNo(Path.GetFileNameWithoutExtension(path));
+            if (r.No.Length == 0) r.No = QuoteView.SafeNo(Path.GetFileNameWithoutExtension(path));
             return r.No.Length > 0 ? r : null;
         }
 
@@ -278,7 +266,7 @@ namespace NorneRia
         Repair Ready()
         {
             var r = Snapshot();
-            r.No = SafeNo(r.No);
+            r.No = QuoteView.SafeNo(r.No);
             if (r.No.Length == 0) { r.No = DateTime.Now.ToString("yyMMdd-HHmmss"); txtNo.Text = r.No; }
             if (r.Name.Length == 0 && r.Phone.Length == 0) { Info("고객명이나 연락처를 적어 주세요."); return null; }
             return r;
@@ -312,8 +300,6 @@ namespace NorneRia
         }
 
         // ---------- 접수증 ----------
-        static string H(string s) { return WebUtility.HtmlEncode(s ?? string.Empty).Replace("\r\n", "<br>").Replace("\n", "<br>"); }
-
         void Print()
         {
             string logo = logoUri ?? string.Empty;
@@ -335,20 +321,20 @@ namespace NorneRia
         static string BuildHtml(Repair r, string logo)
         {
             var h = new StringBuilder();
-            h.Append("<!doctype html><html lang=ko><head><meta charset=utf-8><title>").Append(H("수리 접수증 " + r.No)).Append("</title><style>");
+            h.Append("<!doctype html><html lang=ko><head><meta charset=utf-8><title>").Append(QuoteView.H("수리 접수증 " + r.No)).Append("</title><style>");
             h.Append("@page{size:A4;margin:14mm}body{font-family:'Pretendard','Malgun Gothic',sans-serif;color:#0f172a;margin:0;padding:24px;background:#f3f7fb}main{max-width:780px;margin:auto;background:#fff;border:1px solid #e2e8f0;border-radius:12px;padding:30px}");
             h.Append("header{display:flex;align-items:center;gap:14px;border-bottom:3px solid #129EA8;padding-bottom:14px}header img{width:54px;height:54px}h1{font-size:26px;margin:0;letter-spacing:6px}header p{margin:3px 0 0;color:#5b6b82;font-size:13px}.no{margin-left:auto;text-align:right;font-size:13px;color:#5b6b82}.no b{display:block;font-size:17px;color:#0f172a}");
             h.Append("table{width:100%;border-collapse:collapse;margin-top:18px;font-size:14px}th,td{border:1px solid #e2e8f0;padding:8px 10px;text-align:left;vertical-align:top}th{background:#f3f7fb;color:#334155;font-weight:600;width:100px}.state{color:#0b7f89;font-weight:700}");
             h.Append(".terms{font-size:12.5px;color:#5b6b82;line-height:1.8;margin-top:18px}.sign{display:flex;gap:20px;margin-top:44px;page-break-inside:avoid}.sign div{flex:1;border-top:1px solid #94a3b8;padding-top:6px;font-size:13px;color:#5b6b82}");
             h.Append("footer{margin-top:24px;color:#5b6b82;font-size:12.5px;border-top:1px solid #e2e8f0;padding-top:12px}.btn{position:fixed;right:20px;top:20px;background:#129EA8;color:#fff;border:0;border-radius:8px;padding:10px 18px;font-size:14px;cursor:pointer}@media print{body{background:#fff;padding:0}main{border:0;padding:0;max-width:none}.btn{display:none}}</style></head><body>");
             h.Append("<button class=btn onclick='window.print()'>인쇄 / PDF 저장</button><main><header>").Append(logo.Length > 0 ? "<img src='" + logo + "' alt=''>" : string.Empty);
-            h.Append("<div><h1>수리 접수증</h1><p>cytanex · ").Append(H("010-0000-0000")).Append(" · ").Append(H("shop.example")).Append("</p></div>");
-            h.Append("<div class=no>접수 번호<b>").Append(H(r.No)).Append("</b>접수일 ").Append(H(r.Date)).Append("</div></header>");
+            h.Append("<div><h1>수리 접수증</h1><p>cytanex · ").Append(QuoteView.H("010-0000-0000")).Append(" · ").Append(QuoteView.H("shop.example")).Append("</p></div>");
+            h.Append("<div class=no>접수 번호<b>").Append(QuoteView.H(r.No)).Append("</b>접수일 ").Append(QuoteView.H(r.Date)).Append("</div></header>");
 
-            h.Append("<table><tr><th>고객명</th><td>").Append(H(r.Name)).Append(r.Name.Length > 0 ? " 님" : string.Empty).Append("</td><th>연락처</th><td>").Append(H(r.Phone)).Append("</td></tr>");
-            h.Append("<tr><th>제품·모델</th><td>").Append(H(r.Model)).Append("</td><th>상태</th><td class=state>").Append(H(r.State)).Append("</td></tr>");
-            h.Append("<tr><th>증상</th><td colspan=3>").Append(H(r.Symptom)).Append("</td></tr>");
-            if (r.Note.Length > 0) h.Append("<tr><th>메모</th><td colspan=3>").Append(H(r.Note)).Append("</td></tr>");
+            h.Append("<table><tr><th>고객명</th><td>").Append(QuoteView.H(r.Name)).Append(r.Name.Length > 0 ? " 님" : string.Empty).Append("</td><th>연락처</th><td>").Append(QuoteView.H(r.Phone)).Append("</td></tr>");
+            h.Append("<tr><th>제품·모델</th><td>").Append(QuoteView.H(r.Model)).Append("</td><th>상태</th><td class=state>").Append(QuoteView.H(r.State)).Append("</td></tr>");
+            h.Append("<tr><th>증상</th><td colspan=3>").Append(QuoteView.H(r.Symptom)).Append("</td></tr>");
+            if (r.Note.Length > 0) h.Append("<tr><th>메모</th><td colspan=3>").Append(QuoteView.H(r.Note)).Append("</td></tr>");
             h.Append("</table>");
 
             h.Append("<p class=terms>· 점검 후 수리 내용과 비용을 먼저 연락드리고, 동의하신 뒤에 수리를 진행합니다.<br>");
@@ -356,7 +342,7 @@ namespace NorneRia
             h.Append("· 중요한 자료는 미리 백업해 주세요. 수리 중 저장장치 상태에 따라 자료가 손상될 수 있습니다.</p>");
 
             h.Append("<div class=sign><div>고객 확인 (서명)</div><div>담당자 (cytanex)</div></div>");
-            h.Append("<footer><b>cytanex</b> · 컴퓨터 수리·조립·업그레이드·네트워크 · ").Append(H("010-0000-0000")).Append(" · ").Append(H("shop.example")).Append("<br>").Append(H("예시시 예시구 예시로 1, 101호")).Append("</footer></main></body></html>");
+            h.Append("<footer><b>cytanex</b> · 컴퓨터 수리·조립·업그레이드·네트워크 · ").Append(QuoteView.H("010-0000-0000")).Append(" · ").Append(QuoteView.H("shop.example")).Append("<br>").Append(QuoteView.H("예시시 예시구 예시로 1, 101호")).Append("</footer></main></body></html>");
             return h.ToString();
         }
     }
