@@ -18,6 +18,30 @@ namespace NorneRia.Tests
             return (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
         }
 
+        /// <summary>Shows a screen in a form of its own and waits for the job its Load starts.</summary>
+        internal static Form Host(ToolView v, int width, int height, int tries, int pauseMs)
+        {
+            var f = new Form { Width = width, Height = height };
+            v.Dock = DockStyle.Fill;
+            f.Controls.Add(v);
+            f.Show();
+            Wait(v, tries, pauseMs);
+            return f;
+        }
+
+        /// <summary>Pumps messages until RunBusy's work and its UI callback have finished; gives up after tries × pauseMs.</summary>
+        internal static void Wait(ToolView v, int tries, int pauseMs)
+        {
+            FieldInfo busy = typeof(ToolView).GetField("busy", BindingFlags.NonPublic | BindingFlags.Instance);
+            for (int i = 0; i < tries; i++)
+            {
+                Application.DoEvents();
+                if (!(bool)busy.GetValue(v)) return;
+                System.Threading.Thread.Sleep(pauseMs);
+            }
+            throw new TimeoutException();
+        }
+
         static MainForm Start(int tool)
         {
             Program.StartTool = tool;

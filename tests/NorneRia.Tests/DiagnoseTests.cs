@@ -47,28 +47,9 @@ namespace NorneRia.Tests
             return o.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static).Invoke(o, a);
         }
 
-        static Form Host(ToolView v)
-        {
-            var f = new Form { Width = 1200, Height = 800 };
-            v.Dock = DockStyle.Fill;
-            f.Controls.Add(v);
-            f.Show();
-            Wait(v);
-            return f;
-        }
+        static Form Host(ToolView v) { return CoreTests.Host(v, 1200, 800, 6000, 20); }
 
-        /// <summary>Pumps messages until RunBusy's work and its UI callback (and any run it starts) have finished.</summary>
-        static void Wait(ToolView v)
-        {
-            FieldInfo busy = typeof(ToolView).GetField("busy", BindingFlags.NonPublic | BindingFlags.Instance);
-            for (int i = 0; i < 6000; i++)
-            {
-                Application.DoEvents();
-                if (!(bool)busy.GetValue(v)) return;
-                Thread.Sleep(20);
-            }
-            throw new TimeoutException();
-        }
+        static void Wait(ToolView v) { CoreTests.Wait(v, 6000, 20); }
 
         /// <summary>Runs a job of the screen, answering every dialog it opens with <paramref name="answer"/>.</summary>
         static void Job(ToolView v, string method, Action<Form> answer = null)

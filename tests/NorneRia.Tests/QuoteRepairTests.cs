@@ -25,28 +25,9 @@ namespace NorneRia.Tests
 
         static T F<T>(object o, string name) { return CoreTests.Field<T>(o, name); }
 
-        static Form Host(ToolView v)
-        {
-            var f = new Form { Width = 1200, Height = 800 };
-            v.Dock = DockStyle.Fill;
-            f.Controls.Add(v);
-            f.Show();
-            Wait(v);
-            return f;
-        }
+        static Form Host(ToolView v) { return CoreTests.Host(v, 1200, 800, 1000, 10); }
 
-        /// <summary>Pumps messages until RunBusy's work and its UI callback have finished.</summary>
-        static void Wait(ToolView v)
-        {
-            FieldInfo busy = typeof(ToolView).GetField("busy", BindingFlags.NonPublic | BindingFlags.Instance);
-            for (int i = 0; i < 1000; i++)
-            {
-                Application.DoEvents();
-                if (!(bool)busy.GetValue(v)) return;
-                Thread.Sleep(10);
-            }
-            throw new TimeoutException();
-        }
+        static void Wait(ToolView v) { CoreTests.Wait(v, 1000, 10); }
 
         static IEnumerable<T> All<T>(Control c) where T : Control
         {
