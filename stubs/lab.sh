@@ -4,8 +4,9 @@
 #   LAB_PCNS  the program's: its one adapter (named, addressed and routed as the fake PC's adapter
 #             with a gateway in cim/MSFT_NetIPAddress.json and MSFT_NetRoute.json) and this PC's port 445;
 #   LAB_NS    the lab: the gateway and the peer PCs of lan.json on port 445 (stubs/lab.py);
-#   nr-net-*  behind the gateway's wan0, the "internet": $LAB_INET (TCP 53 and 443; the nameserver),
-#             www.naver.com and the update server's names (UPDATES_ADDR, UPDATES_NS for up.sh).
+#   nr-net-*  behind the gateway's wan0, the "internet": $LAB_INET (TCP 53 and 443; the nameserver,
+#             answering for www.naver.com from $FAKEPC/net/dns) and the update server's names
+#             (UPDATES_ADDR, UPDATES_NS for up.sh).
 # $FAKEPC/net/hosts and resolv.conf name them (stubs/ns.sh shows them to the run); lab_settings
 # points a .config's internet test hosts at $LAB_INET. LAB_INTERNET=down starts with the internet down
 # (as `ip -n $LAB_NS link set wan0 down` does later); LAB_PCAP=FILE captures the program's traffic.
@@ -32,6 +33,7 @@ if ip netns add "$LAB_NS" 2>/dev/null && ip netns add "$LAB_PCNS" && ip netns ad
   ip -n "$LAB_NS" addr add 10.77.0.1/24 dev wan0
   _lab_peer445=
   for _p in ${_lab_peers//,/ }; do ip -n "$LAB_NS" addr add "${_p%%=*}/32" dev lan0; _lab_peer445+=" ${_p%%=*}:445"; done
+  printf '%s www.naver.com\n' "$_lab_naver" > "$FAKEPC/net/dns"
   for _a in $LAB_INET $_lab_naver $UPDATES_ADDR; do ip -n "$_lab_net" addr add "$_a/24" dev wan1; done
   for _l in lo "$_lab_if"; do ip -n "$LAB_PCNS" link set "$_l" up; done
   for _l in lo lan0 wan0; do ip -n "$LAB_NS" link set "$_l" up; done
@@ -50,10 +52,10 @@ if ip netns add "$LAB_NS" 2>/dev/null && ip netns add "$LAB_PCNS" && ip netns ad
   export LAB_NS LAB_PCNS
 else
   ip netns del "$LAB_NS" 2>/dev/null; ip netns del "$LAB_PCNS" 2>/dev/null
-  LAB_NS= LAB_PCNS= _lab_ip=127.0.1.1 LAB_INET=127.77.0.53 _lab_naver=127.77.0.80 UPDATES_ADDR= UPDATES_NS=
+  LAB_NS= LAB_PCNS= _lab_ip=127.0.1.1 LAB_INET=127.77.0.53 UPDATES_ADDR= UPDATES_NS=
 fi
 export LAB_INET UPDATES_ADDR UPDATES_NS
-printf '127.0.0.1 localhost\n%s %s\n%s www.naver.com\n' "$_lab_ip" "${COMPUTERNAME:-PC}" "$_lab_naver" > "$FAKEPC/net/hosts"
+printf '127.0.0.1 localhost\n%s %s\n' "$_lab_ip" "${COMPUTERNAME:-PC}" > "$FAKEPC/net/hosts"
 [ -n "$LAB_NS" ] && for _p in ${_lab_peers//,/ }; do
   # A peer that has this PC's name (a cloned PC) is found by address only: the name is this PC's.
   [ "${_p#*=}" != "${COMPUTERNAME:-PC}" ] && printf '%s %s\n' "${_p%%=*}" "${_p#*=}" >> "$FAKEPC/net/hosts"

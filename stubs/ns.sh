@@ -4,6 +4,8 @@
 # what Mono's ComputerInfo reads) and, when stubs/updates/up.sh made it, $FAKEPC/net/hosts as
 # /etc/hosts (the update server's names) and $FAKEPC/net/resolv.conf as /etc/resolv.conf; inside the
 # network lab's namespace LAB_PCNS when stubs/lab.sh made it. Only the run's namespace sees these.
+# Mono lists every mounted folder as a drive: /run/netns (mounted by `ip netns add`) is replaced there
+# by a tmpfs, which it skips, holding the same namespace files, so `ip -n NAME` works inside the run.
 fakepc_ns() {
   mkdir -p "$FAKEPC/net"
   python3 - "$FAKEPC" > "$FAKEPC/net/meminfo" <<'EOF'
@@ -16,5 +18,8 @@ for line in open("/proc/meminfo"):
 EOF
   ${LAB_PCNS:+ip netns exec "$LAB_PCNS"} unshare -mu sh -c 'hostname "${COMPUTERNAME:-PC}" && mount --bind "$FAKEPC/net/meminfo" /proc/meminfo &&
     { [ ! -f "$FAKEPC/net/hosts" ] || mount --bind "$FAKEPC/net/hosts" /etc/hosts; } &&
-    { [ ! -f "$FAKEPC/net/resolv.conf" ] || mount --bind "$FAKEPC/net/resolv.conf" /etc/resolv.conf; } && exec "$@"' sh "$@"
+    { [ ! -f "$FAKEPC/net/resolv.conf" ] || mount --bind "$FAKEPC/net/resolv.conf" /etc/resolv.conf; } &&
+    { ! mountpoint -q /run/netns || { ns=$FAKEPC/net/netns && mkdir -p "$ns" && mount -t tmpfs netns "$ns" &&
+      { for n in /run/netns/*; do touch "$ns/${n##*/}" && mount --bind "$n" "$ns/${n##*/}"; done; } &&
+      umount -l /run/netns && mount --move "$ns" /run/netns; }; } && exec "$@"' sh "$@"
 }

@@ -8,9 +8,7 @@ S=$(cd "$(dirname "$0")" && pwd); ROOT=$(dirname "$S")
 case "${1:-}" in
   NorneRia) exe=$ROOT/001_NorneRia/src/bin/Debug/net48/NorneRia.exe ;;
   PelneLin) exe=$ROOT/002_RalteVel/src/PelneLin/bin/Debug/net48/PelneLin.exe ;;
-  # xunit runs the tests in a second AppDomain, where Mono's X input method crashes on keys like 한/영.
-  test) exe=${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe
-        export MONO_WINFORMS_XIM_STYLE=disabled ;;
+  test) exe=${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe ;;
   *) echo "usage: $0 NorneRia|PelneLin|test [args]" >&2; exit 2 ;;
 esac
 shift
@@ -32,6 +30,8 @@ while IFS='=' read -r k v; do [ -n "$k" ] && [ "${k#\#}" = "$k" ] && export "$k=
 mkdir -p "$HOME/Desktop" "$HOME/Documents" "$TEMP" "$APPDATA" "$ProgramData"
 # The native stand-in (libwinstub.so) is built next to NorneRia.exe; test runs load it from there.
 export LD_LIBRARY_PATH="$ROOT/001_NorneRia/src/bin/Debug/net48${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
+# Mono's X input method crashes on Hangul keys (Xutf8LookupString): the programs run without it.
+export MONO_WINFORMS_XIM_STYLE=disabled
 export MONO_IOMAP=all MONO_REGISTRY_PATH=$FAKEPC/registry SHELL_LOG=$FAKEPC/shell.log
 
 # Mono config: the system one plus the dllmaps of stubs/mono.config.
@@ -40,10 +40,11 @@ export MONO_CONFIG=$FAKEPC/mono.config
 
 xvfb=
 if [ -z "${DISPLAY:-}" ]; then
-  n=90; while [ -e /tmp/.X11-unix/X$n ] || [ -e /tmp/.X$n-lock ]; do n=$((n + 1)); done
-  Xvfb :$n -screen 0 1600x1000x24 -nolisten tcp >/dev/null 2>&1 & xvfb=$!
-  export DISPLAY=:$n
-  for _ in $(seq 50); do [ -e /tmp/.X11-unix/X$n ] && break; sleep 0.1; done
+  # Xvfb takes a free display itself and writes its number once ready (-displayfd), so runs started
+  # together each get their own.
+  Xvfb -displayfd 3 -screen 0 1600x1000x24 -nolisten tcp 3>"$FAKEPC/display" >/dev/null 2>&1 & xvfb=$!
+  for _ in $(seq 100); do [ -s "$FAKEPC/display" ] && break; sleep 0.1; done
+  export DISPLAY=:$(head -1 "$FAKEPC/display")
   python3 "$S/wm.py" 2>/dev/null &   # maximize on this bare display (stubs/wm.py); ends with it
 fi
 

@@ -955,6 +955,7 @@ namespace NorneRia
             // which disposes the bitmap.
             var bmp = new Bitmap(dash.Width, dash.Height);
             dash.DrawToBitmap(bmp, new Rectangle(0, 0, dash.Width, dash.Height));
+            DrawChildren(dash, bmp, Point.Empty);
             string name = "모니터_" + Environment.MachineName + "_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".png";
             new Thread(() =>
             {
@@ -970,6 +971,21 @@ namespace NorneRia
                 catch (Exception ex) { Log("✗ 그래프를 저장하지 못했습니다: " + ex.Message); }
                 finally { bmp.Dispose(); }
             }) { IsBackground = true }.Start();
+        }
+
+        // Mono's DrawToBitmap paints the control alone: its visible children, nested ones too, are
+        // drawn at their places, bottom first (on Windows, where they are painted already, the
+        // picture stays the same).
+        private static void DrawChildren(Control parent, Bitmap bmp, Point at)
+        {
+            for (int i = parent.Controls.Count - 1; i >= 0; i--)
+            {
+                Control c = parent.Controls[i];
+                if (!c.Visible || c.Width < 1 || c.Height < 1) continue;
+                var r = new Rectangle(at.X + c.Left, at.Y + c.Top, c.Width, c.Height);
+                c.DrawToBitmap(bmp, r);
+                DrawChildren(c, bmp, r.Location);
+            }
         }
 
         // 폴더를 읽는 일이라 UI 스레드에서 하지 않는다

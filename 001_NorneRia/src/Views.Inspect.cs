@@ -227,7 +227,7 @@ namespace NorneRia
                 bool ok = false; long ms = -1;
                 // Ping failures are swallowed and treated as not connected. ms stays −1 unless the
                 // ping got a reply, so no latency is shown after a fallback.
-                try { using (Ping p = new Ping()) { PingReply rep = p.Send(System.Configuration.ConfigurationManager.AppSettings["InternetTestHost1"] ?? "8.8.8.8", 2000); ok = rep.Status == IPStatus.Success; ms = rep.RoundtripTime; } } catch { }
+                try { using (Ping p = new Ping()) { PingReply rep = p.Send(System.Configuration.ConfigurationManager.AppSettings["InternetTestHost1"] ?? "8.8.8.8", 2000); ok = rep.Status == IPStatus.Success; if (ok) ms = rep.RoundtripTime; } } catch { }
                 // DNS resolution is a fallback for networks that drop ping.
                 if (!ok) { try { ok = Dns.GetHostAddresses("www.naver.com").Length > 0; } catch { } }
                 // Every up, non-loopback adapter that is not 802.11 is labelled wired. Distinct

@@ -189,7 +189,9 @@ namespace NorneRia.Tests
 
                 Call(v, "SaveGraph");
                 Until(() => Opened().Any(l => l.StartsWith("explorer.exe /select,")));
-                Assert.True(File.Exists(Opened().Last().Substring("explorer.exe /select,".Length).Trim('"')));
+                // The image shows the tiles and charts, not the panel's one background colour.
+                using (var png = new Bitmap(Opened().Last().Substring("explorer.exe /select,".Length).Trim('"')))
+                    Assert.True(Enumerable.Range(0, png.Width * png.Height / 97).Select(i => png.GetPixel(i * 97 % png.Width, i * 97 / png.Width).ToArgb()).Distinct().Count() > 20);
                 Call(v, "OpenGpuTool");
                 Until(() => Opened().Last() == "https://www.ocbase.com/download");
             }

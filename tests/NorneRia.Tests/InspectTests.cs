@@ -271,6 +271,10 @@ namespace NorneRia.Tests
             };
             With(v =>
             {
+                // With the lab's internet down the ping and the name lookup fail; no latency is shown.
+                NetworkTests.Sh("ip -n $LAB_NS link set wan0 down");
+                try { Job(v, "NetTest"); Idle(v); } finally { NetworkTests.Sh("ip -n $LAB_NS link set wan0 up"); }
+                Assert.Equal(new[] { "불량", "유선" }, Row(v, "인터넷 (랜/와이파이)"));
                 Job(v, "NetTest"); Idle(v);
                 string[] net = Row(v, "인터넷 (랜/와이파이)");
                 Assert.Equal("정상", net[0]);

@@ -31,7 +31,7 @@ namespace NorneRia.Tests
         }
         public void Dispose() { foreach (string p in Parts) Sh("rm -rf '{0}/{1}'; cp -a '{2}/{1}' '{0}/{1}'", Pc, p, keep); Sh("rm -f '{0}/acls.json'", Pc); }
 
-        static void Sh(string cmd, params object[] a)
+        internal static void Sh(string cmd, params object[] a)
         {
             using (Process p = Process.Start(new ProcessStartInfo("/bin/sh", "-c \"" + string.Format(cmd, a) + "\"") { UseShellExecute = false })) p.WaitForExit();
         }
@@ -318,7 +318,7 @@ namespace NorneRia.Tests
                 Assert.Contains("✓ 인터넷 연결에 문제가 없습니다.", Text(v));
                 Sh("ip -n $LAB_NS link set wan0 down");
                 try { Job(v, "Diagnose"); } finally { Sh("ip -n $LAB_NS link set wan0 up"); }
-                Assert.Equal(new[] { "인터넷 연결|✗ 문제", "DNS (주소 찾기)|✓ 정상", "웹사이트 접속|✗ 문제" }, Steps(v).Skip(3));
+                Assert.Equal(new[] { "인터넷 연결|✗ 문제", "DNS (주소 찾기)|✗ 문제" }, Steps(v).Skip(3));
                 Assert.Contains("✗ 문제 단계를 찾았습니다.", Text(v));
             }
         }

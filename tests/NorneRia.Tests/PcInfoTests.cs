@@ -82,7 +82,8 @@ namespace NorneRia.Tests
                 Assert.Equal("IP 192.168.0.23   게이트웨이 192.168.0.1   DNS 168.126.63.1, 168.126.63.2", Row(v, "Wi-Fi").SubItems[1].Text);
                 Assert.Null(Row(v, "어댑터: 로컬 영역 연결"));
                 Assert.Equal(2, list.Items.Cast<ListViewItem>().Count(i => i.Text == "백신"));
-                Assert.Equal("● 특이사항 없음", Get<Label>(typeof(PcInfoView), v, "summary").Text);
+                // The fake PC as shipped still needs activation.
+                Assert.Equal("● 주의 1건", Get<Label>(typeof(PcInfoView), v, "summary").Text);
 
                 // 점검 리포트 저장: the memo box is answered, the HTML goes to the Desktop and is opened.
                 var t = new System.Windows.Forms.Timer { Interval = 200 };
@@ -137,18 +138,18 @@ namespace NorneRia.Tests
 
         /// <summary>One fake PC edit per verdict rule: the row's colour (0 plain, 1 orange, 2 red, -1 no row) and the summary.</summary>
         [Theory]
-        [InlineData("MSFT_PhysicalDisk", "\"Healthy\"", "\"Unhealthy\"", "디스크 0", 2, "● 점검 필요 1건")]
-        [InlineData("MSFT_PhysicalDisk", "\"Healthy\"", "\"Warning\"", "디스크 0", 1, "● 주의 1건")]
-        [InlineData("MSFT_StorageReliabilityCounter", "\"Wear\": 4,", "\"Wear\": 72,", "디스크 0", 1, "● 주의 1건")]
-        [InlineData("MSFT_StorageReliabilityCounter", "\"Wear\": 4,", "\"Wear\": 90,", "디스크 0", 2, "● 점검 필요 1건")]
-        [InlineData("BatteryFullChargedCapacity", "76320", "58000", "배터리 수명", 1, "● 주의 1건")]
-        [InlineData("BatteryFullChargedCapacity", "76320", "44000", "배터리 수명", 2, "● 점검 필요 1건")]
-        [InlineData("Win32_LogicalDisk", "92617089024", "61000000000", "드라이브 C:", 1, "● 주의 1건")]
-        [InlineData("Win32_LogicalDisk", "92617089024", "20000000000", "드라이브 C:", 2, "● 점검 필요 1건")]
-        [InlineData("SoftwareLicensingProduct", "\"LicenseStatus\": 1", "\"LicenseStatus\": 5", "정품 인증", 1, "● 주의 1건")]
-        [InlineData("SoftwareLicensingProduct", "\"LicenseStatus\": 1", "\"LicenseStatus\": 4", "정품 인증", 2, "● 점검 필요 1건")]
-        [InlineData("SoftwareLicensingProduct", "\"LicenseStatus\": 1", "\"LicenseStatus\": 0", "정품 인증", 2, "● 점검 필요 1건")]
-        [InlineData("AntiVirusProduct", null, "[]", "백신", -1, "● 특이사항 없음")]
+        [InlineData("MSFT_PhysicalDisk", "\"Healthy\"", "\"Unhealthy\"", "디스크 0", 2, "● 점검 필요 1건, 주의 1건")]
+        [InlineData("MSFT_PhysicalDisk", "\"Healthy\"", "\"Warning\"", "디스크 0", 1, "● 주의 2건")]
+        [InlineData("MSFT_StorageReliabilityCounter", "\"Wear\": 4,", "\"Wear\": 72,", "디스크 0", 1, "● 주의 2건")]
+        [InlineData("MSFT_StorageReliabilityCounter", "\"Wear\": 4,", "\"Wear\": 90,", "디스크 0", 2, "● 점검 필요 1건, 주의 1건")]
+        [InlineData("BatteryFullChargedCapacity", "76320", "58000", "배터리 수명", 1, "● 주의 2건")]
+        [InlineData("BatteryFullChargedCapacity", "76320", "44000", "배터리 수명", 2, "● 점검 필요 1건, 주의 1건")]
+        [InlineData("Win32_LogicalDisk", "92617089024", "61000000000", "드라이브 C:", 1, "● 주의 2건")]
+        [InlineData("Win32_LogicalDisk", "92617089024", "20000000000", "드라이브 C:", 2, "● 점검 필요 1건, 주의 1건")]
+        [InlineData("SoftwareLicensingProduct", "\"LicenseStatus\": 5", "\"LicenseStatus\": 1", "정품 인증", 0, "● 특이사항 없음")]
+        [InlineData("SoftwareLicensingProduct", "\"LicenseStatus\": 5", "\"LicenseStatus\": 4", "정품 인증", 2, "● 점검 필요 1건")]
+        [InlineData("SoftwareLicensingProduct", "\"LicenseStatus\": 5", "\"LicenseStatus\": 0", "정품 인증", 2, "● 점검 필요 1건")]
+        [InlineData("AntiVirusProduct", null, "[]", "백신", -1, "● 주의 1건")]
         public void EditedFakePcTurnsTheMatchingRowAndSummary(string file, string from, string to, string key, int level, string summary)
         {
             PcInfoView v;
@@ -159,7 +160,7 @@ namespace NorneRia.Tests
                 Assert.Equal(level, got);
                 Label s = Get<Label>(typeof(PcInfoView), v, "summary");
                 Assert.Equal(summary, s.Text);
-                Assert.Equal(level == 2 ? Brand.Error : level == 1 ? Brand.Warn : Brand.AccentDark, s.ForeColor);
+                Assert.Equal(summary.Contains("점검 필요") ? Brand.Error : summary.Contains("주의") ? Brand.Warn : Brand.AccentDark, s.ForeColor);
             }
         }
     }
