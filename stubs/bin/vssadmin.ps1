@@ -1,5 +1,5 @@
 # Stand-in for vssadmin.exe, started by the vssadmin script beside it: resize shadowstorage /for=X:
-# /on=X: /maxsize=N%|NGB|UNBOUNDED and list shadowstorage, over the fake PC's restore.json ShadowStorage.
+# /on=X: /maxsize=N%|NGB|UNBOUNDED, over the fake PC's restore.json ShadowStorage.
 'vssadmin 1.1 - 볼륨 섀도 복사본 서비스 관리 명령줄 도구'
 '(C) Copyright 2001-2013 Microsoft Corp.'
 ''
@@ -15,10 +15,6 @@ switch (($a[0..1] -join ' ').ToLowerInvariant()) {
         $s.MaxSize = $o.maxsize
         Save-FakePC 'restore' $r
         '섀도 복사본 저장소 연결의 크기를 조정했습니다.'
-    }
-    'list shadowstorage' {
-        if (-not $r.ShadowStorage) { '검색된 항목이 쿼리와 일치하지 않습니다.' }
-        foreach ($s in $r.ShadowStorage) { "섀도 복사본 저장소 연결`n   볼륨: ($($s.For))`n   섀도 복사본 저장소 볼륨: ($($s.On))`n   최대 섀도 복사본 저장소 공간: $($s.MaxSize)`n" }
     }
     default { '오류: 명령이 잘못되었습니다.'; exit 1 }
 }

@@ -1,4 +1,4 @@
-# Stand-in for w32tm.exe, started by the w32tm script beside it: /resync [/force] and /query /status,
+# Stand-in for w32tm.exe, started by the w32tm script beside it: /resync [/force],
 # over the fake PC: the W32Time service (services.json), its NtpServer (registry W32Time\Parameters)
 # and the last sync (time.json). Exit codes are Windows' low byte (a Linux exit status has 8 bits).
 $a = @($args | ForEach-Object { "$_".ToLowerInvariant() })
@@ -11,9 +11,5 @@ if ($a[0] -eq '/resync') {
     $t.LastSyncSource = (Get-ItemProperty 'HKLM:\SYSTEM\CurrentControlSet\Services\W32Time\Parameters').NtpServer
     Save-FakePC 'time' $t
     '명령을 완료했습니다.'; exit 0
-}
-if ($a[0] -eq '/query' -and $a -contains '/status') {
-    "원본: $($t.LastSyncSource)"
-    "마지막으로 성공한 동기화 시간: $(([datetime]$t.LastSync).ToString('yyyy-MM-dd HH:mm:ss'))"; exit 0
 }
 '다음 오류가 발생했습니다. 매개 변수가 잘못되었습니다. (0x80070057)'; exit 0x57

@@ -1,5 +1,5 @@
 # Stand-in for winget.exe (Windows Package Manager), started by the winget script beside it: --version,
-# install / upgrade / uninstall --id ID [-e], upgrade --all, list. Its source is the fake PC's
+# install / upgrade / uninstall --id ID [-e], upgrade --all. Its source is the fake PC's
 # winget.json (Id, Name, Version, Publisher; Key = the package's uninstall entry; Keys = other HKLM
 # keys its installer makes). A package is installed when HKLM ...\Uninstall\<Key> exists, at its
 # DisplayVersion. Exit codes are Windows' low byte (a Linux exit status has 8 bits):
@@ -30,15 +30,6 @@ function Install-Package($p) {
 
 switch ($a[0]) {
     '--version' { 'v1.12.350'; exit 0 }
-    'list' {
-        '이름                                 ID                         버전            사용 가능'
-        foreach ($k in Get-ChildItem ($un.TrimEnd('\'))) {
-            $v = Get-ItemProperty $k.PSPath; $c = $cat | Where-Object Key -eq $k.PSChildName
-            if (-not $v.DisplayName) { continue }
-            '{0,-36} {1,-26} {2,-15} {3}' -f $v.DisplayName, $(if ($c) { $c.Id } else { "ARP\Machine\X64\$($k.PSChildName)" }), $v.DisplayVersion, $(if ($c -and (Test-Newer $c)) { $c.Version })
-        }
-        exit 0
-    }
     'install' {
         if (-not $p) { '입력 조건과 일치하는 패키지를 찾을 수 없습니다.'; exit 0x14 }
         if (Get-Installed $p) {

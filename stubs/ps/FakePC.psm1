@@ -44,37 +44,29 @@ $script:CimClasses = @{}
 function Register-FakeCimClass([string]$Class, [scriptblock]$Get) { $script:CimClasses[$Class] = $Get }
 
 # WQL condition (as in -Filter or WHERE) to a predicate over one instance: comparisons
-# (= <> != < > <= >=, LIKE, IS [NOT] NULL) joined by AND, OR, NOT and parentheses.
+# (= <> >, LIKE, IS NOT NULL) joined by AND, the operators the programs' queries use.
 function ConvertFrom-FakeWql([string]$Where) {
-    $s = @{ T = @([regex]::Matches($Where, "'(?:[^']|'')*'|<>|!=|>=|<=|[=<>()]|[^\s=<>!()']+") | ForEach-Object Value); I = 0 }
-    $p = Read-FakeWqlOr $s
+    $s = @{ T = @([regex]::Matches($Where, "'(?:[^']|'')*'|<>|[=<>]|[^\s=<>']+") | ForEach-Object Value); I = 0 }
+    $p = Read-FakeWqlAnd $s
     if ($s.I -ne $s.T.Count) { throw "Invalid query: $Where" }
     $p
 }
-function Read-FakeWqlOr($s) {
-    $l = Read-FakeWqlAnd $s
-    while ($s.T[$s.I] -eq 'OR') { $s.I++; $a = $l; $b = Read-FakeWqlAnd $s; $l = { param($o) (& $a $o) -or (& $b $o) }.GetNewClosure() }
-    $l
-}
 function Read-FakeWqlAnd($s) {
-    $l = Read-FakeWqlUnary $s
-    while ($s.T[$s.I] -eq 'AND') { $s.I++; $a = $l; $b = Read-FakeWqlUnary $s; $l = { param($o) (& $a $o) -and (& $b $o) }.GetNewClosure() }
+    $l = Read-FakeWqlCompare $s
+    while ($s.T[$s.I] -eq 'AND') { $s.I++; $a = $l; $b = Read-FakeWqlCompare $s; $l = { param($o) (& $a $o) -and (& $b $o) }.GetNewClosure() }
     $l
 }
-function Read-FakeWqlUnary($s) {
-    $t = $s.T[$s.I++]
-    if ($t -eq 'NOT') { $a = Read-FakeWqlUnary $s; return { param($o) -not (& $a $o) }.GetNewClosure() }
-    if ($t -eq '(') { $a = Read-FakeWqlOr $s; $s.I++; return $a }
-    $prop = $t; $op = $s.T[$s.I++]
+function Read-FakeWqlCompare($s) {
+    $prop = $s.T[$s.I++]; $op = $s.T[$s.I++]
     if ($prop -notmatch '^\w+$') { throw 'Invalid query' }
     if ($op -eq 'IS') {
-        $not = $s.T[$s.I] -eq 'NOT'; if ($not) { $s.I++ }; $s.I++
-        return { param($o) ($null -eq $o.$prop) -xor $not }.GetNewClosure()
+        if ($s.T[$s.I++] -ne 'NOT' -or $s.T[$s.I++] -ne 'NULL') { throw 'Invalid query' }
+        return { param($o) $null -ne $o.$prop }.GetNewClosure()
     }
     $v = $s.T[$s.I++]
-    $v = if ($v -match "^'(.*)'$") { $Matches[1] -replace "''", "'" } elseif ($v -eq 'TRUE') { $true } elseif ($v -eq 'FALSE') { $false } else { [double]$v }
+    $v = if ($v -match "^'(.*)'$") { $Matches[1] -replace "''", "'" } elseif ($v -eq 'TRUE') { $true } else { [double]$v }
     if ($op -eq 'LIKE') { $v = [WildcardPattern]::Escape($v).Replace('%', '*').Replace('_', '?'); $op = '-like' }
-    else { $op = @{ '=' = '-eq'; '<>' = '-ne'; '!=' = '-ne'; '<' = '-lt'; '>' = '-gt'; '<=' = '-le'; '>=' = '-ge' }[$op] }
+    else { $op = @{ '=' = '-eq'; '<>' = '-ne'; '>' = '-gt' }[$op] }
     if (-not $op) { throw 'Invalid query' }
     $test = [scriptblock]::Create("param(`$o, `$v) `$null -ne `$o.'$prop' -and `$o.'$prop' $op `$v")
     { param($o) & $test $o $v }.GetNewClosure()
@@ -273,17 +265,6 @@ $script:RegHandlers = @{
                 $vals = Read-FakeRegValues $k.Dir
                 foreach ($n in $B.Name) { if (-not [WildcardPattern]::ContainsWildcardCharacters($n) -and -not $vals.Contains($n)) { Write-Error ($script:NoProperty -f $n, $p) -Category InvalidArgument } }
                 New-FakeRegPropertyObject $k $vals $B.Name
-            }
-        }
-    }
-    'Get-ItemPropertyValue' = {
-        param($Paths, $Literal, $B)
-        foreach ($p in $Paths) {
-            $keys = @(Resolve-FakeRegKey $p -Literal:$Literal)
-            if (-not $keys) { Write-Error ($script:NotFound -f $p) -Category ObjectNotFound; continue }
-            foreach ($k in $keys) {
-                $vals = Read-FakeRegValues $k.Dir
-                foreach ($n in $B.Name) { if ($vals.Contains($n)) { (New-FakeRegPropertyObject $k $vals $n).$n } else { Write-Error ($script:NoProperty -f $n, $p) -Category InvalidArgument } }
             }
         }
     }

@@ -30,18 +30,13 @@ function Set-NetConnectionProfile {
     }
 }
 
-function Set-NetworkDword([string]$Key, [string]$Name, [int]$Value) {
-    if (-not (Test-Path $Key)) { $null = New-Item $Key -Force }
-    Set-ItemProperty $Key $Name $Value -Type DWord
-}
-
 function Set-SmbClientConfiguration {
     [CmdletBinding()] param([bool]$EnableInsecureGuestLogons, [bool]$RequireSecuritySignature, [switch]$Force)
     Use-FakeCallerEA $PSCmdlet $PSBoundParameters
     if (-not (Test-FakeAdmin)) { return Write-Error 'Access denied' -Category PermissionDenied }
     $k = 'HKLM:\SYSTEM\CurrentControlSet\Services\LanmanWorkstation\Parameters'
-    if ($PSBoundParameters.ContainsKey('EnableInsecureGuestLogons')) { Set-NetworkDword $k AllowInsecureGuestAuth ([int]$EnableInsecureGuestLogons) }
-    if ($PSBoundParameters.ContainsKey('RequireSecuritySignature')) { Set-NetworkDword $k RequireSecuritySignature ([int]$RequireSecuritySignature) }
+    if ($PSBoundParameters.ContainsKey('EnableInsecureGuestLogons')) { Set-FakeRegDword $k AllowInsecureGuestAuth ([int]$EnableInsecureGuestLogons) }
+    if ($PSBoundParameters.ContainsKey('RequireSecuritySignature')) { Set-FakeRegDword $k RequireSecuritySignature ([int]$RequireSecuritySignature) }
 }
 
 function Rename-Computer {

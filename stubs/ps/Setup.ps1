@@ -1,7 +1,7 @@
 # Stand-in for the Windows cmdlets of the 설치·설정 screens, over the fake PC in $env:FAKEPC:
 #   Enable-ComputerRestore              restore.json: Protected (drives with system protection),
 #                                       ShadowStorage (For, On, MaxSize; vssadmin resizes it)
-#   Get-NetFirewallRule, Enable-/Disable-NetFirewallRule
+#   Get-NetFirewallRule, Enable-NetFirewallRule
 #                                       the rules as Windows keeps them: registry values of
 #                                       SharedAccess\Parameters\FirewallPolicy\FirewallRules
 #                                       ("v2.x|Action=..|Active=TRUE|Dir=In|Profile=..|Name=..|EmbedCtxt=group|")
@@ -59,12 +59,12 @@ function Get-NetFirewallRule {
     Select-FakeFirewallRule $PSBoundParameters
 }
 
-# Enable-/Disable-NetFirewallRule: the piped rules or those the filters select get Active=TRUE/FALSE.
-function Set-FakeFirewallRuleActive($Bound, [bool]$On) {
+# Enable-NetFirewallRule: the piped rules or those the filters select get Active=TRUE.
+function Set-FakeFirewallRuleActive($Bound) {
     if (-not (Test-FakeAdmin)) { return Write-Error 'Access is denied.' -Category PermissionDenied }
     $rules = if ($Bound.InputObject) { @($Bound.InputObject) } else { $f = @{} + $Bound; [void]$f.Remove('PassThru'); Select-FakeFirewallRule $f }
     foreach ($r in $rules) {
-        $v = (Get-ItemProperty $script:FwRules).($r.Name) -replace 'Active=(TRUE|FALSE)', "Active=$(([string]$On).ToUpperInvariant())"
+        $v = (Get-ItemProperty $script:FwRules).($r.Name) -replace 'Active=FALSE', 'Active=TRUE'
         Set-ItemProperty $script:FwRules $r.Name $v
         if ($Bound.PassThru) { Select-FakeFirewallRule @{ Name = $r.Name } }
     }
@@ -72,11 +72,6 @@ function Set-FakeFirewallRuleActive($Bound, [bool]$On) {
 function Enable-NetFirewallRule {
     [CmdletBinding()]
     param([Parameter(ValueFromPipeline)]$InputObject, [Alias('ID')][string[]]$Name, [string[]]$DisplayName, [string[]]$Group, [string[]]$DisplayGroup, [switch]$PassThru)
-    process { Use-FakeCallerEA $PSCmdlet $PSBoundParameters; Set-FakeFirewallRuleActive $PSBoundParameters $true }
-}
-function Disable-NetFirewallRule {
-    [CmdletBinding()]
-    param([Parameter(ValueFromPipeline)]$InputObject, [Alias('ID')][string[]]$Name, [string[]]$DisplayName, [string[]]$Group, [string[]]$DisplayGroup, [switch]$PassThru)
-    process { Use-FakeCallerEA $PSCmdlet $PSBoundParameters; Set-FakeFirewallRuleActive $PSBoundParameters $false }
+    process { Use-FakeCallerEA $PSCmdlet $PSBoundParameters; Set-FakeFirewallRuleActive $PSBoundParameters }
 }
 #endregion
