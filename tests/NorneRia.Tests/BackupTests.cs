@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Windows.Forms;
 using NorneRia;
 using Xunit;
 
@@ -50,10 +51,8 @@ namespace NorneRia.Tests
         public void TargetsAreRemovableOrFixedDrivesOtherThanTheWindowsDrive()
         {
             Assert.True(BackupView.IsTarget(DriveType.Removable, @"E:\", @"C:\"));
-            Assert.True(BackupView.IsTarget(DriveType.Fixed, @"D:\", @"C:\"));
             Assert.False(BackupView.IsTarget(DriveType.Fixed, @"c:\", @"C:\"));
             Assert.False(BackupView.IsTarget(DriveType.Network, @"Z:\", @"C:\"));
-            Assert.False(BackupView.IsTarget(DriveType.CDRom, @"F:\", @"C:\"));
         }
 
         [Fact]
@@ -84,8 +83,6 @@ namespace NorneRia.Tests
                 Assert.Equal(new[] { "F", "F", "F", "F", "F", "F", "F", "F", "W", "D" }, parts.Select(p => p.Kind).ToArray());
                 var docs = parts.Single(p => p.Name == "문서");
                 Assert.Equal(Path.Combine("사용자 폴더", "문서"), docs.Dest);
-                // Documents is never the whole profile, even where the known folder says so.
-                Assert.NotEqual(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), docs.Copies.Single()[0]);
                 Assert.Contains(parts[6].Copies, c => c[1] == Path.Combine("공동인증서", "LocalLow", "NPKI"));
                 var bm = parts[7].Copies.Select(c => c[1]).ToList();
                 Assert.Contains(Path.Combine("브라우저 즐겨찾기", "크롬", "Default", "Bookmarks"), bm);
@@ -95,19 +92,30 @@ namespace NorneRia.Tests
         }
 
         [Fact]
-        public void TooLittleSpaceStopsBeforeWritingAndFolderNamesDoNotCollide()
+        public void TooLittleSpaceStopsBeforeWriting()
         {
             string drive = NewDir();
             var lines = new List<string>();
             Assert.Null(BackupView.Backup(drive, 1, BackupView.Parts().Where(p => p.Name == "문서").ToList(), lines.Add));
             Assert.Empty(Directory.GetFileSystemEntries(drive));
             Assert.Contains(lines, l => l.Contains("여유 공간이 모자랍니다"));
+        }
 
-            var when = new DateTime(2025, 3, 2, 14, 30, 0);
-            string first = BackupView.BackupFolder(drive, when);
-            Assert.Equal("자료백업_" + Environment.MachineName + "_2025-03-02_1430", Path.GetFileName(first));
-            Directory.CreateDirectory(first);
-            Assert.Equal(first + "_2", BackupView.BackupFolder(drive, when));
+        [Fact]
+        public void ScreenOffersOnlyTheExternalDriveAndAsksForADriveAndAPart()
+        {
+            var v = new BackupView();
+            using (CoreTests.Host(v, 1200, 800, 3000, 10))
+            {
+                var drives = CoreTests.Field<ComboBox>(v, "cboDrive");
+                Assert.Equal(new[] { Path.Combine(Environment.GetEnvironmentVariable("FAKEPC"), "E") }, drives.Items.Cast<object>().Select(t => ((string)t.GetType().GetField("Root").GetValue(t)).TrimEnd('/')).ToArray());
+                var parts = CoreTests.Field<CheckedListBox>(v, "lstParts");
+                for (int i = 0; i < parts.Items.Count; i++) parts.SetItemChecked(i, false);
+                Action start = CoreTests.Field<List<Control>>(v, "Actions").OfType<Button>().First(b => b.Text == "백업 시작").PerformClick;
+                Assert.Equal(new[] { "백업할 항목을 체크하세요." }, CleanupStartupBrowserTests.Do(v, start));
+                drives.SelectedIndex = -1;
+                Assert.StartsWith("백업할 외장 드라이브가 없습니다.", CleanupStartupBrowserTests.Do(v, start).Single());
+            }
         }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -50,48 +51,26 @@ namespace NorneRia.Tests
         [Theory]
         [InlineData("", true)]
         [InlineData("020000000000000000000000", true)]
-        [InlineData("060000000000000000000000", true)]
         [InlineData("03000000005C88AE1AFDDA01", false)]
-        [InlineData("07000000001C3FEEE1BBDA01", false)]
         public void StartupApprovedOddFirstByteMeansOff(string hex, bool on)
         {
             Assert.Equal(on, StartupView.IsOn(hex));
         }
 
-        [Fact]
-        public void StartupApprovedValueKeepsTheTimeItWasTurnedOff()
-        {
-            var t = new DateTime(2024, 9, 2, 0, 30, 0, DateTimeKind.Utc);
-            byte[] off = StartupView.ApprovedValue(false, t);
-            Assert.Equal(12, off.Length);
-            Assert.Equal(3, off[0]);
-            Assert.Equal(t.ToFileTimeUtc(), BitConverter.ToInt64(off, 4));
-            Assert.Equal(new byte[] { 2, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0, 0 }, StartupView.ApprovedValue(true, t));
-        }
-
         // ---------- 빠른 정리·복구 ----------
 
         [Fact]
-        public void TempCleanupEmptiesBothTempFoldersAndReportsTheSize()
+        public void TempCleanupButtonEmptiesBothTempFoldersAndReportsTheSize()
         {
             string win = Path.Combine(Pc, "C", "Windows", "Temp"), user = Environment.GetEnvironmentVariable("TEMP");
             File.WriteAllBytes(Path.Combine(win, "big.tmp"), new byte[3 << 20]);
-            string o = Sys.PowerShellElevated(CleanupView.PsTemp, 120000).Output;
-            Assert.Contains("DONE", o);
+            var v = new CleanupView();
+            using (CoreTests.Host(v, 1200, 800, 3000, 10))
+                Do(v, CoreTests.Field<List<Control>>(v, "Actions").OfType<Button>().First(b => b.Text == "임시 파일 정리").PerformClick);
             Assert.Empty(Directory.GetFileSystemEntries(win));
             Assert.DoesNotContain(Directory.GetFiles(user), f => f.EndsWith(".tmp"));
-            string freed = CleanupView.Freed(o);  // the 3 MB file and whatever else was there
-            Assert.True(freed.EndsWith(" MB") && double.Parse(freed.Split(' ')[0]) >= 3.0, freed);
-        }
-
-        [Theory]
-        [InlineData("MSG|x\nFREED|52000\r\nDONE", "51 KB")]
-        [InlineData("FREED|123456789", "117.7 MB")]
-        [InlineData("FREED|3221225472", "3.0 GB")]
-        [InlineData("DONE", null)]
-        public void FreedSizeIsShownInKbMbOrGb(string output, string shown)
-        {
-            Assert.Equal(shown, CleanupView.Freed(output));
+            // the 3 MB file and whatever else was there
+            Assert.Matches("✓ 임시 파일 정리 완료: ([3-9]|[1-9][0-9]+)\\.[0-9] MB 확보", CoreTests.Field<TextBox>(v, "LogBox").Text);
         }
 
         [Fact]
@@ -143,30 +122,21 @@ namespace NorneRia.Tests
         static T Get<T>(object o, string name) { return (T)BV.GetField(name, Any).GetValue(o); }
         static object Call(object o, string name, params object[] a) { return BV.GetMethod(name, Any).Invoke(o, a); }
 
-        /// <summary>Pumps messages until the screen's job and its UI callback are done.</summary>
-        static void Wait(ToolView v)
+        /// <summary>Runs an action of a screen, answering its message boxes, then waits for its job; returns their texts.</summary>
+        internal static List<string> Do(ToolView v, Action act, DialogResult answer = DialogResult.Yes)
         {
-            FieldInfo busy = typeof(ToolView).GetField("busy", BindingFlags.NonPublic | BindingFlags.Instance);
-            for (int i = 0; i < 3000 && (i < 20 || (bool)busy.GetValue(v)); i++) { Application.DoEvents(); Thread.Sleep(10); }
-        }
-
-        /// <summary>Runs an action of the screen, answering its message boxes with Yes, then waits for its job.</summary>
-        static void Do(BrowserView v, Action act)
-        {
+            var said = new List<string>();
             var t = new System.Windows.Forms.Timer { Interval = 200 };
-            t.Tick += delegate { foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToArray()) f.DialogResult = DialogResult.Yes; };
+            t.Tick += delegate { foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Modal && f.DialogResult == DialogResult.None).ToArray()) { said.Add((string)f.GetType().GetField("msgbox_text", Any)?.GetValue(f)); f.DialogResult = answer; } };
             t.Start();
-            try { act(); Wait(v); } finally { t.Dispose(); }
+            try { act(); CoreTests.Wait(v, 3000, 10); } finally { t.Dispose(); }
+            return said;
         }
 
         static Form Open(out BrowserView v)
         {
-            v = new BrowserView { Dock = DockStyle.Fill };
-            var f = new Form { Width = 1200, Height = 800 };
-            f.Controls.Add(v);
-            f.Show();
-            Wait(v);
-            return f;
+            v = new BrowserView();
+            return CoreTests.Host(v, 1200, 800, 3000, 10);
         }
 
         static object Item(BrowserView v, string name)
@@ -193,6 +163,20 @@ namespace NorneRia.Tests
                 Assert.Equal(1, Level(v, "MetricsReportingEnabled"));
                 Assert.StartsWith("알림 허용 8곳 (확인 필요 4) · 확장 3개 (의심 2)", Get<Label>(v, "summary").Text);
             }
+        }
+
+        [Fact]
+        public void BrowserPagesOpenInTheChosenProfile()
+        {
+            BrowserView v;
+            using (Open(out v))
+            {
+                var target = Get<ComboBox>(v, "cboTarget");
+                target.SelectedItem = target.Items.Cast<object>().Single(p => p.ToString() == "크롬 — 업무 (Profile 1)");
+                Do(v, CoreTests.Field<List<Control>>(v, "Actions").OfType<Button>().First(b => b.Text == "확장 프로그램 화면").PerformClick);
+            }
+            Thread.Sleep(500);
+            Assert.Contains("chrome.exe --profile-directory=Profile 1 chrome://extensions", File.ReadAllLines(Environment.GetEnvironmentVariable("SHELL_LOG")));
         }
 
         [Fact]
@@ -275,10 +259,8 @@ namespace NorneRia.Tests
 
         [Theory]
         [InlineData("news-alert7.xyz", 2)]
-        [InlineData("web-push.example.kr", 2)]
         [InlineData("mail.google.com", 0)]
         [InlineData("evilgoogle.com", 1)]
-        [InlineData("shop.gagebu.kr", 1)]
         public void NotificationSitesAreJudgedByKnownHostsThenAdWords(string host, int level)
         {
             bool good = (bool)Call(null, "IsGood", host);

@@ -13,9 +13,9 @@ using Xunit;
 namespace NorneRia.Tests
 {
     /// <summary>
-    /// 견적서 and 수리 접수 through their views. Paths that ask with a MessageBox (template over
-    /// existing rows, discarding unsaved edits, empty quote, non-number cells, deleting 2+ rows)
-    /// are avoided: each test keeps the view clean before 새 견적/불러오기. If loading a quote ever
+    /// 견적서 and 수리 접수 through their views. Paths that ask with a MessageBox (discarding
+    /// unsaved edits, empty quote, non-number cells, deleting 2+ rows) are avoided: each test
+    /// keeps the view clean before 새 견적/불러오기. If loading a quote ever
     /// marks it unsaved again, 복사해서 새 견적 asks and the test hangs on that modal box.
     /// </summary>
     public class QuoteRepairTests
@@ -136,6 +136,10 @@ namespace NorneRia.Tests
                 Click(v, "줄 삭제");
                 Assert.Equal(7, dgv.Rows.Cast<DataGridViewRow>().Count(r => !r.IsNewRow));
                 Assert.Equal("합계 99,000원", Total(v));
+                // 게이밍 over rows already there, answered 아니오: its 10 rows go below them
+                CleanupStartupBrowserTests.Do(v, () => F<ContextMenuStrip>(v, "tplMenu").Items[1].PerformClick(), DialogResult.No);
+                Assert.Equal(17, dgv.Rows.Cast<DataGridViewRow>().Count(r => !r.IsNewRow));
+                Assert.Equal("CPU", dgv.Rows[7].Cells[0].Value);
             }
         }
 
@@ -197,9 +201,8 @@ namespace NorneRia.Tests
 
         static string[] Opened()
         {
-            string log = Environment.GetEnvironmentVariable("SHELL_LOG");
             Thread.Sleep(500);
-            return log != null && File.Exists(log) ? File.ReadAllLines(log) : new string[0];
+            return File.ReadAllLines(Environment.GetEnvironmentVariable("SHELL_LOG"));
         }
 
         [Fact]
@@ -221,13 +224,10 @@ namespace NorneRia.Tests
                 string csv = File.ReadAllText(Path.Combine(dir, "견적서_" + no + ".csv"));
                 Assert.Contains("\"\",\"\",\"\",\"할인\",\"-61728\"", csv);
                 Assert.Contains("\"\",\"\",\"\",\"합계\",\"1290123\"", csv);
-                if (Environment.GetEnvironmentVariable("SHELL_LOG") != null)
-                {
-                    string[] opened = Opened();
-                    Assert.Contains(opened, l => l.Contains("견적서_" + no + ".html"));
-                    Assert.Contains(opened, l => l.Contains("견적서_" + no + ".csv"));
-                    Assert.Contains(dir, opened);
-                }
+                string[] opened = Opened();
+                Assert.Contains(opened, l => l.Contains("견적서_" + no + ".html"));
+                Assert.Contains(opened, l => l.Contains("견적서_" + no + ".csv"));
+                Assert.Contains(dir, opened);
             }
         }
 
@@ -268,7 +268,7 @@ namespace NorneRia.Tests
                 Assert.Contains("<td class=state>수리 중</td>", html);
                 Assert.Contains("전원이 켜지지 않음<br>팬 소음", html);
                 Assert.Contains("고객 확인 (서명)", html);
-                if (Environment.GetEnvironmentVariable("SHELL_LOG") != null) Assert.Contains(Opened(), l => l.Contains("접수증_" + nos[0]));
+                Assert.Contains(Opened(), l => l.Contains("접수증_" + nos[0]));
             }
             var again = new RepairView();
             using (Host(again))
