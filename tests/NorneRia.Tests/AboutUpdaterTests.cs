@@ -24,23 +24,7 @@ namespace NorneRia.Tests
         const string AppsKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\PelneLin";
         static string Link { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "다온수리센터 지원.lnk"); } }
 
-        /// <summary>Runs act, answering each message box it opens with answer; returns their texts.</summary>
-        static List<string> Boxes(Action act, DialogResult answer = DialogResult.OK)
-        {
-            var said = new List<string>();
-            var t = new System.Windows.Forms.Timer { Interval = 100 };
-            t.Tick += delegate
-            {
-                foreach (Form d in Application.OpenForms.Cast<Form>().Where(d => d.Modal && d.DialogResult == DialogResult.None).ToArray())
-                {
-                    said.Add((string)d.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(d));
-                    d.DialogResult = answer;
-                }
-            };
-            t.Start();
-            try { act(); } finally { t.Dispose(); }
-            return said;
-        }
+        static List<string> Boxes(Action act, DialogResult answer = DialogResult.OK) { return CoreTests.Boxes(act, answer); }
 
         static void Click(Control c) { typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(c, new object[] { EventArgs.Empty }); }
         static Control Find(Control c, string text)
@@ -125,10 +109,7 @@ namespace NorneRia.Tests
 
                 // 지원 앱 실행: the installed exe runs (under mono, which names it in its command line).
                 Click(Find(new AboutModule().CreateView(), "지원 앱 실행"));
-                Process p = null;
-                for (int i = 0; i < 100 && p == null; i++, Thread.Sleep(100))
-                    foreach (string d in Directory.GetDirectories("/proc").Where(d => char.IsDigit(Path.GetFileName(d)[0])))
-                        try { if (File.ReadAllText(Path.Combine(d, "cmdline")).Contains(SupportInstaller.Exe)) p = Process.GetProcessById(int.Parse(Path.GetFileName(d))); } catch { }
+                Process p = CoreTests.Running(SupportInstaller.Exe);
                 Assert.NotNull(p);
                 p.Kill();
                 p.WaitForExit(5000);
@@ -259,6 +240,36 @@ namespace NorneRia.Tests
                 Assert.Contains("확인값", err);
             }
             finally { Publish("2.3.1", "1.0.2"); }
+        }
+
+        [Fact]
+        public void UpdateAcceptedOnStartPutsTheNewBuildInPlaceAndStartsIt()
+        {
+            // The program runs beside the tests: the update replaces the running exe, which here would be the test runner.
+            string dir = Path.Combine(Pc, "C", "Program Files", "NorneRia"), exe = Path.Combine(dir, "NorneRia.exe"), site = Path.Combine(Site, "NorneRia.exe");
+            byte[] was = File.ReadAllBytes(site);
+            Process p = null;
+            try
+            {
+                Directory.CreateDirectory(dir);
+                File.Copy(typeof(Program).Assembly.Location, exe, true);
+                // A newer build, published with its real hash; the check on start is due.
+                File.WriteAllBytes(site, was.Concat(new byte[1]).ToArray());
+                Publish("2.4", "1.0.2");
+                File.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "NorneRia", "update-utility.txt"));
+                p = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\"") { UseShellExecute = false });
+                using (Process next = CoreTests.ClickUntil("Yes", () => CoreTests.Running(exe, p.Id, 10)))
+                    next.Kill();
+                Assert.True(p.WaitForExit(10000));
+                Assert.Equal(File.ReadAllBytes(site), File.ReadAllBytes(exe));
+            }
+            finally
+            {
+                if (p != null && !p.HasExited) p.Kill();
+                Directory.Delete(dir, true);
+                File.WriteAllBytes(site, was);
+                Publish("2.3.1", "1.0.2");
+            }
         }
 
         [Fact]

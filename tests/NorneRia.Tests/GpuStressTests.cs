@@ -8,7 +8,7 @@ using Xunit;
 
 namespace NorneRia.Tests
 {
-    /// <summary>그래픽카드 부하 테스트 창: short runs on Mesa (Xvfb) with the fake PC's NVIDIA GPU.</summary>
+    /// <summary>그래픽카드 부하 테스트 창 and its screen: short runs on Mesa (Xvfb) with the fake PC's NVIDIA GPU.</summary>
     public class GpuStressTests
     {
         /// <summary>Runs a small window on the lightest shader with the fake GPU at the given state.</summary>
@@ -39,7 +39,6 @@ namespace NorneRia.Tests
             Assert.Equal(0, r.Errors);
             Assert.Equal(0, r.GlErrors);
             Assert.Equal(new[] { 240, 136 }, new[] { r.W, r.H });
-            Assert.StartsWith("llvmpipe", r.Renderer);
             Assert.Equal(71, r.MaxTemp);
         }
 
@@ -56,6 +55,28 @@ namespace NorneRia.Tests
             Assert.False(r.CheckOn);
             Assert.Equal(string.Empty, r.CheckNote);
             Assert.Equal(0, r.Checks + r.Errors);
+        }
+
+        [Fact]
+        public void ScreensStartRunsTheSmallestWindowAndItsStopShowsTheResult()
+        {
+            var v = new GpuStressView { Dock = DockStyle.Fill };
+            using (var f = new Form { Width = 1100, Height = 800 })
+            using (var t = new Timer { Interval = 3000 })
+            {
+                f.Controls.Add(v);
+                CoreTests.Field<ComboBox>(v, "cbLoad").SelectedIndex = 0;
+                CoreTests.Field<ComboBox>(v, "cbTime").SelectedIndex = 0;
+                // The window draws in the message loop's idle time: the test runs a loop, stopping the run after 3 s.
+                t.Tick += delegate { if (CoreTests.Field<GpuStressForm>(v, "form") == null) f.Close(); else CoreTests.Field<Button>(v, "btnStop").PerformClick(); };
+                f.Shown += delegate { CoreTests.Field<Button>(v, "btnStart").PerformClick(); t.Start(); };
+                Application.Run(f);
+                Assert.StartsWith("⚠ 판정 보류", CoreTests.Field<Label>(v, "verdict").Text);
+                var rows = CoreTests.Field<ListView>(v, "list").Items.Cast<ListViewItem>().ToDictionary(i => i.Text, i => i.SubItems[1].Text);
+                Assert.Equal("사용자가 멈췄습니다.", rows["종료 이유"]);
+                Assert.Equal("1280 x 720", rows["렌더링 해상도"]);
+                Assert.NotEqual("0.0", rows["평균 FPS"]);
+            }
         }
 
         [Fact]

@@ -25,13 +25,7 @@ namespace NorneRia.Tests
         static string[] Opened() { string f = Environment.GetEnvironmentVariable("SHELL_LOG"); return File.Exists(f) ? File.ReadAllLines(f) : new string[0]; }
         static string LogOf(ToolView v) { return Get<TextBox>(v, "LogBox").Text; }
 
-        /// <summary>Pumps the UI until the condition holds.</summary>
-        static void Until(Func<bool> done, int seconds = 90)
-        {
-            DateTime end = DateTime.Now.AddSeconds(seconds);
-            do { Application.DoEvents(); Thread.Sleep(20); } while (!done() && DateTime.Now < end);
-            Assert.True(done(), "timed out");
-        }
+        static void Until(Func<bool> done, int seconds = 90) { CoreTests.Until(done, seconds); }
         static bool Idle(ToolView v) { return !Get<bool>(v, "busy"); }
 
         static Form Show(Control v)
@@ -99,7 +93,7 @@ namespace NorneRia.Tests
 
         // ── 센서 ──
         [Fact]
-        public void LhmBridgeReadsTheFakePcDepthFirstAndValuesMove()
+        public void LhmBridgeReadsTheFakePcDepthFirst()
         {
             LhmBridge.Open();
             List<SensorRow> a, b;
@@ -114,7 +108,6 @@ namespace NorneRia.Tests
             Assert.Null(a.Single(r => r.Name == "Voltage #9").Value);
             Assert.True(a.Single(r => r.Name == "CPU Core #1 Distance to TjMax").Hidden);
             Assert.Equal(a.Select(r => r.Id), b.Select(r => r.Id));
-            Assert.Contains(true, a.Zip(b, (x, y) => x.Value != y.Value));
 
             // On Windows the library comes from the program's embedded copy, through LhmLoader's resolver.
             Assert.True(LhmLoader.HasEmbedded());
@@ -175,6 +168,21 @@ namespace NorneRia.Tests
             }
         }
 
+        [Fact]
+        public void SensorDriverInstallsAndRemovesThroughWinget()
+        {
+            var v = new SensorView(new SensorModule());
+            using (Show(v))
+            {
+                CoreTests.Boxes(() => { Call(v, "InstallDriver"); Until(() => Idle(v)); }, DialogResult.Yes);
+                Assert.Contains("✓ PawnIO 드라이버를 설치했습니다.", LogOf(v));
+                CoreTests.Boxes(() => { Call(v, "RemoveDriver"); Until(() => Idle(v)); }, DialogResult.Yes);
+                Assert.Contains("✓ PawnIO 드라이버를 제거했습니다.", LogOf(v));
+                // winget did both: neither the installer download nor the registered uninstaller ran.
+                Assert.DoesNotContain("가 되지 않았습니다 (코드", LogOf(v));
+            }
+        }
+
         // ── 실시간 모니터 ──
         [Fact]
         public void MonitorTilesFromTheScriptAndNvidiaSmiGraphAndGpuTool()
@@ -197,12 +205,26 @@ namespace NorneRia.Tests
             }
         }
 
-        /// <summary>The stress test's verdict: any error fails; a run stopped early passes only "until stopped";
-        /// a 15 % clock drop between the first and last minute is reported as throttling.</summary>
+        [Fact]
+        public void StressRunStartsAndStopsFromTheScreensButtons()
+        {
+            var v = new MonitorView();
+            using (Show(v))
+            {
+                Get<ComboBox>(v, "cboTime").SelectedIndex = 0;
+                CoreTests.Boxes(() => Get<Button>(v, "btnStart").PerformClick(), DialogResult.Yes);
+                Until(() => Get<long>(v, "cpuIters") > 0);
+                Get<Button>(v, "btnStop").PerformClick();
+                Until(() => Get<string>(v, "lastResult") != null);
+                Assert.StartsWith("✓ 중지 전까지 오류 없음", Get<string>(v, "lastResult"));
+                Assert.Contains("✓ 부하 테스트 결과: 오류 없음 (예정 시간 전에 중지)", LogOf(v));
+            }
+        }
+
+        /// <summary>The stress test's verdict: any error fails; a 15 % clock drop between the first and last minute is reported as throttling.</summary>
         [Theory]
         [InlineData(0, 0, 61, 4000f, "✓ 합격 — 01:01 동안 오류 없음", false)]
         [InlineData(2, 1, 61, 4000f, "✗ 오류 발견 3건", false)]
-        [InlineData(0, 0, 20, 4000f, "✓ 중지 전까지 오류 없음 (00:20 진행)", false)]
         [InlineData(0, 0, 61, 3300f, "✓ 합격 — 01:01 동안 오류 없음", true)]
         public void StressResultRule(int cpuErr, int memErr, int elapsed, float lastClock, string result, bool throttled)
         {

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace NorneRia.Tests
 {
-    /// <summary>PC 정보·점검: the check through the screen's own script on the fake PC, its report and battery report, and the verdict rules.</summary>
+    /// <summary>PC 정보·점검: the check through the screen's own script on the fake PC, its report, copy and battery report, and the verdict rules.</summary>
     [Collection("FakePcChanges")]
     public class PcInfoTests
     {
@@ -84,6 +84,11 @@ namespace NorneRia.Tests
                 Assert.Equal(2, list.Items.Cast<ListViewItem>().Count(i => i.Text == "백신"));
                 // The fake PC as shipped still needs activation.
                 Assert.Equal("● 주의 1건", Get<Label>(typeof(PcInfoView), v, "summary").Text);
+
+                // 내용 복사: the rows as text under their sections' headings.
+                Call(v, "CopyText");
+                Assert.Contains("[기본 정보]", Clipboard.GetText());
+                Assert.Contains(Environment.NewLine + "버전: 24H2 (빌드 26100.2605)" + Environment.NewLine, Clipboard.GetText());
 
                 // 점검 리포트 저장: the memo box is answered, the HTML goes to the Desktop and is opened.
                 var t = new System.Windows.Forms.Timer { Interval = 200 };
