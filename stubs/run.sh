@@ -26,6 +26,7 @@ export XDG_DATA_HOME=$LOCALAPPDATA XDG_CONFIG_HOME=$APPDATA TEMP=$LOCALAPPDATA/T
 export TMP=$TEMP TMPDIR=$TEMP
 export SystemDrive=C: SystemRoot=$FAKEPC/C/Windows windir=$FAKEPC/C/Windows ProgramData=$FAKEPC/C/ProgramData
 export ProgramFiles="$FAKEPC/C/Program Files" ProgramW6432="$FAKEPC/C/Program Files"
+export ComSpec=$S/bin/cmd.exe
 while IFS='=' read -r k v; do [ -n "$k" ] && [ "${k#\#}" = "$k" ] && export "$k=$v"; done < "$S/machine/env.txt"
 mkdir -p "$HOME/Desktop" "$HOME/Documents" "$TEMP" "$APPDATA" "$ProgramData"
 # The native stand-in (libwinstub.so) is built next to NorneRia.exe; test runs load it from there.

@@ -1,5 +1,5 @@
 # Stand-in for winget.exe (Windows Package Manager), started by the winget script beside it: --version,
-# install / upgrade / uninstall --id ID [-e], upgrade --all. Its source is the fake PC's
+# install / uninstall --id ID [-e], upgrade --all. Its source is the fake PC's
 # winget.json (Id, Name, Version, Publisher; Key = the package's uninstall entry; Keys = other HKLM
 # keys its installer makes). A package is installed when HKLM ...\Uninstall\<Key> exists, at its
 # DisplayVersion. Exit codes are Windows' low byte (a Linux exit status has 8 bits):
@@ -39,8 +39,8 @@ switch ($a[0]) {
         Install-Package $p; exit 0
     }
     'upgrade' {
-        $todo = if ($a -contains '--all') { @($cat | Where-Object { (Get-Installed $_) -and (Test-Newer $_) }) } elseif ($p -and (Get-Installed $p)) { @($p | Where-Object { Test-Newer $_ }) } else { '입력 조건과 일치하는 설치된 패키지를 찾을 수 없습니다.'; exit 0x14 }
-        if (-not $todo) { '사용 가능한 업그레이드를 찾을 수 없습니다.'; exit $(if ($a -contains '--all') { 0 } else { 0x2B }) }
+        $todo = @($cat | Where-Object { (Get-Installed $_) -and (Test-Newer $_) })
+        if (-not $todo) { '사용 가능한 업그레이드를 찾을 수 없습니다.'; exit 0 }
         foreach ($x in $todo) { Install-Package $x }
         "$($todo.Count)개 패키지를 업그레이드했습니다."; exit 0
     }

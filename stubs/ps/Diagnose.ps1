@@ -27,7 +27,7 @@ function Get-FakeTime($o, [string]$Field) {
 #region event log
 function Get-WinEvent {
     [CmdletBinding()]
-    param([Parameter(Mandatory)][hashtable[]]$FilterHashtable, [long]$MaxEvents = -1)
+    param([Parameter(Mandatory)][hashtable[]]$FilterHashtable)
     $levels = @{ 1 = '위험'; 2 = '오류'; 3 = '경고'; 4 = '정보' }
     $all = foreach ($e in @(Read-FakePC 'events')) {
         if ($null -eq $e) { continue }
@@ -36,7 +36,6 @@ function Get-WinEvent {
             $ok = $true
             foreach ($k in 'LogName', 'ProviderName', 'Id', 'Level') { if ($h.ContainsKey($k) -and @($h[$k]) -notcontains $e.$k) { $ok = $false } }
             if ($h.StartTime -and $t -lt $h.StartTime) { $ok = $false }
-            if ($h.EndTime -and $t -gt $h.EndTime) { $ok = $false }
             if ($ok) {
                 [pscustomobject]@{
                     TimeCreated = $t; Id = [int]$e.Id; ProviderName = $e.ProviderName; LogName = $e.LogName; Level = [byte]$e.Level
@@ -49,7 +48,6 @@ function Get-WinEvent {
     }
     # Newest first, as Windows reads a log.
     $all = @($all | Sort-Object TimeCreated -Descending)
-    if ($MaxEvents -gt 0) { $all = @($all | Select-Object -First $MaxEvents) }
     if ($all.Count -eq 0) { Write-Error 'No events were found that match the specified selection criteria.' -Category ObjectNotFound -ErrorId 'NoMatchingEventsFound,Microsoft.PowerShell.Commands.GetWinEventCommand'; return }
     $all
 }
@@ -57,8 +55,8 @@ function Get-WinEvent {
 
 #region storage and network
 function Get-Partition {
-    [CmdletBinding()] param([char[]]$DriveLetter, [uint32]$DiskNumber)
-    $p = @(Get-CimInstance MSFT_Partition | Where-Object { (-not $PSBoundParameters.ContainsKey('DriveLetter') -or ($_.DriveLetter -and $DriveLetter -contains [char]$_.DriveLetter)) -and (-not $PSBoundParameters.ContainsKey('DiskNumber') -or $_.DiskNumber -eq $DiskNumber) })
+    [CmdletBinding()] param([char[]]$DriveLetter)
+    $p = @(Get-CimInstance MSFT_Partition | Where-Object { $_.DriveLetter -and $DriveLetter -contains [char]$_.DriveLetter })
     if ($p.Count -eq 0) { Write-Error "No MSFT_Partition objects found with property 'DriveLetter' equal to '$DriveLetter'." -Category ObjectNotFound; return }
     $p
 }
@@ -79,9 +77,9 @@ function Get-NetIPAddress {
 
 #region Windows Update (COM) and installed updates
 function Get-HotFix {
-    [CmdletBinding()] param([Parameter(Position = 0)][string[]]$Id)
+    [CmdletBinding()] param()
     foreach ($h in @((Read-FakePC 'updates').HotFixes)) {
-        if ($null -eq $h -or ($Id -and $Id -notcontains $h.HotFixID)) { continue }
+        if ($null -eq $h) { continue }
         $t = Get-FakeTime $h 'InstalledOn'
         [pscustomobject]@{ Source = $env:COMPUTERNAME; Description = $h.Description; HotFixID = $h.HotFixID; InstalledBy = $h.InstalledBy; InstalledOn = $(if ($t) { $t.Date }) }
     }
@@ -213,15 +211,15 @@ function Get-MpComputerStatus {
 
 # Real-time protection follows the setting only while Defender is the active antivirus (not in passive mode).
 function Set-MpPreference {
-    [CmdletBinding()] param([bool]$DisableRealtimeMonitoring, [switch]$Force)
+    [CmdletBinding()] param([bool]$DisableRealtimeMonitoring)
     Assert-FakeMpAdmin
     $mp = Read-FakePC 'defender'
-    if ($PSBoundParameters.ContainsKey('DisableRealtimeMonitoring') -and $mp.AMRunningMode -eq 'Normal') { $mp.RealTimeProtectionEnabled = -not $DisableRealtimeMonitoring }
+    if ($mp.AMRunningMode -eq 'Normal') { $mp.RealTimeProtectionEnabled = -not $DisableRealtimeMonitoring }
     Save-FakeMp $mp
 }
 
 function Update-MpSignature {
-    [CmdletBinding()] param([string]$UpdateSource)
+    [CmdletBinding()] param()
     Assert-FakeMpAdmin
     $mp = Read-FakePC 'defender'
     $v = [version]$mp.AntivirusSignatureVersion
@@ -254,19 +252,18 @@ $script:FwProfiles = [ordered]@{ Domain = 'DomainProfile'; Private = 'StandardPr
 $script:FwPolicy = 'HKLM:\SYSTEM\CurrentControlSet\Services\SharedAccess\Parameters\FirewallPolicy\'
 
 function Get-NetFirewallProfile {
-    [CmdletBinding()] param([Parameter(Position = 0)][string[]]$Name = '*')
+    [CmdletBinding()] param()
     foreach ($p in $script:FwProfiles.Keys) {
-        if (-not ($Name | Where-Object { $p -like $_ })) { continue }
         $on = (Get-ItemProperty ($script:FwPolicy + $script:FwProfiles[$p]) -EA SilentlyContinue).EnableFirewall -eq 1
         [pscustomobject]@{ Name = $p; Enabled = $on; DefaultInboundAction = 'NotConfigured'; DefaultOutboundAction = 'NotConfigured' }
     }
 }
 
 function Set-NetFirewallProfile {
-    [CmdletBinding()] param([Alias('Name')][string[]]$Profile = @('Domain', 'Private', 'Public'), [Parameter(Mandatory)][string]$Enabled)
+    [CmdletBinding()] param([Parameter(Mandatory)][string[]]$Profile, [Parameter(Mandatory)][string]$Enabled)
     if (-not (Test-FakeAdmin)) { throw 'Access is denied.' }
     $v = if ($Enabled -match '^(True|1)$') { 1 } else { 0 }
-    foreach ($p in $Profile) { $k = $script:FwPolicy + $script:FwProfiles[$p]; if (-not (Test-Path $k)) { $null = New-Item $k -Force }; Set-ItemProperty $k EnableFirewall $v -Type DWord }
+    foreach ($p in $Profile) { Set-FakeRegDword ($script:FwPolicy + $script:FwProfiles[$p]) EnableFirewall $v }
 }
 
 function Set-FakeRegDword([string]$Key, [string]$Name, [int]$Value) {
@@ -277,19 +274,19 @@ function Set-FakeRegDword([string]$Key, [string]$Name, [int]$Value) {
 function Set-SmbServerConfiguration {
     [CmdletBinding(SupportsShouldProcess)] param([bool]$EnableSMB1Protocol, [switch]$Force)
     if (-not (Test-FakeAdmin)) { throw 'Access is denied.' }
-    if ($PSBoundParameters.ContainsKey('EnableSMB1Protocol')) { Set-FakeRegDword 'HKLM:\SYSTEM\CurrentControlSet\Services\LanmanServer\Parameters' SMB1 ([int]$EnableSMB1Protocol) }
+    Set-FakeRegDword 'HKLM:\SYSTEM\CurrentControlSet\Services\LanmanServer\Parameters' SMB1 ([int]$EnableSMB1Protocol)
 }
 
 function Get-WindowsOptionalFeature {
     [CmdletBinding()] param([switch]$Online, [string]$FeatureName)
     if (-not (Test-FakeAdmin)) { throw 'The requested operation requires elevation.' }
-    @(Read-FakePC 'features') | Where-Object { $_ -and (-not $FeatureName -or $_.FeatureName -eq $FeatureName) } |
+    @(Read-FakePC 'features') | Where-Object { $_ -and $_.FeatureName -eq $FeatureName } |
         ForEach-Object { [pscustomobject]@{ FeatureName = $_.FeatureName; DisplayName = $_.DisplayName; State = $_.State; RestartNeeded = $_.State -like '*Pending' } }
 }
 
 # Turning SMB1Protocol off also stops its client driver (mrxsmb10) and server side; the files go at the restart.
 function Disable-WindowsOptionalFeature {
-    [CmdletBinding()] param([switch]$Online, [Parameter(Mandatory)][string]$FeatureName, [switch]$NoRestart, [switch]$Remove)
+    [CmdletBinding()] param([switch]$Online, [Parameter(Mandatory)][string]$FeatureName, [switch]$NoRestart)
     if (-not (Test-FakeAdmin)) { throw 'The requested operation requires elevation.' }
     $all = @(Read-FakePC 'features')
     $f = $all | Where-Object FeatureName -eq $FeatureName

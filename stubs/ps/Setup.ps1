@@ -24,8 +24,6 @@ function Enable-ComputerRestore {
 
 #region firewall rules
 $script:FwRules = 'HKLM:\SYSTEM\CurrentControlSet\Services\SharedAccess\Parameters\FirewallPolicy\FirewallRules'
-# The rule groups' indirect names (EmbedCtxt) as a Korean Windows shows them.
-$script:FwGroups = @{ '@FirewallAPI.dll,-28752' = '원격 데스크톱'; '@FirewallAPI.dll,-28502' = '파일 및 프린터 공유'; '@FirewallAPI.dll,-32752' = '네트워크 검색' }
 
 function Get-FakeFirewallRules {
     $k = Get-Item $script:FwRules -EA SilentlyContinue
@@ -34,17 +32,20 @@ function Get-FakeFirewallRules {
         $f = @{}; $prof = @()
         foreach ($p in ($k.GetValue($n) -split '\|')) { if ($p -match '^(\w+)=(.*)$') { if ($Matches[1] -eq 'Profile') { $prof += $Matches[2] } else { $f[$Matches[1]] = $Matches[2] } } }
         [pscustomobject]@{
-            Name = $n; DisplayName = $f.Name; Group = $f.EmbedCtxt; DisplayGroup = $(if ($script:FwGroups[$f.EmbedCtxt]) { $script:FwGroups[$f.EmbedCtxt] } else { $f.EmbedCtxt })
+            Name = $n; Group = $f.EmbedCtxt
             Enabled = $(if ($f.Active -eq 'TRUE') { 'True' } else { 'False' }); Direction = $(if ($f.Dir -eq 'Out') { 'Outbound' } else { 'Inbound' })
             Profile = $(if ($prof.Count -in 0, 3) { 'Any' } else { $prof -join ', ' }); Action = $f.Action
         }
     }
 }
 
-# The rules matching every filter given (wildcards allowed); an error when a filter matches none.
-function Select-FakeFirewallRule($Bound) {
-    $rules = @(Get-FakeFirewallRules)
-    foreach ($p in 'Name', 'DisplayName', 'Group', 'DisplayGroup', 'Direction') {
+# Get-NetFirewallRule: the rules matching every filter given (wildcards allowed); an error when one matches none.
+function Get-NetFirewallRule {
+    [CmdletBinding()]
+    param([string[]]$Group, [ValidateSet('Inbound', 'Outbound')][string]$Direction)
+    Use-FakeCallerEA $PSCmdlet $PSBoundParameters
+    $Bound = $PSBoundParameters; $rules = @(Get-FakeFirewallRules)
+    foreach ($p in 'Group', 'Direction') {
         if (-not $Bound.ContainsKey($p)) { continue }
         $rules = @($rules | Where-Object { $v = $_.$p; @($Bound[$p] | Where-Object { $v -like $_ }).Count })
         if (-not $rules) { return Write-Error "No MSFT_NetFirewallRule objects found with property '$p' equal to '$($Bound[$p])'." -Category ObjectNotFound }
@@ -52,26 +53,14 @@ function Select-FakeFirewallRule($Bound) {
     $rules
 }
 
-function Get-NetFirewallRule {
-    [CmdletBinding()]
-    param([Alias('ID')][string[]]$Name, [string[]]$DisplayName, [string[]]$Group, [string[]]$DisplayGroup, [ValidateSet('Inbound', 'Outbound')][string]$Direction)
-    Use-FakeCallerEA $PSCmdlet $PSBoundParameters
-    Select-FakeFirewallRule $PSBoundParameters
-}
-
-# Enable-NetFirewallRule: the piped rules or those the filters select get Active=TRUE.
-function Set-FakeFirewallRuleActive($Bound) {
-    if (-not (Test-FakeAdmin)) { return Write-Error 'Access is denied.' -Category PermissionDenied }
-    $rules = if ($Bound.InputObject) { @($Bound.InputObject) } else { $f = @{} + $Bound; [void]$f.Remove('PassThru'); Select-FakeFirewallRule $f }
-    foreach ($r in $rules) {
-        $v = (Get-ItemProperty $script:FwRules).($r.Name) -replace 'Active=FALSE', 'Active=TRUE'
-        Set-ItemProperty $script:FwRules $r.Name $v
-        if ($Bound.PassThru) { Select-FakeFirewallRule @{ Name = $r.Name } }
-    }
-}
+# Enable-NetFirewallRule: the piped rules get Active=TRUE.
 function Enable-NetFirewallRule {
     [CmdletBinding()]
-    param([Parameter(ValueFromPipeline)]$InputObject, [Alias('ID')][string[]]$Name, [string[]]$DisplayName, [string[]]$Group, [string[]]$DisplayGroup, [switch]$PassThru)
-    process { Use-FakeCallerEA $PSCmdlet $PSBoundParameters; Set-FakeFirewallRuleActive $PSBoundParameters }
+    param([Parameter(ValueFromPipeline)]$InputObject)
+    process {
+        Use-FakeCallerEA $PSCmdlet $PSBoundParameters
+        if (-not (Test-FakeAdmin)) { return Write-Error 'Access is denied.' -Category PermissionDenied }
+        foreach ($r in $InputObject) { Set-ItemProperty $script:FwRules $r.Name ((Get-ItemProperty $script:FwRules).($r.Name) -replace 'Active=FALSE', 'Active=TRUE') }
+    }
 }
 #endregion
