@@ -125,12 +125,7 @@ namespace NorneRia.Tests
         /// <summary>Runs an action of a screen, answering its message boxes, then waits for its job; returns their texts.</summary>
         internal static List<string> Do(ToolView v, Action act, DialogResult answer = DialogResult.Yes)
         {
-            var said = new List<string>();
-            var t = new System.Windows.Forms.Timer { Interval = 200 };
-            t.Tick += delegate { foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Modal && f.DialogResult == DialogResult.None).ToArray()) { said.Add((string)f.GetType().GetField("msgbox_text", Any)?.GetValue(f)); f.DialogResult = answer; } };
-            t.Start();
-            try { act(); CoreTests.Wait(v, 3000, 10); } finally { t.Dispose(); }
-            return said;
+            return CoreTests.Boxes(() => { act(); CoreTests.Wait(v, 3000, 10); }, answer);
         }
 
         static Form Open(out BrowserView v)

@@ -66,7 +66,7 @@ namespace NorneRia.Tests
             {
                 foreach (Form d in Application.OpenForms.Cast<Form>().Where(d => d.Modal && d.DialogResult == DialogResult.None).ToArray())
                 {
-                    said.Add((string)d.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(d));
+                    said.Add((string)d.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(d));
                     d.DialogResult = answer;
                 }
             };
