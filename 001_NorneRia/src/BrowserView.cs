@@ -352,11 +352,11 @@ namespace NorneRia
             var it = new Item { Kind = "E", B = p.B, P = p, Name = name + (disabled ? "  (꺼짐)" : "") };
             it.Detail = "ID " + id + " · 버전 " + Sv(man.Get("version")) + (allUrls ? " · 모든 사이트 내용 접근" : "") + (loc == 4 ? " · " + dir : "");
             // The checks are ordered. The built-in ID list and locations 5 and 10 come first, so
-            // name words can't flag those. Locations 7, 8, 4 and 2, 3, 6 then decide before the
-            // name is looked at.
+            // name words can't flag those. Locations 7, 9 (policy), 4, 8 (unpacked folder, command
+            // line) and 2, 3, 6 then decide before the name is looked at.
             if (Array.Exists(BuiltInExt, x => x == id) || loc == 5 || loc == 10) { it.Level = 0; it.Verdict = "브라우저 기본 항목"; }
-            else if (loc == 7 || loc == 8) { it.Level = 2; it.Verdict = "의심 — 정책으로 강제 설치됨 (직접 제거 불가)"; }
-            else if (loc == 4) { it.Level = 2; it.Verdict = "의심 — 스토어가 아닌 폴더에서 설치됨"; }
+            else if (loc == 7 || loc == 9) { it.Level = 2; it.Verdict = "의심 — 정책으로 강제 설치됨 (직접 제거 불가)"; }
+            else if (loc == 4 || loc == 8) { it.Level = 2; it.Verdict = "의심 — 스토어가 아닌 폴더에서 설치됨"; }
             else if (loc == 3 || loc == 6 || loc == 2) { it.Level = 1; it.Verdict = "확인 필요 — 다른 프로그램이 설치함"; }
             else if (Array.Exists(BadExtWords, w => name.IndexOf(w, StringComparison.OrdinalIgnoreCase) >= 0)) { it.Level = 2; it.Verdict = "의심 — 광고·검색 변경에 흔한 이름"; }
             else if (st == null) { it.Level = 0; it.Verdict = "설치 파일만 남음 (목록에 없음)"; }
@@ -725,10 +725,11 @@ namespace NorneRia
         }
 
         /// <summary>
-        /// This builds a PowerShell single-quoted literal, where a quote is written twice. For
-        /// example, a'b becomes 'a''b'. Null becomes ''.
+        /// This builds a PowerShell single-quoted literal, where a quote is written twice. PowerShell
+        /// also takes the curly single quotes as quotes, so each kind is doubled: a'b becomes 'a''b',
+        /// a’b becomes 'a’’b'. Null becomes ''.
         /// </summary>
-        static string Lit(string s) { return "'" + (s ?? "").Replace("'", "''") + "'"; }
+        static string Lit(string s) { return "'" + Regex.Replace(s ?? "", "['\u2018\u2019\u201A\u201B]", "$0$0") + "'"; }
 
         void RemovePolicies()
         {

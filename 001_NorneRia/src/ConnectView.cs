@@ -102,8 +102,8 @@ namespace NorneRia
             btnMap.Click += delegate { Map(); };
             btnOpenOnly.Click += delegate { OpenOnly(); };
             btnGuestFix.Click += delegate { GuestFix(); };
-            btnDriveOpen.Click += delegate { if (driveList.SelectedItems.Count > 0) Sys.OpenShell("explorer.exe", ((string)driveList.SelectedItems[0].Tag) + "\\"); };
-            driveList.DoubleClick += delegate { if (driveList.SelectedItems.Count > 0) Sys.OpenShell("explorer.exe", ((string)driveList.SelectedItems[0].Tag) + "\\"); };
+            btnDriveOpen.Click += delegate { if (driveList.SelectedItems.Count > 0 && driveList.SelectedItems[0].Tag != null) Sys.OpenShell("explorer.exe", ((string)driveList.SelectedItems[0].Tag) + "\\"); };
+            driveList.DoubleClick += delegate { if (driveList.SelectedItems.Count > 0 && driveList.SelectedItems[0].Tag != null) Sys.OpenShell("explorer.exe", ((string)driveList.SelectedItems[0].Tag) + "\\"); };
             btnDisconnect.Click += delegate { Disconnect(); };
             // A freed or taken letter changes both the drive list and the letter choices, so both
             // are refreshed.
@@ -223,7 +223,8 @@ namespace NorneRia
         {
             if (IsDisposed) return;
             // Background threads call Log, so the call is passed to the UI thread when needed.
-            if (InvokeRequired) { BeginInvoke(new Action<string>(Log), msg); return; }
+            // BeginInvoke throws once the view's handle is gone (closed); the line is dropped.
+            if (InvokeRequired) { try { BeginInvoke(new Action<string>(Log), msg); } catch (InvalidOperationException) { } return; }
             // A TextBox breaks lines only on CRLF, so bare LF in command output is converted to
             // CRLF.
             log.AppendText("[" + DateTime.Now.ToString("HH:mm:ss") + "] " + msg.Replace("\r\n", "\n").Replace("\n", "\r\n") + "\r\n");
@@ -245,14 +246,14 @@ namespace NorneRia
                 try { work(); }
                 catch (Exception ex) { Log("✗ 오류: " + ex.Message); }
                 // The cleanup and the after callback run on the UI thread, after the work has
-                // finished.
-                BeginInvoke(new Action(delegate
+                // finished. BeginInvoke throws once the view is closed, and then nothing is left.
+                try { BeginInvoke(new Action(delegate
                 {
                     busy = false;
                     foreach (Control c in actions) c.Enabled = true;
                     Cursor = Cursors.Default;
                     if (after != null) after();
-                }));
+                })); } catch (InvalidOperationException) { }
             });
             th.IsBackground = true;
             th.Start();
@@ -600,10 +601,11 @@ namespace NorneRia
                 }
                 if (shortcut)
                 {
-                    // Single quotes are doubled because the values go inside PowerShell
-                    // single-quoted strings.
-                    var s = Sys.PowerShell("$d=[Environment]::GetFolderPath('Desktop');$s=(New-Object -ComObject WScript.Shell).CreateShortcut((Join-Path $d '" + (share + " (" + host + ").lnk").Replace("'", "''") + "'));$s.TargetPath='" + unc.Replace("'", "''") + "';$s.Save();'ok'", 90000);
-                    Log(s.Output.Contains("ok") ? "  바탕화면에 바로가기를 만들었습니다." : "  바로가기 만들기 실패: " + s.Output);
+                    // Single quotes, and the curly ones PowerShell also takes as quotes, are doubled
+                    // because the values go inside PowerShell single-quoted strings.
+                    Func<string, string> q = t => System.Text.RegularExpressions.Regex.Replace(t, "['\u2018\u2019\u201A\u201B]", "$0$0");
+                    var s = Sys.PowerShell("$d=[Environment]::GetFolderPath('Desktop');$s=(New-Object -ComObject WScript.Shell).CreateShortcut((Join-Path $d '" + q(share + " (" + host + ").lnk") + "'));$s.TargetPath='" + q(unc) + "';$s.Save();'ok'", 90000);
+                    Log(Sys.HasLine(s.Output, "ok") ? "  바탕화면에 바로가기를 만들었습니다." : "  바로가기 만들기 실패: " + s.Output);
                 }
                 Sys.OpenShell("explorer.exe", drive + "\\");
             }, delegate

@@ -476,10 +476,11 @@ if ($col.Count -gt 0) {
                 if (!Confirm("‘" + folder + "’ 폴더의 드라이버 " + infCount + "개(.inf)를 윈도우 드라이버 저장소에 추가하고, 맞는 장치에 설치할까요?\n\n" +
                               "· 관리자 권한 확인 창이 뜹니다.\n" +
                               "· 서명된 드라이버만 설치되며, 맞는 장치가 없으면 저장소에만 추가됩니다.", false)) return;
-                // Single quotes are doubled to fit the PowerShell single-quoted literal. For
-                // example, D:\drv becomes pnputil /add-driver 'D:\drv\*.inf' /subdirs /install.
-                // The EXIT line carries pnputil's exit code after it returns.
-                string ps = "pnputil /add-driver '" + folder.Replace("'", "''") + "\\*.inf' /subdirs /install\n'EXIT|' + $LASTEXITCODE\n'DONE'";
+                // Single quotes, and the curly ones PowerShell also takes as quotes, are doubled to
+                // fit the PowerShell single-quoted literal. For example, D:\drv becomes pnputil
+                // /add-driver 'D:\drv\*.inf' /subdirs /install. The EXIT line carries pnputil's
+                // exit code after it returns.
+                string ps = "pnputil /add-driver '" + System.Text.RegularExpressions.Regex.Replace(folder, "['\u2018\u2019\u201A\u201B]", "$0$0") + "\\*.inf' /subdirs /install\n'EXIT|' + $LASTEXITCODE\n'DONE'";
                 RunBusy("폴더 드라이버 설치 중", () =>
                 {
                     var res = Sys.PowerShellElevated(ps, 900000);

@@ -142,8 +142,9 @@ namespace NorneRia {
             }
             // This returns after at most 30 seconds with whatever has been found by then.
             done.Wait(30000);
-            // The sort is numeric, so .2 comes before .10, unlike a string sort.
-            return found.OrderBy(k => ToUint(IPAddress.Parse(k.Key))).ToList();
+            // The sort is numeric, so .2 comes before .10, unlike a string sort. The lock keeps
+            // probes still running after the wait from adding meanwhile.
+            lock (found) return found.OrderBy(k => ToUint(IPAddress.Parse(k.Key))).ToList();
         }
     }
 }

@@ -320,9 +320,9 @@ namespace NorneRia
             {
                 // The check above keeps quotes out of the name, so it cannot end the quoted
                 // literal. With -ErrorAction Stop, 'ok' is printed only when Rename-Computer
-                // succeeds.
+                // succeeds; the error text quotes the script line, so only an ok line counts.
                 var r = Sys.PowerShellElevated("Rename-Computer -NewName '" + name + "' -Force -ErrorAction Stop; 'ok'", 120000);
-                if (r.Output.Contains("ok"))
+                if (Sys.HasLine(r.Output, "ok"))
                 {
                     Log("✓ 이름을 바꿨습니다. 재부팅하면 '" + name + "' 로 적용됩니다.");
                     UI(delegate { if (Confirm("지금 재부팅할까요? (열린 작업을 먼저 저장하세요)", false)) Sys.Run("shutdown.exe", "/r /t 5", 60000); });

@@ -57,7 +57,7 @@ Get-PhysicalDisk -EA SilentlyContinue | Sort-Object DeviceId | ForEach-Object {
   $x = ''
   if (-not $rc) { $x = '  (온도·수명은 관리자 모드에서 표시)' }
   if ($rc) { if ($rc.Temperature) { $x += '  온도 ' + $rc.Temperature + '°C' }; if ($rc.Wear -ne $null) { $x += '  수명 소모 ' + $rc.Wear + '%' }; if ($rc.PowerOnHours) { $x += '  사용 ' + $rc.PowerOnHours + '시간' } }
-  $h = switch ([string]$_.HealthStatus) { 'Healthy' {'정상'} 'Warning' {'주의'} 'Unhealthy' {'위험'} default {[string]$_.HealthStatus} }
+  $h = switch ([string]$_.HealthStatus) { 'Healthy' {'정상'} 'Warning' {'주의'} 'Unhealthy' {'위험'} default {$_} }
   $t = switch ([string]$_.MediaType) { 'SSD' {'SSD'} 'HDD' {'HDD'} default {''} }
   K ('디스크 ' + $_.DeviceId) ('{0}  {1:N0} GB  {2} {3}  상태: {4}{5}' -f $_.FriendlyName, ($_.Size/1GB), $t, $_.BusType, $h, $x) }
 Get-CimInstance Win32_LogicalDisk -Filter 'DriveType=3' | ForEach-Object { if ($_.Size -gt 0) { K ('드라이브 ' + $_.DeviceID) ('{0:N0} GB 중 {1:N0} GB 남음 ({2:N0}% 여유)' -f ($_.Size/1GB), ($_.FreeSpace/1GB), (100*$_.FreeSpace/$_.Size)) } }

@@ -120,7 +120,7 @@ Get-Printer -EA SilentlyContinue | ForEach-Object { 'P|' + $_.Name + '|' + $_.Ty
                     "Set-Printer -Name " + Q(p.Name) + " -Shared $true -ShareName " + Q(share) + " -ErrorAction Stop\n" +
                     "Get-NetFirewallRule -Group '@FirewallAPI.dll,-28502' -EA SilentlyContinue | Where-Object { [string]$_.Profile -match 'Private|Any' } | Enable-NetFirewallRule -EA SilentlyContinue\n" +
                     "'ok'", 120000);
-                if (r.Output.Contains("ok")) Log("✓ 공유 완료. 다른 PC에서 연결할 주소:  \\\\" + Environment.MachineName + "\\" + share);
+                if (Sys.HasLine(r.Output, "ok")) Log("✓ 공유 완료. 다른 PC에서 연결할 주소:  \\\\" + Environment.MachineName + "\\" + share);
                 else Log("✗ 공유 실패: " + r.Output);
             }, RefreshList);
         }
@@ -129,7 +129,7 @@ Get-Printer -EA SilentlyContinue | ForEach-Object { 'P|' + $_.Name + '|' + $_.Ty
             var p = Selected(); if (p == null) return;
             RunBusy("공유 해제 중", delegate {
                 var r = Sys.PowerShellElevated("Set-Printer -Name " + Q(p.Name) + " -Shared $false -ErrorAction Stop; 'ok'", 120000);
-                Log(r.Output.Contains("ok") ? "✓ 공유를 해제했습니다." : "✗ 실패: " + r.Output);
+                Log(Sys.HasLine(r.Output, "ok") ? "✓ 공유를 해제했습니다." : "✗ 실패: " + r.Output);
             }, RefreshList);
         }
 
@@ -141,8 +141,8 @@ Get-Printer -EA SilentlyContinue | ForEach-Object { 'P|' + $_.Name + '|' + $_.Ty
                 // LegacyDefaultPrinterMode=1은 Windows가 기본 프린터를 자동으로 바꾸지 못하게 합니다.
                 var r = Sys.PowerShell(
                     "Set-ItemProperty 'HKCU:\\Software\\Microsoft\\Windows NT\\CurrentVersion\\Windows' -Name LegacyDefaultPrinterMode -Value 1 -EA SilentlyContinue; " +
-                    "$p = Get-CimInstance Win32_Printer | Where-Object { $_.Name -eq " + Q(p.Name) + " }; Invoke-CimMethod -InputObject $p -MethodName SetDefaultPrinter | Out-Null; 'ok'", 90000);
-                Log(r.Output.Contains("ok") ? "✓ 기본 프린터: " + p.Name + "  (윈도우가 기본 프린터를 자동으로 바꾸지 않도록 설정함)" : "✗ " + r.Output);
+                    "$p = Get-CimInstance Win32_Printer | Where-Object { $_.Name -eq " + Q(p.Name) + " }; if ((Invoke-CimMethod -InputObject $p -MethodName SetDefaultPrinter -ErrorAction Stop).ReturnValue -eq 0) { 'ok' }", 90000);
+                Log(Sys.HasLine(r.Output, "ok") ? "✓ 기본 프린터: " + p.Name + "  (윈도우가 기본 프린터를 자동으로 바꾸지 않도록 설정함)" : "✗ " + r.Output);
             }, RefreshList);
         }
 
@@ -165,7 +165,7 @@ Get-Printer -EA SilentlyContinue | ForEach-Object { 'P|' + $_.Name + '|' + $_.Ty
                 var r = conn
                     ? Sys.PowerShell("Remove-Printer -Name " + Q(p.Name) + " -ErrorAction Stop; 'ok'", 90000)
                     : Sys.PowerShellElevated("Remove-Printer -Name " + Q(p.Name) + " -ErrorAction Stop; 'ok'", 120000);
-                Log(r.Output.Contains("ok") ? "✓ 삭제했습니다." : "✗ 삭제 실패: " + r.Output);
+                Log(Sys.HasLine(r.Output, "ok") ? "✓ 삭제했습니다." : "✗ 삭제 실패: " + r.Output);
             }, RefreshList);
         }
 
@@ -185,7 +185,7 @@ Get-Printer -EA SilentlyContinue | ForEach-Object { 'P|' + $_.Name + '|' + $_.Ty
             RunBusy(addr + " 연결 중 (드라이버 설치로 1분 정도 걸릴 수 있음)", delegate {
                 // The timeout is longer than the other calls to leave room for the driver install.
                 var r = Sys.PowerShell("Add-Printer -ConnectionName " + Q(addr) + " -ErrorAction Stop; 'ok'", 180000);
-                if (r.Output.Contains("ok")) { Log("✓ 연결 완료: " + addr); return; }
+                if (Sys.HasLine(r.Output, "ok")) { Log("✓ 연결 완료: " + addr); return; }
                 Log("✗ 연결 실패: " + r.Output);
                 // The hint is picked by text in the lowercased error. RPC codes are checked first,
                 // so an error that mentions both kinds gets the repair hint.
@@ -221,7 +221,8 @@ New-Item 'HKLM:\SOFTWARE\Policies\Microsoft\Windows NT\Printers\RPC' -Force | Ou
 New-ItemProperty 'HKLM:\SOFTWARE\Policies\Microsoft\Windows NT\Printers\RPC' -Name RpcUseNamedPipeProtocol -Value 1 -PropertyType DWord -Force | Out-Null
 New-ItemProperty 'HKLM:\SOFTWARE\Policies\Microsoft\Windows NT\Printers\RPC' -Name RpcProtocols -Value 7 -PropertyType DWord -Force | Out-Null
 New-Item 'HKLM:\SOFTWARE\Policies\Microsoft\Windows NT\Printers\PointAndPrint' -Force | Out-Null
-New-ItemProperty 'HKLM:\SOFTWARE\Policies\Microsoft\Windows NT\Printers\PointAndPrint' -Name RestrictDriverInstallationToAdministrators -Value 0 -PropertyType DWord -Force | Out-Null
+# 드라이버 설치는 관리자만 (원격 코드 실행을 막는 보안 기본값 유지)
+New-ItemProperty 'HKLM:\SOFTWARE\Policies\Microsoft\Windows NT\Printers\PointAndPrint' -Name RestrictDriverInstallationToAdministrators -Value 1 -PropertyType DWord -Force | Out-Null
 Restart-Service Spooler -Force
 'ok'
 ";
@@ -230,7 +231,7 @@ Restart-Service Spooler -Force
             if (!Confirm("윈도우 보안 업데이트 이후 생기는 공유 프린터 연결 오류(0x0000011b, 0x00000709, 0x00000bcb)를 복구합니다.\n프린터를 공유하는 PC와 연결하는 PC 양쪽에서 각각 한 번씩 실행하세요.\n\n인쇄 스풀러가 재시작됩니다. 진행할까요?", false)) return;
             RunBusy("프린터 연결 오류 복구 중", delegate {
                 var r = Sys.PowerShellElevated(PsRpcFix, 120000);
-                Log(r.Output.Contains("ok") ? "✓ 복구 설정을 적용했습니다. 다시 연결해 보세요. (안 되면 양쪽 PC 재부팅)" : "✗ 실패: " + r.Output);
+                Log(Sys.HasLine(r.Output, "ok") ? "✓ 복구 설정을 적용했습니다. 다시 연결해 보세요. (안 되면 양쪽 PC 재부팅)" : "✗ 실패: " + r.Output);
             });
         }
 
@@ -238,8 +239,8 @@ Restart-Service Spooler -Force
             RunBusy("인쇄 대기열 비우는 중", delegate {
                 // The spooler is stopped first so its spool files can be deleted, then started
                 // again. Pending jobs for every printer are removed.
-                var r = Sys.PowerShellElevated("Stop-Service Spooler -Force; Remove-Item \"$env:SystemRoot\\System32\\spool\\PRINTERS\\*\" -Force -EA SilentlyContinue; Start-Service Spooler; 'ok'", 120000);
-                Log(r.Output.Contains("ok") ? "✓ 걸려 있던 인쇄 작업을 모두 지우고 스풀러를 재시작했습니다." : "✗ 실패: " + r.Output);
+                var r = Sys.PowerShellElevated("Stop-Service Spooler -Force -ErrorAction Stop; Remove-Item \"$env:SystemRoot\\System32\\spool\\PRINTERS\\*\" -Force -EA SilentlyContinue; Start-Service Spooler -ErrorAction Stop; 'ok'", 120000);
+                Log(Sys.HasLine(r.Output, "ok") ? "✓ 걸려 있던 인쇄 작업을 모두 지우고 스풀러를 재시작했습니다." : "✗ 실패: " + r.Output);
             });
         }
     }

@@ -254,7 +254,8 @@ namespace NorneRia
             // process alive.
             Shown += delegate { new Thread(delegate() {
                 RalteVel.UpdateInfo u = RalteVel.Updater.Check("utility", new Version(Program.Version), false);
-                if (u != null) BeginInvoke(new Action(delegate { if (RalteVel.Updater.Prompt(this, Program.AppName, u)) Application.Exit(); }));
+                // BeginInvoke throws once the window is closed; the update is then left for the next start.
+                if (u != null) try { BeginInvoke(new Action(delegate { if (RalteVel.Updater.Prompt(this, Program.AppName, u)) Application.Exit(); })); } catch (InvalidOperationException) { }
             }) { IsBackground = true }.Start(); };
             // StartTool is clamped into range. With 26 modules, --tool 99 opens index 25 and -1
             // opens index 0.

@@ -30,7 +30,9 @@ namespace NorneRia {
         /// <summary>
         /// 10,000 · 1,천원 · 123만 · 2.5 같은 입력을 숫자로. 해석하지 못하면 ok가 false가 됩니다.
         /// </summary>
-        public static decimal Num(string s, out bool ok) {
+        public static decimal Num(string s, out bool ok) { return Num(s, out ok, true); }
+        /// <summary>whole가 false면 소수를 그대로 둡니다 (2.5% 같은 할인율).</summary>
+        public static decimal Num(string s, out bool ok, bool whole) {
             // Empty input gives 0 with ok true. More than 20 characters, or anything other than a
             // plain signed decimal, gives 0 with ok false.
             ok = true;
@@ -45,8 +47,9 @@ namespace NorneRia {
             decimal v;
             if (s.Length > 20 || !decimal.TryParse(s, System.Globalization.NumberStyles.AllowLeadingSign | System.Globalization.NumberStyles.AllowDecimalPoint,
                 System.Globalization.CultureInfo.InvariantCulture, out v)) { ok = false; return 0; }
-            // Rounds to whole units with halves away from zero, so "2.5" gives 3.
-            v = Math.Round(v * unit, MidpointRounding.AwayFromZero);
+            // Rounds to whole units with halves away from zero, so "2.5" gives 3, unless whole is
+            // false.
+            v = whole ? Math.Round(v * unit, MidpointRounding.AwayFromZero) : v * unit;
             return Math.Max(-Limit, Math.Min(Limit, v));
         }
         public static decimal Num(string s) { bool ok; return Num(s, out ok); }
@@ -64,10 +67,11 @@ namespace NorneRia {
         public decimal DiscountAmount {
             get {
                 string t = (Discount ?? "").Trim();
-                decimal amt;
-                // A percentage uses its absolute value, capped at 100, and is rounded. For
-                // example, 5% of 1,234,567 is 61,728.
-                if (t.EndsWith("%")) amt = Math.Round(Subtotal * Math.Min(100, Math.Abs(Num(t.TrimEnd('%', ' ')))) / 100, MidpointRounding.AwayFromZero);
+                decimal amt; bool ok;
+                // A percentage uses its absolute value with its fraction, capped at 100, and the
+                // amount is rounded. For example, 5% of 1,234,567 is 61,728 and 2.5% of 100,000 is
+                // 2,500.
+                if (t.EndsWith("%")) amt = Math.Round(Subtotal * Math.Min(100, Math.Abs(Num(t.TrimEnd('%', ' '), out ok, false))) / 100, MidpointRounding.AwayFromZero);
                 else amt = Math.Abs(Num(t));
                 // The discount never exceeds the subtotal and is 0 when the subtotal is not
                 // positive.

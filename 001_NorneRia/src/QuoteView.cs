@@ -241,7 +241,9 @@ namespace NorneRia
             };
         }
 
-        void EditTextChanged(object sender, EventArgs e) { if (!loading) { dirty = true; Recalc(); } }
+        // The grid refills the shared TextBox with the cell's own text when an edit starts; only
+        // other text is an edit.
+        void EditTextChanged(object sender, EventArgs e) { if (!loading && ((Control)sender).Text != Convert.ToString(dgv.CurrentCell == null ? null : dgv.CurrentCell.Value)) { dirty = true; Recalc(); } }
 
         // 수량·단가 칸의 글자 (입력 중인 글자까지 반영 — 행 이동·저장할 때 방금 누른 칸이 빠지지 않게)
         string CellText(DataGridViewRow r, int col)

@@ -664,8 +664,8 @@ namespace NorneRia
             }
             catch (Exception ex)
             {
-                // A write failure turns logging off. CsvClose then posts the button reset.
-                csvOn = false;
+                // A write failure turns logging off: CsvClose clears csvOn and posts the button
+                // reset, also when the file never opened.
                 Log("✗ CSV 기록 실패: " + ex.Message);
                 CsvClose();
             }

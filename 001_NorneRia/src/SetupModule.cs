@@ -146,14 +146,15 @@ namespace NorneRia
                 if (user.Count > 0)
                 {
                     // Each setting gets its own try/catch line, so one failing setting still lets
-                    // the others run and each prints its own ✓ or ✗ line. Single quotes in the
-                    // name are doubled so the name stays inside its PowerShell string.
-                    var script = string.Join("\n", user.Select(o => "try { " + o.Script + "; '✓ " + o.Name.Replace("'", "''") + "' } catch { '✗ " + o.Name.Replace("'", "''") + ": ' + $_ }").ToArray());
+                    // the others run and each prints its own ✓ or ✗ line. Errors stop, and a
+                    // program's nonzero exit code throws, so either reaches the catch. Single quotes
+                    // in the name are doubled so the name stays inside its PowerShell string.
+                    var script = "$ErrorActionPreference = 'Stop'\n" + string.Join("\n", user.Select(o => "try { $global:LASTEXITCODE = 0; " + o.Script + "; if ($LASTEXITCODE) { throw '종료 코드 ' + $LASTEXITCODE }; '✓ " + o.Name.Replace("'", "''") + "' } catch { '✗ " + o.Name.Replace("'", "''") + ": ' + $_ }").ToArray());
                     Log(Sys.PowerShell(script, 90000).Output);
                 }
                 if (adm.Count > 0)
                 {
-                    var script = string.Join("\n", adm.Select(o => "try { " + o.Script + "; '✓ " + o.Name.Replace("'", "''") + "' } catch { '✗ " + o.Name.Replace("'", "''") + ": ' + $_ }").ToArray());
+                    var script = "$ErrorActionPreference = 'Stop'\n" + string.Join("\n", adm.Select(o => "try { $global:LASTEXITCODE = 0; " + o.Script + "; if ($LASTEXITCODE) { throw '종료 코드 ' + $LASTEXITCODE }; '✓ " + o.Name.Replace("'", "''") + "' } catch { '✗ " + o.Name.Replace("'", "''") + ": ' + $_ }").ToArray());
                     // The elevated run gets 5 minutes against 90 seconds for the normal run.
                     Log(Sys.PowerShellElevated(script, 300000).Output);
                 }

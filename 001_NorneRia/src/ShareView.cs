@@ -338,9 +338,11 @@ namespace NorneRia
 
         void Log(string msg)
         {
+            if (IsDisposed) return;
             if (InvokeRequired)
             {
-                BeginInvoke(new Action<string>(Log), msg);
+                // BeginInvoke throws once the panel's handle is gone (closed); the line is dropped.
+                try { BeginInvoke(new Action<string>(Log), msg); } catch (InvalidOperationException) { }
                 return;
             }
             // CRLF is first collapsed to LF and then every LF is expanded. This turns mixed line
@@ -368,14 +370,15 @@ namespace NorneRia
                 try { work(); }
                 catch (Exception ex) { Log("✗ 오류: " + ex.Message); }
                 // BeginInvoke marshals the re-enable back to the UI thread, because controls must
-                // not be touched from the worker.
-                BeginInvoke(new Action(delegate()
+                // not be touched from the worker. It throws once the panel is closed, and then
+                // there is nothing left to re-enable.
+                try { BeginInvoke(new Action(delegate()
                 {
                     busy = false;
                     foreach (var c in actionControls) c.Enabled = true;
                     Cursor = Cursors.Default;
                     if (after != null) after();
-                }));
+                })); } catch (InvalidOperationException) { }
             });
             th.IsBackground = true;
             th.Start();
@@ -457,6 +460,8 @@ namespace NorneRia
                     // typed.
                     nameEdited = false;
                     txtPath.Text = d.SelectedPath;
+                    // The same folder again fires no TextChanged, so the name is set here too.
+                    suppress = true; txtName.Text = SuggestName(txtPath.Text); suppress = false;
                 }
             }
         }
@@ -684,6 +689,7 @@ function Save($l){ Set-Content -Path $tmp -Value $l -Encoding Unicode; secedit /
         /// then deleted.
         /// </summary>
         const string PsPwOff = @"
+$ErrorActionPreference = 'Stop'
 $g = Get-LocalUser | Where-Object { $_.SID.Value -like '*-501' } | Select-Object -First 1
 $sid = '*' + $g.SID.Value
 $tmp = Join-Path $env:TEMP 'nuri_secpol.inf'; $db = Join-Path $env:TEMP 'nuri_secpol.sdb'
@@ -705,6 +711,7 @@ Save $new
         /// after the [Privilege Rights] header.
         /// </summary>
         const string PsPwOn = @"
+$ErrorActionPreference = 'Stop'
 $g = Get-LocalUser | Where-Object { $_.SID.Value -like '*-501' } | Select-Object -First 1
 $sid = '*' + $g.SID.Value
 $tmp = Join-Path $env:TEMP 'nuri_secpol.inf'; $db = Join-Path $env:TEMP 'nuri_secpol.sdb'
@@ -811,11 +818,12 @@ Save $new
             }
             RunBusy(on ? "암호 보호 공유를 켜는 중" : "암호 보호 공유를 끄는 중", delegate()
             {
-                // PowerShell is given up to 90 seconds. The success message is logged whatever
-                // r.Ok says, and the status row is refreshed afterwards to show the real state.
+                // PowerShell is given up to 90 seconds. The script stops at its first error, which
+                // makes r.Ok false, and the status row is refreshed afterwards to show the real state.
                 var r = Sys.PowerShell(on ? PsPwOn : PsPwOff, 90000);
                 if (r.Output.Length > 0) Log(r.Output);
-                Log(on
+                Log(!r.Ok ? "✗ 암호 보호 공유를 " + (on ? "켜지" : "끄지") + " 못했습니다. 위 오류를 확인하세요."
+                    : on
                     ? "✓ 암호 보호 공유를 켰습니다. 다른 PC에서 접속할 때 이 PC의 사용자 이름/암호를 입력합니다."
                     : "✓ 암호 보호 공유를 껐습니다. 다른 PC에서 로그인 없이 접속할 수 있습니다.");
             }, delegate { RefreshStatus(); });

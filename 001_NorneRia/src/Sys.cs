@@ -128,6 +128,12 @@ namespace NorneRia
             } catch { return false; }
         }
 
+        /// <summary>출력에 word 한 줄이 그대로 있는지. 오류 메시지가 옮겨 적은 스크립트 줄('ok' 포함)은 세지 않는다.</summary>
+        public static bool HasLine(string output, string word)
+        {
+            return System.Text.RegularExpressions.Regex.IsMatch(output ?? string.Empty, "(?m)^" + System.Text.RegularExpressions.Regex.Escape(word) + "\r?$");
+        }
+
         /// <summary>작업 기록 파일(날짜별)에 덧붙인다. 기록 실패는 무시한다.</summary>
         public static void WriteLogFile(string line)
         {

@@ -237,11 +237,14 @@ namespace NorneRia.Tests
         [Fact]
         public void SelectedPoliciesLeaveTheRegistryAfterARegBackup()
         {
+            // A policy another program named with a curly quote, which PowerShell also reads as a quote.
+            string chrome = Path.Combine(Pc, "registry/LocalMachine/software/policies/google/chrome/values.xml");
+            File.WriteAllText(chrome, File.ReadAllText(chrome).Replace("</values>", "<value name=\"Bob’s HomepageLocation\"\ntype=\"string\">https://example.com</value>\n</values>"));
             BrowserView v;
             using (Open(out v))
             {
                 var list = Get<ListView>(v, "list");
-                foreach (ListViewItem li in list.Items) li.Selected = li.Text == @"extensioninstallforcelist\1" || li.Text == "DefaultSearchProviderSearchURL";
+                foreach (ListViewItem li in list.Items) li.Selected = li.Text == @"extensioninstallforcelist\1" || li.Text == "DefaultSearchProviderSearchURL" || li.Text == "Bob’s HomepageLocation";
                 Do(v, delegate { Call(v, "RemovePolicies"); });
                 var left = Get<IList>(v, "items").Cast<object>().Where(i => (string)i.GetType().GetField("Kind").GetValue(i) == "P")
                     .Select(i => (string)i.GetType().GetField("Name").GetValue(i)).OrderBy(n => n).ToArray();

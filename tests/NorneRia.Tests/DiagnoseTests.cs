@@ -124,6 +124,13 @@ namespace NorneRia.Tests
 
                 Job(v, "CopyResult");
                 Assert.Contains("1. [최우선] SSD로 교체 (가장 체감 큼) (89,000원)", Clipboard.GetText());
+
+                // A Celeron, whose Windows 11 support is unknown, with the TPM off: not told its CPU is supported.
+                Put("cim/Win32_Processor.json", "[{\"Name\": \"Intel(R) Celeron(R) CPU N4020 @ 1.10GHz\", \"NumberOfCores\": 2, \"NumberOfLogicalProcessors\": 2}]");
+                Put("cim/Win32_Tpm.json", "[]");
+                Job(v, "Diagnose");
+                Assert.Contains("CPU 지원 여부는 매장에서 확인해야 하고, 다음 항목 때문에 지금은 설치가 안 됩니다: TPM이 꺼져 있거나 없음.",
+                    Rows(F<ListView>(v, "recList"), 2).Single(r => r.Contains("설치가 안 됩니다")));
             }
         }
 
@@ -231,13 +238,15 @@ namespace NorneRia.Tests
                 Assert.Contains("Scan complete.", Log(v));
                 Assert.Equal("알 수 없는 장치", list.Items[0].Text);
 
-                // 폴더에서 드라이버 설치: the folder dialog goes to the downloaded ATK package.
+                // 폴더에서 드라이버 설치: the folder dialog goes to the downloaded ATK package, in a folder
+                // named with a curly quote (which PowerShell also reads as a quote).
+                Directory.Move(Path.Combine(Pc, "home/Downloads/ATK_Package"), Path.Combine(Pc, "home/Downloads/ATK’s Package"));
                 Job(v, "InstallFromFolder", d =>
                 {
                     TreeView tv = All(d).OfType<TreeView>().FirstOrDefault();
                     if (tv == null) { d.DialogResult = DialogResult.Yes; return; }
                     TreeNodeCollection nodes = tv.Nodes;
-                    foreach (string n in new[] { "Desktop", "Personal", "Downloads", "ATK_Package" })
+                    foreach (string n in new[] { "Desktop", "Personal", "Downloads", "ATK’s Package" })
                     {
                         TreeNode node = nodes.Cast<TreeNode>().Single(x => x.Text == n);
                         node.Expand();

@@ -37,6 +37,12 @@ namespace NorneRia.Tests
         }
         static string Read(string file) { return File.ReadAllText(Path.Combine(Pc, file)); }
         static string Log() { return Environment.GetEnvironmentVariable("SHELL_LOG"); }
+        /// <summary>Runs act with the fake PC refusing admin rights to the scripts it starts (stubs/ps Test-FakeAdmin).</summary>
+        static void NotAdmin(Action act)
+        {
+            Environment.SetEnvironmentVariable("FAKEPC_ADMIN", "0");
+            try { act(); } finally { Environment.SetEnvironmentVariable("FAKEPC_ADMIN", null); }
+        }
         static string[] Opened() { return File.Exists(Log()) ? File.ReadAllLines(Log()) : new string[0]; }
         static T F<T>(object o, string name)
         {
@@ -133,6 +139,13 @@ namespace NorneRia.Tests
                 Assert.Contains("✓ '사무자료' 공유를 해제했습니다.", Text(v));
                 Assert.Equal(new[] { "거래처" }, Col(list, 0));
             }
+            // A job still running when its screen closes ends quietly: an error on its thread would end
+            // the whole program (and this test run).
+            var w = new ShareView();
+            Form f = Host(w);
+            Call(w, "RunBusy", "작업", (Action)delegate { Thread.Sleep(300); }, null);
+            f.Dispose();
+            for (int i = 0; i < 100; i++) { Application.DoEvents(); Thread.Sleep(20); }
         }
 
         static string Status(ShareView v, string label) { return F<Label>(v, label).Text; }
@@ -154,6 +167,9 @@ namespace NorneRia.Tests
                 Assert.Equal(new[] { "개인 네트워크 ✓", "켜짐 ✓", "켜짐 ✓" }, new[] { "lblProfile", "lblDiscovery", "lblFileShare" }.Select(l => Status(v, l)));
                 Assert.Matches("\"Name\": \"FDResPub\"[^}]*\"Status\": \"Running\"", Read("services.json"));
 
+                NotAdmin(() => Job(v, "btnPwOff"));
+                Assert.Contains("✗ 암호 보호 공유를 끄지 못했습니다.", Text(v));
+                Assert.DoesNotContain("✓ 암호 보호 공유를 껐습니다.", Text(v));
                 Job(v, "btnPwOff");
                 Until(() => Status(v, "lblPassword").StartsWith("꺼짐"));
                 Assert.Matches("\"SeDenyNetworkLogonRight\": \\[\\]", Read("secpol.json"));
@@ -297,6 +313,8 @@ namespace NorneRia.Tests
                 Assert.Contains("→ [연결 오류 복구]를 이 PC와 프린터가 연결된 PC 양쪽에서 실행한 뒤 다시 시도하세요.", Text(v));
                 Job(v, "FixRpc");
                 Assert.Contains("✓ 복구 설정을 적용했습니다.", Text(v));
+                // Drivers still install for administrators only.
+                Assert.Contains("type=\"int\">1<", Read("registry/LocalMachine/software/policies/microsoft/windows nt/printers/pointandprint/values.xml"));
                 Job(v, "ConnectRemote");
                 Assert.Contains(@"✓ 연결 완료: \\OFFICE-PC\HP-LaserJet", Text(v));
                 Assert.Contains(@"\\OFFICE-PC\HP-LaserJet", Col(F<ListView>(v, "printers"), 0));
@@ -346,6 +364,9 @@ namespace NorneRia.Tests
                 Assert.Contains("✓ IP 주소를 새로 받았습니다.", Text(v));
                 Assert.Contains("✓ 네트워크를 초기화했습니다. PC를 재부팅하세요.", Text(v));
 
+                NotAdmin(() => Job(v, "RenamePc", "SHOP-PC-02", DialogResult.Yes, DialogResult.No));
+                Assert.Contains("✗ 이름 변경 실패", Text(v));
+                Assert.DoesNotContain("✓ 이름을 바꿨습니다.", Text(v));
                 Job(v, "RenamePc", "SHOP-PC-02", DialogResult.Yes, DialogResult.Yes);
                 Until(() => Read("restart.json").Contains("restart"));
                 Assert.Contains("✓ 이름을 바꿨습니다. 재부팅하면 'SHOP-PC-02' 로 적용됩니다.", Text(v));

@@ -69,6 +69,7 @@ namespace NorneRia.Tests
         [InlineData("", false, 100000, 0, 100000, 10000, 110000)]          // VAT added
         [InlineData("", true, 110000, 0, 100000, 10000, 110000)]           // VAT included
         [InlineData("5%", false, 1234567, 61728, 1172839, 117284, 1290123)]
+        [InlineData("2.5%", false, 100000, 2500, 97500, 9750, 107250)]     // % keeps its fraction
         [InlineData("50,000", true, 200000, 50000, 136364, 13636, 150000)]
         [InlineData("120%", false, 30000, 30000, 0, 0, 0)]                 // % capped at 100
         [InlineData("5만", false, 30000, 30000, 0, 0, 0)]                   // won capped at subtotal

@@ -77,7 +77,7 @@ namespace RalteVel
                 Font f;
                 // OS에 로컬 등록된 글꼴은 이름으로 부릅니다 (Mono는 PrivateFontCollection을 무시)
                 if (Type.GetType("Mono.Runtime") != null)
-                    f = new Font(bold ? "PretendardSB" : "Pretendard", size, rest);
+                    f = new Font(bold ? "Pretendard SemiBold" : "Pretendard", size, rest);
                 else if (bold && semibold != null) f = new Font(semibold, size, rest);
                 else f = new Font(regular, size, bold ? style : rest);
                 // 글꼴을 못 만들면 여기서 바로 알 수 있게 미리 확인합니다

@@ -40,8 +40,9 @@ namespace PelneLin
         {
             try
             {
-                using (var st = Assembly.GetExecutingAssembly().GetManifestResourceStream("PelneLin.logo.png"))
-                    return st != null ? new Bitmap(st) : null;
+                // GDI+ reads the bitmap from its stream while the bitmap lives, so the stream stays open.
+                var st = Assembly.GetExecutingAssembly().GetManifestResourceStream("PelneLin.logo.png");
+                return st != null ? new Bitmap(st) : null;
             }
             catch { return null; }
         }
@@ -308,12 +309,14 @@ namespace PelneLin
             {
                 var u = Updater.Check("support", Info.Version, false);
                 if (u == null) return;
-                BeginInvoke((Action)delegate
+                // BeginInvoke throws once the window is closed; the update is then left for the
+                // next start.
+                try { BeginInvoke((Action)delegate
                 {
                     // The form closes only after the update script has started, because the script
                     // can replace the exe only once this process exits.
                     if (Updater.Prompt(this, Info.Name, u)) Close();
-                });
+                }); } catch (InvalidOperationException) { }
             }) { IsBackground = true }.Start();
         }
     }

@@ -74,7 +74,7 @@ namespace RalteVel
             {
                 Font f;
                 if (Type.GetType("Mono.Runtime") != null)
-                    f = new Font(bold ? "PretendardSB" : "Pretendard", size, s); // Mono/Linux
+                    f = new Font(bold ? "Pretendard SemiBold" : "Pretendard", size, s); // Mono/Linux
                 else if (bold && semibold != null)
                     f = new Font(semibold, size, s);
                 else
