@@ -373,7 +373,8 @@ function Get-FakeRegArgs($Bound) {
 }
 
 # Each item cmdlet becomes a proxy with the cmdlet's own parameters: registry paths go to the
-# handler above, every other path to the real cmdlet.
+# handler above, every other path to the real cmdlet. Like a real cmdlet it follows the caller's
+# $ErrorActionPreference (a module function otherwise sees only the module's own).
 foreach ($cmd in $script:RegHandlers.Keys) {
     $meta = [System.Management.Automation.CommandMetadata]::new((Get-Command "Microsoft.PowerShell.Management\$cmd" -CommandType Cmdlet))
     $dyn = [System.Management.Automation.ProxyCommand]::GetDynamicParam($meta) -replace '(?s)catch \{\s*throw\s*\}', 'catch { }'
@@ -385,7 +386,10 @@ foreach ($cmd in $script:RegHandlers.Keys) {
 dynamicparam {
 $dyn
 }
-begin { `$fixed = @{} + `$PSBoundParameters; `$sp = `$null }
+begin {
+    if (-not `$PSBoundParameters.ContainsKey('ErrorAction')) { `$ErrorActionPreference = `$PSCmdlet.SessionState.PSVariable.GetValue('ErrorActionPreference') }
+    `$fixed = @{} + `$PSBoundParameters; `$sp = `$null
+}
 process {
     `$reg = Get-FakeRegArgs `$PSBoundParameters
     if (`$reg) { & `$script:RegHandlers['$cmd'] `$reg.Paths `$reg.Literal `$PSBoundParameters; return }
