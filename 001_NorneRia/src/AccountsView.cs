@@ -265,13 +265,7 @@ namespace NorneRia
         private static string Lit(string s)
         {
             // Example: O'Brien becomes 'O''Brien'. null becomes ''.
-            var sb = new StringBuilder("'");
-            foreach (char c in s ?? string.Empty)
-            {
-                if (c == '\'' || c == '\u2018' || c == '\u2019' || c == '\u201a' || c == '\u201b') sb.Append(c);
-                sb.Append(c);
-            }
-            return sb.Append('\'').ToString();
+            return Sys.PsLiteral(s);
         }
 
         // 오류는 ERR| 줄로 받고, 끝까지 실행되면 DONE을 찍는다

@@ -729,7 +729,7 @@ namespace NorneRia
         /// also takes the curly single quotes as quotes, so each kind is doubled: a'b becomes 'a''b',
         /// a’b becomes 'a’’b'. Null becomes ''.
         /// </summary>
-        static string Lit(string s) { return "'" + Regex.Replace(s ?? "", "['\u2018\u2019\u201A\u201B]", "$0$0") + "'"; }
+        static string Lit(string s) { return Sys.PsLiteral(s); }
 
         void RemovePolicies()
         {

@@ -603,8 +603,7 @@ namespace NorneRia
                 {
                     // Single quotes, and the curly ones PowerShell also takes as quotes, are doubled
                     // because the values go inside PowerShell single-quoted strings.
-                    Func<string, string> q = t => System.Text.RegularExpressions.Regex.Replace(t, "['\u2018\u2019\u201A\u201B]", "$0$0");
-                    var s = Sys.PowerShell("$d=[Environment]::GetFolderPath('Desktop');$s=(New-Object -ComObject WScript.Shell).CreateShortcut((Join-Path $d '" + q(share + " (" + host + ").lnk") + "'));$s.TargetPath='" + q(unc) + "';$s.Save();'ok'", 90000);
+                    var s = Sys.PowerShell("$d=[Environment]::GetFolderPath('Desktop');$s=(New-Object -ComObject WScript.Shell).CreateShortcut((Join-Path $d " + Sys.PsLiteral(share + " (" + host + ").lnk") + "));$s.TargetPath=" + Sys.PsLiteral(unc) + ";$s.Save();'ok'", 90000);
                     Log(Sys.HasLine(s.Output, "ok") ? "  바탕화면에 바로가기를 만들었습니다." : "  바로가기 만들기 실패: " + s.Output);
                 }
                 Sys.OpenShell("explorer.exe", drive + "\\");

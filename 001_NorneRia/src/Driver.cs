@@ -480,7 +480,7 @@ if ($col.Count -gt 0) {
                 // fit the PowerShell single-quoted literal. For example, D:\drv becomes pnputil
                 // /add-driver 'D:\drv\*.inf' /subdirs /install. The EXIT line carries pnputil's
                 // exit code after it returns.
-                string ps = "pnputil /add-driver '" + System.Text.RegularExpressions.Regex.Replace(folder, "['\u2018\u2019\u201A\u201B]", "$0$0") + "\\*.inf' /subdirs /install\n'EXIT|' + $LASTEXITCODE\n'DONE'";
+                string ps = "pnputil /add-driver " + Sys.PsLiteral(folder + "\\*.inf") + " /subdirs /install\n'EXIT|' + $LASTEXITCODE\n'DONE'";
                 RunBusy("폴더 드라이버 설치 중", () =>
                 {
                     var res = Sys.PowerShellElevated(ps, 900000);

@@ -66,7 +66,7 @@ Get-Printer -EA SilentlyContinue | ForEach-Object { 'P|' + $_.Name + '|' + $_.Ty
         /// single quotes as quote marks, so every kind is doubled: O'Neil becomes 'O''Neil'. Null
         /// gives ''.
         /// </summary>
-        static string Q(string s) { return "'" + System.Text.RegularExpressions.Regex.Replace(s ?? "", "['\u2018\u2019\u201A\u201B]", "$0$0") + "'"; }
+        static string Q(string s) { return Sys.PsLiteral(s); }
 
         class P { public string Name, Type, ShareName, Port; public bool Shared, Default; }
 

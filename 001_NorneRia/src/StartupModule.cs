@@ -114,8 +114,7 @@ foreach ($f in @(@('USER', 'HKCU', ($env:APPDATA + '\Microsoft\Windows\Start Men
             return r;
         }
 
-        // PowerShell also takes the curly single quotes as quotes, so every kind is doubled.
-        static string Q(string s) { return "'" + System.Text.RegularExpressions.Regex.Replace(s ?? "", "['\u2018\u2019\u201A\u201B]", "$0$0") + "'"; }
+        static string Q(string s) { return Sys.PsLiteral(s); }
 
         /// <summary>
         /// Writes the entry's StartupApproved value, elevated for all-users entries. Output has

@@ -128,6 +128,15 @@ namespace NorneRia
             } catch { return false; }
         }
 
+        /// <summary>
+        /// PowerShell 작은따옴표 리터럴. PowerShell은 ‘ ’ ‚ ‛ 도 작은따옴표로 보므로 모두 두 번 쓴다:
+        /// a'b → 'a''b', a’b → 'a’’b'. null → ''.
+        /// </summary>
+        public static string PsLiteral(string s)
+        {
+            return "'" + System.Text.RegularExpressions.Regex.Replace(s ?? string.Empty, "['\u2018\u2019\u201A\u201B]", "$0$0") + "'";
+        }
+
         /// <summary>출력에 word 한 줄이 그대로 있는지. 오류 메시지가 옮겨 적은 스크립트 줄('ok' 포함)은 세지 않는다.</summary>
         public static bool HasLine(string output, string word)
         {
