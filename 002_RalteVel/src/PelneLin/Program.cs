@@ -7,7 +7,6 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Linq;
 using System.Reflection;
-using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
@@ -33,7 +32,7 @@ namespace PelneLin
 
         public static Font F(float s, FontStyle st = FontStyle.Regular)
         {
-            return RalteVel.Fonts.Get(s, st);
+            return Fonts.Get(s, st);
         }
 
         public static Image Logo()
@@ -63,9 +62,9 @@ namespace PelneLin
             try { SetProcessDPIAware(); } catch { }
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            RalteVel.Crash.Install(Info.Name, Info.Version.ToString());
+            Crash.Install(Info.Name, Info.Version.ToString());
             var f = new MainForm();
-            RalteVel.Crash.Watch(f);
+            Crash.Watch(f);
             Application.Run(f);
         }
 
@@ -83,16 +82,16 @@ namespace PelneLin
             // is touched.
             try { Registry.CurrentUser.DeleteSubKeyTree(
                 @"Software\Microsoft\Windows\CurrentVersion\Uninstall\PelneLin", false); } catch { }
-            string dt = Path.GetDirectoryName(Application.ExecutablePath);
+            string folder = Path.GetDirectoryName(Application.ExecutablePath);
             // The folder is deleted only when its name ends with PelneLin, so running the exe from
             // somewhere like Downloads never removes that folder.
-            if (dt != null && dt.EndsWith("PelneLin", StringComparison.OrdinalIgnoreCase))
+            if (folder != null && folder.EndsWith("PelneLin", StringComparison.OrdinalIgnoreCase))
             {
                 string cmd = Path.Combine(Path.GetTempPath(), "pelnelin_remove.cmd");
                 // A running exe cannot remove its own folder, so a temp script waits about two
                 // seconds (three pings, one second apart), deletes the folder, then deletes itself
                 // through %~f0.
-                File.WriteAllText(cmd, "@echo off\r\nping -n 3 127.0.0.1 >nul\r\nrmdir /s /q \"" + dt + "\"\r\ndel \"%~f0\"\r\n", Encoding.Default);
+                File.WriteAllText(cmd, "@echo off\r\nping -n 3 127.0.0.1 >nul\r\nrmdir /s /q \"" + folder + "\"\r\ndel \"%~f0\"\r\n", Encoding.Default);
                 // The script runs without a window and is not waited on.
                 Process.Start(new ProcessStartInfo("cmd.exe", "/c \"" + cmd + "\"") { CreateNoWindow = true, UseShellExecute = false });
             }
