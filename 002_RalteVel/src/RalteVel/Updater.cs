@@ -57,18 +57,18 @@ namespace RalteVel
                 Match m = Regex.Match(json, "\"" + app + "\"\\s*:\\s*\\{(?<b>[^}]*)\\}");
                 if (!m.Success) return null;
                 string body = m.Groups["b"].Value;
-                Func<string, string> F = delegate(string k)
+                Func<string, string> field = delegate(string k)
                 {
                     Match mm = Regex.Match(body, "\"" + k + "\"\\s*:\\s*\"(?<v>[^\"]*)\"");
                     return mm.Success ? mm.Groups["v"].Value : "";
                 };
-                Version nv;
+                Version latest;
                 // Only a parsable, strictly newer version goes on.
-                if (!Version.TryParse(F("version"), out nv) || nv <= current) return null;
-                string url = F("url");
+                if (!Version.TryParse(field("version"), out latest) || latest <= current) return null;
+                string url = field("url");
                 // A download URL outside the shop site gives null.
                 if (!url.StartsWith("https://support-shop.example/", StringComparison.OrdinalIgnoreCase)) return null;
-                return new UpdateInfo { Version = nv, Url = url, Sha256 = F("sha256").ToLowerInvariant() };
+                return new UpdateInfo { Version = latest, Url = url, Sha256 = field("sha256").ToLowerInvariant() };
             }
             catch { return null; }
         }
