@@ -7,7 +7,7 @@ set -u
 S=$(cd "$(dirname "$0")" && pwd); ROOT=$(dirname "$S")
 case "${1:-}" in
   NorneRia) exe=$ROOT/001_NorneRia/src/bin/Debug/net48/NorneRia.exe ;;
-  PelneLin) exe=$ROOT/002_RalteVel/src/PelneLin/bin/Debug/net48/PelneLin.exe ;;
+  PelneLin) exe=$ROOT/RalteVel/src/PelneLin/bin/Debug/net48/PelneLin.exe ;;
   test) exe=${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe ;;
   *) echo "usage: $0 NorneRia|PelneLin|test [args]" >&2; exit 2 ;;
 esac
