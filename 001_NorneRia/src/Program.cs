@@ -5,7 +5,6 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Linq;
 using System.Runtime.InteropServices;
-using System.Security.Principal;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -19,7 +18,7 @@ namespace NorneRia
         public const string AppName = "새솔PC 유틸리티";
         public const string Version = "2.3.1";
 
-        [System.Runtime.InteropServices.DllImport("user32.dll")]
+        [DllImport("user32.dll")]
         static extern bool SetProcessDPIAware();
 
         public static readonly List<KeyValuePair<string, IToolModule[]>> Groups = new List<KeyValuePair<string, IToolModule[]>> {
@@ -103,19 +102,19 @@ namespace NorneRia
         public MainForm()
         {
             content = new Panel { Dock = DockStyle.Fill, BackColor = Brand.BgAlt, Padding = new Padding(20, 16, 20, 12) };
-            nav = new FlowLayoutPanel { Dock = DockStyle.Left, Width = 196, FlowDirection = FlowDirection.TopDown, WrapContents = false, BackColor = System.Drawing.Color.White, Padding = new Padding(10, 14, 10, 10) };
+            nav = new FlowLayoutPanel { Dock = DockStyle.Left, Width = 196, FlowDirection = FlowDirection.TopDown, WrapContents = false, BackColor = Color.White, Padding = new Padding(10, 14, 10, 10) };
             titleLabel = new Label { AutoSize = true, Font = Brand.F(17, FontStyle.Bold) }; titleLabel.ForeColor = Brand.Text;
             descLabel = new Label { AutoSize = true, Font = Brand.F(9.5f), ForeColor = Brand.Muted, Margin = new Padding(0, 2, 0, 0) };
             viewHost = new Panel { Dock = DockStyle.Fill };
             this.Text = Program.AppName + " " + Program.Version;
             this.Font = Brand.F(9.5f);
-            this.BackColor = System.Drawing.Color.White;
+            this.BackColor = Color.White;
             StartPosition = FormStartPosition.CenterScreen;
             ClientSize = new Size(1100, 800);
             MinimumSize = new Size(960, 700);
             try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
 
-            Panel header = new Panel { Dock = DockStyle.Top, Height = 64, BackColor = System.Drawing.Color.White };
+            Panel header = new Panel { Dock = DockStyle.Top, Height = 64, BackColor = Color.White };
             header.Paint += delegate(object s, PaintEventArgs e) {
                 Brand.DrawLogo(e.Graphics, new Rectangle(18, 10, 44, 44));
                 // The width is kept at least 1 because a gradient brush over an empty rectangle
@@ -126,9 +125,9 @@ namespace NorneRia
                 using (Font t = Brand.F(15, FontStyle.Bold)) using (SolidBrush b = new SolidBrush(Brand.Text)) e.Graphics.DrawString(Program.AppName, t, b, 70, 10);
                 using (Font t = Brand.F(8.5f)) using (SolidBrush b = new SolidBrush(Brand.Muted)) e.Graphics.DrawString("송도 컴퓨터 수리·조립·네트워크  |  010-0000-0000  |  saesol-pc.example", t, b, 70, 38);
             };
-            Label adminTag = new Label { AutoSize = true, Text = Sys.IsAdmin() ? "● 관리자 권한으로 실행 중" : "● 일반 모드", ForeColor = Sys.IsAdmin() ? Brand.AccentDark : Brand.Muted, BackColor = System.Drawing.Color.White, Font = Brand.F(8.5f), Anchor = AnchorStyles.Top | AnchorStyles.Right };
+            Label adminTag = new Label { AutoSize = true, Text = Sys.IsAdmin() ? "● 관리자 권한으로 실행 중" : "● 일반 모드", ForeColor = Sys.IsAdmin() ? Brand.AccentDark : Brand.Muted, BackColor = Color.White, Font = Brand.F(8.5f), Anchor = AnchorStyles.Top | AnchorStyles.Right };
             header.Controls.Add(adminTag);
-            LinkLabel rs = new LinkLabel { Text = "원격 지원 받기", AutoSize = true, Font = Brand.F(8.5f), LinkColor = Brand.AccentDark, BackColor = System.Drawing.Color.White, Anchor = AnchorStyles.Top | AnchorStyles.Right };
+            LinkLabel rs = new LinkLabel { Text = "원격 지원 받기", AutoSize = true, Font = Brand.F(8.5f), LinkColor = Brand.AccentDark, BackColor = Color.White, Anchor = AnchorStyles.Top | AnchorStyles.Right };
             rs.LinkClicked += delegate { AboutModule.OpenQuickAssist(); };
             header.Controls.Add(rs);
             header.Resize += delegate { rs.Location = new Point(header.Width - rs.Width - 18, 42); };
@@ -146,7 +145,7 @@ namespace NorneRia
             foreach (IToolModule m in Program.Modules) navWidth = Math.Max(navWidth, TextRenderer.MeasureText(m.Title, measureFont).Width + (Theme.IconFont != null ? 38 : 12) + 18);
             // Capped at 280 so a long title cannot make the menu grow without limit.
             navWidth = Math.Min(navWidth, 280);
-            navHost = new SlimScrollPanel(nav) { Dock = DockStyle.Left, Width = navWidth + 14 + 14, BackColor = System.Drawing.Color.White };
+            navHost = new SlimScrollPanel(nav) { Dock = DockStyle.Left, Width = navWidth + 14 + 14, BackColor = Color.White };
 
             TextBox search = new TextBox { Width = navWidth - 18, Font = Brand.F(10f), Margin = new Padding(0, 0, 0, 6), BorderStyle = BorderStyle.FixedSingle };
             search.HandleCreated += delegate {
@@ -238,7 +237,7 @@ namespace NorneRia
             // it on top and lets viewHost fill the rest.
             content.Controls.Add(titleBlock);
 
-            Label footer = new Label { Dock = DockStyle.Bottom, Height = 26, TextAlign = ContentAlignment.MiddleLeft, Padding = new Padding(12, 0, 0, 0), BackColor = System.Drawing.Color.White, ForeColor = Brand.Muted, Font = Brand.F(8.5f), Text = "도움이 필요하시면 새솔PC 010-0000-0000  ·  서울 예시구 예시로 1, 101호" };
+            Label footer = new Label { Dock = DockStyle.Bottom, Height = 26, TextAlign = ContentAlignment.MiddleLeft, Padding = new Padding(12, 0, 0, 0), BackColor = Color.White, ForeColor = Brand.Muted, Font = Brand.F(8.5f), Text = "도움이 필요하시면 새솔PC 010-0000-0000  ·  서울 예시구 예시로 1, 101호" };
 
             Controls.Add(content);
             Controls.Add(divider);
@@ -271,7 +270,7 @@ namespace NorneRia
             descLabel.Text = m.Description;
             foreach (Button b in navButtons) {
                 bool sel = b.Tag == m;
-                b.BackColor = sel ? Brand.AccentLight : System.Drawing.Color.White;
+                b.BackColor = sel ? Brand.AccentLight : Color.White;
                 b.ForeColor = sel ? Brand.AccentDark : Brand.Text;
                 b.Font = Brand.F(10, sel ? FontStyle.Bold : FontStyle.Regular);
                 b.Invalidate();
@@ -296,13 +295,12 @@ namespace NorneRia
                 Theme.Apply(view);
                 viewHost.Controls.Add(view);
             }
-            // The cast to object makes this a reference comparison.
-            Button sb = navButtons.FirstOrDefault(x => x.Tag == (object)m);
+            Button sb = navButtons.FirstOrDefault(x => x.Tag == m);
             if (sb != null) try { navHost.EnsureVisible(sb); } catch {}
         }
         public static string CurrentTitle = string.Empty;
 
-        [System.Runtime.InteropServices.DllImport("user32.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
+        [DllImport("user32.dll", CharSet = CharSet.Unicode)]
         static extern IntPtr SendMessage(IntPtr h, int msg, IntPtr w, string l);
     }
 }

@@ -4,7 +4,6 @@ using System.IO;
 using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
-using NorneRia;
 
 namespace RalteVel
 {
@@ -13,7 +12,7 @@ namespace RalteVel
     /// </summary>
     public class UpdateInfo
     {
-        public System.Version Version;
+        public Version Version;
         public string Url;
         public string Sha256;
     }
@@ -90,10 +89,10 @@ namespace RalteVel
                 string target = System.Windows.Forms.Application.ExecutablePath;
                 // An 8-hex-character random suffix keeps leftover downloads from colliding.
                 string tmp = Path.Combine(Path.GetTempPath(), "drasario_update_" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".exe");
-                System.Net.ServicePointManager.SecurityProtocol |= System.Net.SecurityProtocolType.Tls12;
-                using (var wc = new System.Net.WebClient())
+                ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
+                using (var wc = new WebClient())
                 {
-                    wc.Headers[System.Net.HttpRequestHeader.UserAgent] = "DrasarioUpdater";
+                    wc.Headers[HttpRequestHeader.UserAgent] = "DrasarioUpdater";
                     wc.DownloadFile(info.Url, tmp);
                 }
                 // 파일이 깨지지 않았는지 확인 — 전송 중 잘못 바뀌어도 그대로 실행하지 않습니다
@@ -124,7 +123,7 @@ namespace RalteVel
                     "del \"%~f0\"\r\n", Encoding.Default);
                 // Started hidden and not waited on. The caller must then exit for the move to
                 // succeed.
-                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("cmd.exe", "/c \"" + bat + "\"") { CreateNoWindow = true, UseShellExecute = false });
+                Process.Start(new ProcessStartInfo("cmd.exe", "/c \"" + bat + "\"") { CreateNoWindow = true, UseShellExecute = false });
                 return true;
             }
             catch (Exception ex) { error = ex.Message; return false; }
