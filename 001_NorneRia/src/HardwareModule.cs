@@ -1,10 +1,9 @@
 using System.Windows.Forms;
-using NorneRia;
 
 namespace NorneRia
 {
     /// <summary>
-    /// ⑨ 하드웨어 상세 정보 — CPU-Z / GPU-Z 류. 이 PC의 CPU·메인보드·메모리·그래픽·저장장치의
+    /// 하드웨어 상세 정보 — CPU-Z / GPU-Z 류. 이 PC의 CPU·메인보드·메모리·그래픽·저장장치의
     /// 상세 사양과 실시간 상태를 읽기 전용으로 보여 준다(PC를 바꾸지 않음).
     /// </summary>
     public class HardwareModule : IToolModule

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using LibreHardwareMonitor.Hardware;
@@ -121,7 +120,7 @@ namespace NorneRia
     }
 
     /// <summary>각 부품과 하위 부품을 갱신하는 방문자.</summary>
-    internal class LhmUpdateVisitor : LibreHardwareMonitor.Hardware.IVisitor
+    internal class LhmUpdateVisitor : IVisitor
     {
         public void VisitComputer(IComputer computer)
         {

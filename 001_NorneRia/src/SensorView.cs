@@ -512,9 +512,9 @@ namespace NorneRia
                     float[] mm;
                     minmax.TryGetValue(r.Id, out mm);
                     SetCell(it.SubItems[1], Fmt(r, r.Value), TempColor(r, r.Value));
-                    SetCell(it.SubItems[2], Fmt(r, mm == null ? (float?)null : mm[0]), Brand.Muted);
+                    SetCell(it.SubItems[2], Fmt(r, mm == null ? null : mm[0]), Brand.Muted);
                     // Only the maximum gets temperature coloring. The minimum is always muted.
-                    SetCell(it.SubItems[3], Fmt(r, mm == null ? (float?)null : mm[1]), mm == null ? Brand.Muted : TempColor(r, mm[1]));
+                    SetCell(it.SubItems[3], Fmt(r, mm == null ? null : mm[1]), mm == null ? Brand.Muted : TempColor(r, mm[1]));
                 }
             }
             finally { list.EndUpdate(); }
@@ -583,7 +583,7 @@ namespace NorneRia
                 }
                 float[] mm;
                 minmax.TryGetValue(r.Id, out mm);
-                sb.AppendLine(r.Name + "\t" + Fmt(r, r.Value) + "\t" + Fmt(r, mm == null ? (float?)null : mm[0]) + "\t" + Fmt(r, mm == null ? (float?)null : mm[1]));
+                sb.AppendLine(r.Name + "\t" + Fmt(r, r.Value) + "\t" + Fmt(r, mm == null ? null : mm[0]) + "\t" + Fmt(r, mm == null ? null : mm[1]));
             }
             try
             {
