@@ -508,14 +508,14 @@ namespace NorneRia
             // Current clock in MHz is the base clock times the performance percent. For example,
             // 3600 × 112 / 100 = 4032. Without a performance value the base clock is shown;
             // without a base clock it is NaN, which leaves a gap in the chart.
-            float ghz = s.BaseMhz > 0 ? (s.Perf > 0 ? s.BaseMhz * s.Perf / 100f : s.BaseMhz) : float.NaN;
+            float mhz = s.BaseMhz > 0 ? (s.Perf > 0 ? s.BaseMhz * s.Perf / 100f : s.BaseMhz) : float.NaN;
             string coreSub = s.Cores.Length > 0 ? "논리 코어 " + s.Cores.Length + "개" : "논리 코어 " + Environment.ProcessorCount + "개";
 
             tCpu.Set(has ? s.Cpu.ToString("0") : "정보 없음", has ? "%" : "", coreSub, has ? s.Cpu / 100f : -1f, has ? Dk.Load(s.Cpu) : Dk.Muted);
             // Amber marks a clock under 70% of base while CPU load is above 80%.
-            if (float.IsNaN(ghz))
+            if (float.IsNaN(mhz))
                 tClock.Set("정보 없음", "", "", -1f, Dk.Muted);
-            else tClock.Set(ghz.ToString("0"), "MHz",
+            else tClock.Set(mhz.ToString("0"), "MHz",
                 s.Perf > 0 ? "기본 " + s.BaseMhz.ToString("0") + " MHz의 " + s.Perf.ToString("0") + "%" : "기본 클럭 (실시간 값 없음)",
                 -1f, s.Perf > 0 && s.Perf < 70 && s.Cpu > 80 ? Dk.Amber : Dk.Cyan);
             if (s.MemPct >= 0)
@@ -523,7 +523,7 @@ namespace NorneRia
             else tMem.Set("정보 없음", "", "", -1f, Dk.Muted);
 
             cCpu.Push(has ? s.Cpu : float.NaN);
-            cClock.Push(ghz);
+            cClock.Push(mhz);
             cMem.Push(s.MemPct >= 0 ? s.MemPct : float.NaN);
             cores.Set(s.Cores);
 
@@ -579,7 +579,7 @@ namespace NorneRia
 
             // Clock samples are collected only during a test and only when known; FinishStress
             // compares them.
-            if (stRunning && !float.IsNaN(ghz)) stClock.Add(ghz);
+            if (stRunning && !float.IsNaN(mhz)) stClock.Add(mhz);
         }
 
         private void Tick()
@@ -712,9 +712,9 @@ namespace NorneRia
                     seeds[i] = (uint)(i * 7919 + 1);
                     uint c0;
                     refs[i] = StressKernels.Cpu(seeds[i], out c0);
-                    // Only seed 0's carry is compared with a fixed expected value. This checks the
+                    // Only seed 0's hash is compared with a fixed expected value. This checks the
                     // kernel itself before any worker starts.
-                    if (i == 0 && c0 != 115580934u) { Interlocked.Increment(ref cpuErr); ErrLog("계산 오류: 정수 연산 기준값 불일치 (시작 전 자가 점검)"); }
+                    if (i == 0 && c0 != StressKernels.IntRef) { Interlocked.Increment(ref cpuErr); ErrLog("계산 오류: 정수 연산 기준값 불일치 (시작 전 자가 점검)"); }
                 }
                 // Second pass: the same seed must give the same result twice on this thread, or it
                 // counts as a calculation error.
@@ -795,9 +795,9 @@ namespace NorneRia
                 int offset = id * 5;
                 while (!stStop)
                 {
-                    uint carry;
+                    uint hash;
                     int k = (offset++) % seeds.Length;
-                    if (StressKernels.Cpu(seeds[k], out carry) != refs[k])
+                    if (StressKernels.Cpu(seeds[k], out hash) != refs[k])
                     {
                         Interlocked.Increment(ref cpuErr);
                         ErrLog("계산 오류: 스레드 " + id + ", 시작 후 " + Mmss((DateTime.Now - stStart).TotalSeconds) + " (씨앗 " + seeds[k] + ")");
@@ -816,7 +816,7 @@ namespace NorneRia
             {
                 int want = (int)Math.Max(1L, bytes / (32L << 20));
 
-                // 1단계: 확보할 수 있을 때까지 조각을 쌓는다 (메모리가 부족하면 그 수에서 멈춘다)
+                // 확보할 수 있을 때까지 조각을 쌓는다 (메모리가 부족하면 그 수에서 멈춘다)
                 try
                 {
                     // stStop is polled so an early stop does not wait for the whole allocation.
@@ -837,7 +837,7 @@ namespace NorneRia
                     return;
                 }
                 // Counts the bytes actually held, 32 MiB per chunk, not the requested size.
-                Interlocked.Add(ref memBytes, (long)chunks.Count * (1L << 22) * 8);
+                Interlocked.Add(ref memBytes, chunks.Count * (1L << 22) * 8);
 
                 // The seed differs per thread and per run. Each chunk offsets it by its index, and
                 // Fill and Verify must get the same seed and pattern for a chunk or every word

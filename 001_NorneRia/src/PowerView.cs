@@ -232,12 +232,12 @@ namespace NorneRia {
         } );
         return;
       }
-      int err2 = 0;
+      int fails = 0;
       while( !t.Stop ) {
         var sw = Stopwatch.StartNew();
         try {
           var rows = PowerLhm.ReadVoltages();
-          err2 = 0;
+          fails = 0;
           // At most one OnSample is queued on the UI thread at a time. If the UI falls behind,
           // readings are skipped rather than piling up in the message queue.
           if( !uiPending ) {
@@ -245,9 +245,9 @@ namespace NorneRia {
             Post( delegate { uiPending = false; if( token == t ) OnSample( rows ); } );
           }
         } catch( Exception ex ) {
-          // Only consecutive failures count, because a successful read resets err2. After five in
+          // Only consecutive failures count, because a successful read resets fails. After five in
           // a row the loop gives up.
-          if( ++err2 >= 5 ) {
+          if( ++fails >= 5 ) {
             var msg = "전압 읽기가 계속 실패해 멈췄습니다: " + ex.Message;
             Post( delegate {
               if( token != t ) return;
@@ -763,7 +763,7 @@ namespace NorneRia {
 
       int watched = 0;
       foreach( var r in rails.Where( IsAtx ) ) {
-        string txt = ""; int lv = Judge( r, out txt );
+        string txt; int lv = Judge( r, out txt );
         if( lv < 0 ) { why.Add( r.Name + ": 센서 보정값 불명 (" + V( r.Cur ) + ") — 이 값으로는 판정하지 않습니다." ); continue; }
         watched++;
         if( lv > 0 ) why.Add( r.Name + " 전압이 기준에서 " + Dev( r, r.Cur ).ToString( "+0.0;-0.0" ) + "% 벗어났습니다 (" + V( r.Cur ) + ")" + ( lv == 2 ? " — 허용 범위 ±5% 초과" : " — 허용 범위 안이지만 경계에 가깝습니다" ) );

@@ -75,7 +75,7 @@ namespace NorneRia
                 int k = (int)(seed & 63);
                 ulong flip = mode == 2 ? ~0ul : 0ul;
                 for (int i = 0; i < a.Length; i++)
-                    if (unchecked((long)a[i]) != (unchecked((long)((1ul << ((i + k) & 63)) ^ flip))))
+                    if (a[i] != ((1ul << ((i + k) & 63)) ^ flip))
                     { if (bad++ == 0) firstBad = i; }
             }
             return bad;
