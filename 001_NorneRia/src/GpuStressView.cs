@@ -206,17 +206,17 @@ namespace NorneRia
             // Any reason other than done, heat or error is reported as a user stop.
             Row("종료 이유", r.Reason == "done" ? "설정한 시간을 모두 채웠습니다."
                 : r.Reason == "heat" ? "온도가 90°C 이상이라 자동으로 멈췄습니다."
-                : r.Reason == "error" ? r.Message : "사용자가 멈췄습니다.", r.Reason == "heat" ? Brand.Warn : (r.Reason == "error" ? Brand.Error : (Color?)Brand.Text));
+                : r.Reason == "error" ? r.Message : "사용자가 멈췄습니다.", r.Reason == "heat" ? Brand.Warn : (r.Reason == "error" ? Brand.Error : Brand.Text));
             Row("테스트 시간", Mmss(r.Seconds));
             Row("평균 FPS", r.AvgFps.ToString("0.0"));
             // A MinFps of 0 means no value was recorded, and it is shown as "-".
             Row("최저 FPS", r.MinFps > 0 ? r.MinFps.ToString("0.0") : "-");
             Row("오류(아티팩트) 수", !r.CheckOn ? "검사 안 함" + (r.CheckNote != string.Empty ? " — " + r.CheckNote : string.Empty)
-                : r.Errors + "회  (검사 " + r.Checks + "번)", r.Errors > 0 ? Brand.Error : (Color?)Brand.Text);
+                : r.Errors + "회  (검사 " + r.Checks + "번)", r.Errors > 0 ? Brand.Error : Brand.Text);
             if (r.GlErrors > 0) Row("드라이버 오류", r.GlErrors + "회", Brand.Error);
             // A negative MaxTemp means the temperature was not read. From 80 °C up the row is
             // coloured as a warning, and from 87 °C up as an error.
-            Row("최고 온도", r.MaxTemp >= 0 ? r.MaxTemp + "°C" : "측정 불가 (NVIDIA 그래픽카드만 표시됩니다)", r.MaxTemp >= 87 ? Brand.Error : r.MaxTemp >= 80 ? Brand.Warn : (Color?)Brand.Text);
+            Row("최고 온도", r.MaxTemp >= 0 ? r.MaxTemp + "°C" : "측정 불가 (NVIDIA 그래픽카드만 표시됩니다)", r.MaxTemp >= 87 ? Brand.Error : r.MaxTemp >= 80 ? Brand.Warn : Brand.Text);
             Row("그래픽카드", r.Renderer + "  (OpenGL " + r.GlVersion + ")");
             Row("렌더링 해상도", r.W + " x " + r.H);
             // Only one advice row is added. Heat takes precedence over artifacts, and the

@@ -1,13 +1,4 @@
-using System.Diagnostics.Eventing.Reader;
-using System.IO.Compression;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using System.Security.Cryptography;
-using System.Security.Principal;
-using System.Diagnostics.Tracing;
 using System.Windows.Forms;
-using System.Xml.Xsl;
-using LibreHardwareMonitor.Hardware;
 
 namespace NorneRia
 {

@@ -314,10 +314,10 @@ try { $av = Get-CimInstance -Namespace root\SecurityCenter2 AntiVirusProduct -EA
             {
                 // The file name in the temp folder is fixed, so each run overwrites the previous
                 // report.
-                string mypc = Path.Combine(Path.GetTempPath(), "battery-report.html");
-                CmdResult r = Sys.Run("powercfg.exe", "/batteryreport /output \"" + mypc + "\"", 60000);
+                string reportPath = Path.Combine(Path.GetTempPath(), "battery-report.html");
+                CmdResult r = Sys.Run("powercfg.exe", "/batteryreport /output \"" + reportPath + "\"", 60000);
                 // The report is opened only when the run succeeded and the file exists.
-                if (r.Ok && File.Exists(mypc)) { Log("✓ 윈도우 배터리 리포트를 엽니다."); Sys.OpenShell(mypc, null); }
+                if (r.Ok && File.Exists(reportPath)) { Log("✓ 윈도우 배터리 리포트를 엽니다."); Sys.OpenShell(reportPath, null); }
                 else Log("배터리가 없는 PC이거나 리포트를 만들지 못했습니다. " + r.Output);
             }, null);
         }

@@ -4,11 +4,9 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
-using Microsoft.Win32;
 
 namespace NorneRia
 {
@@ -318,12 +316,12 @@ try {
                 {
                     string d = m.Groups[1].Value;
                     // 3자리는 1세대, 5자리이거나 1로 시작하면 앞 두 자리, 그 밖에는 첫 자리가 세대다.
-                    int gen2 = d.Length == 3 ? 1
+                    int genNum = d.Length == 3 ? 1
                         : d.Length == 5 || d[0] == '1' ? int.Parse(d.Substring(0, 2))
                         : d[0] - '0';
-                    gen = "인텔 " + gen2 + "세대";
-                    w11 = gen2 >= 8 ? 1 : 0;  // 8세대부터 지원
-                    age = gen2 <= 3 ? 2 : gen2 <= 7 ? 1 : 0;
+                    gen = "인텔 " + genNum + "세대";
+                    w11 = genNum >= 8 ? 1 : 0;  // 8세대부터 지원
+                    age = genNum <= 3 ? 2 : genNum <= 7 ? 1 : 0;
                     return;
                 }
                 if (Regex.IsMatch(n, @"Core\(TM\)\s*i[357]\s+CPU"))
@@ -410,7 +408,7 @@ try {
             {
                 sp.Add(new Spec { Name = n, Value = v, Verdict = verdict, Tone = tone });
             };
-            Action<int, string, string, string> Rr = delegate(int lv, string t, string why, string benefit)
+            Action<int, string, string, string> R = delegate(int lv, string t, string why, string benefit)
             {
                 rc.Add(new Rec { Level = lv, Title = t, Reason = why, Benefit = benefit });
             };
@@ -557,7 +555,7 @@ try {
             int build = (int)L(F(OS, 2));
             bool win11 = build >= 22000;
             // Build 0 means the OS line was missing, so it is neither old nor Windows 11 here.
-            bool xp = build > 0 && build < 10240;  // Windows 8.1 이하
+            bool oldWindows = build > 0 && build < 10240;  // Windows 8.1 이하
             string osName = F(OS, 1).Replace("Microsoft ", string.Empty) + (F(OS, 3).Length > 0 ? " " + F(OS, 3) : string.Empty);
             S("윈도우", osName.Length > 0 ? osName : "알 수 없음",
                 win11 ? "지원 중" : build > 0 ? "지원 종료 (보안 업데이트 중단)" : string.Empty,
@@ -624,17 +622,17 @@ try {
 
             // ─────────── 추천 산출 ───────────
             if (sickList.Count > 0)
-                Rr(0, "자료 백업 후 디스크 교체",
+                R(0, "자료 백업 후 디스크 교체",
                     "디스크(" + string.Join(", ", sickList.ToArray()) + ")가 스스로 ‘상태 이상’을 보고하고 있습니다. 갑자기 고장 나면 자료를 잃을 수 있습니다.",
                     "중요한 자료를 먼저 안전하게 옮기고 새 SSD로 교체합니다.");
 
             if (bootKind == 2)
-                Rr(0, "SSD로 교체 (가장 체감 큼)",
+                R(0, "SSD로 교체 (가장 체감 큼)",
                     "윈도우가 하드디스크(HDD)에 설치되어 있어 부팅·프로그램 실행이 느립니다.",
                     "부팅과 프로그램 실행이 눈에 띄게 빨라집니다. (보통 몇 배) 기존 자료·프로그램은 그대로 옮겨 드립니다."
                     + (hasHdd && !laptop ? " 기존 HDD는 자료 보관용으로 계속 쓸 수 있습니다." : string.Empty));
             else if (bootKind == 0 && disks.Count > 0)
-                Rr(2, "윈도우 디스크 종류 확인",
+                R(2, "윈도우 디스크 종류 확인",
                     "윈도우가 설치된 디스크가 SSD인지 HDD인지 자동으로 확인하지 못했습니다.",
                     "HDD라면 SSD 교체가 가장 효과가 큽니다. 매장에서 확인해 드립니다.");
 
@@ -651,26 +649,26 @@ try {
                     memAdvice += " " + ramType + "는 단종 규격이라 재고·중고 부품을 사용합니다.";
 
                 if (totalGb < 8)
-                    Rr(totalGb <= 4 ? 0 : 1, "메모리 증설 (8~16GB로)",
+                    R(totalGb <= 4 ? 0 : 1, "메모리 증설 (8~16GB로)",
                         "메모리가 " + totalGb + "GB라서 인터넷 창 몇 개만 열어도 부족합니다. " + memAdvice,
                         "여러 창·프로그램을 동시에 써도 멈칫거림이 크게 줄어듭니다.");
                 else
-                    Rr(2, "메모리 16GB로 증설",
+                    R(2, "메모리 16GB로 증설",
                         "현재 " + totalGb + "GB는 사무·인터넷에는 쓸 만하지만 창을 많이 열거나 화상회의·편집 작업에는 빠듯합니다. " + memAdvice,
                         "여러 작업을 동시에 해도 여유가 생깁니다.");
             }
 
             if (pct >= 0 && pct < 15)
-                Rr(1, "저장 공간 확보 (정리 또는 큰 SSD)",
+                R(1, "저장 공간 확보 (정리 또는 큰 SSD)",
                     F(vol, 1) + " 드라이브 여유가 " + pct + "%(" + Gb(free) + ")뿐입니다. 공간이 부족하면 윈도우 업데이트가 실패하고 PC가 느려집니다.",
                     "불필요한 파일 정리로 해결되면 정리만, 부족하면 더 큰 용량의 SSD로 옮겨 드립니다.");
 
             // Set when a replacement consult is already recommended, so the CPU-age and core-count
             // advice below are not added as well.
             bool noChat = false;
-            if (xp)
+            if (oldWindows)
             {
-                Rr(1, "새 PC 상담 (구형 윈도우)",
+                R(1, "새 PC 상담 (구형 윈도우)",
                     "지원이 끝난 지 오래된 윈도우를 쓰고 있어 보안이 취약하고 최신 프로그램·인터넷뱅킹이 점점 안 됩니다.",
                     "사용 용도에 맞는 새 PC 또는 윈도우 새로 설치를 비교해서 안내해 드립니다.");
                 noChat = true;
@@ -678,51 +676,51 @@ try {
             else if (!win11 && build > 0)
             {
                 if (upTone == 1)
-                    Rr(1, "Windows 11로 업그레이드",
+                    R(1, "Windows 11로 업그레이드",
                         "Windows 10은 2025년 10월에 지원이 끝나 보안 업데이트가 더 이상 나오지 않습니다. 이 PC는 Windows 11 조건을 충족하는 것으로 보입니다.",
                         "자료·프로그램을 유지한 채 업그레이드하여 보안 업데이트를 계속 받습니다.");
                 else if (upTone == 2)
-                    Rr(1, "Windows 11 업그레이드 (설정 변경 필요)",
+                    R(1, "Windows 11 업그레이드 (설정 변경 필요)",
                         "Windows 10은 2025년 10월에 지원이 끝나 보안 업데이트가 더 이상 나오지 않습니다. " + (w11 == 1 ? "CPU는 지원되지만" : "CPU 지원 여부는 매장에서 확인해야 하고,") + " 다음 항목 때문에 지금은 설치가 안 됩니다: " + string.Join(", ", winFix.ToArray()) + ".",
                         "매장에서 BIOS 설정(TPM·보안 부팅) 변경이나 부품 보강 후 Windows 11로 올려 드립니다. 메인보드에 따라 불가능할 수도 있습니다.");
                 else if (upTone == 0)
                 {
-                    Rr(1, "새 PC 상담 (Windows 11 불가)",
+                    R(1, "새 PC 상담 (Windows 11 불가)",
                         "Windows 10은 2025년 10월에 지원이 끝나 보안 업데이트가 더 이상 나오지 않습니다. 이 PC는 Windows 11을 설치할 수 없습니다: " + string.Join(", ", winFail.ToArray()) + ".",
                         "인터넷뱅킹·결제 등 보안이 중요한 용도라면 교체를 권합니다. 부품 업그레이드와 새 PC 비용을 비교해서 안내해 드립니다.");
                     noChat = true;
                 }
                 else
-                    Rr(1, "Windows 11 가능 여부 확인",
+                    R(1, "Windows 11 가능 여부 확인",
                         "Windows 10은 2025년 10월에 지원이 끝나 보안 업데이트가 더 이상 나오지 않습니다. 이 PC가 Windows 11 조건을 충족하는지 자동으로 확정하지 못했습니다. (" + upDetail + ")",
                         "매장에서 정확히 확인한 뒤 업그레이드 또는 교체를 안내해 드립니다.");
             }
 
             if (age == 2 && !noChat)
-                Rr(1, laptop ? "노트북 교체 권장 (CPU 노후)" : "본체 교체 권장 (CPU 노후)",
+                R(1, laptop ? "노트북 교체 권장 (CPU 노후)" : "본체 교체 권장 (CPU 노후)",
                     "CPU(" + gen + ")가 매우 오래되어 SSD·메모리를 바꿔도 성능 향상에 한계가 있습니다.",
                     laptop ? "새 노트북과 비교 상담을 권합니다."
                            : "CPU·메인보드·메모리를 함께 바꾸거나 새 PC로 교체하면 전체 속도가 크게 달라집니다. 기존 SSD·케이스는 재사용할 수 있는지 확인해 드립니다.");
             else if (age < 2 && cores > 0 && cores <= 2 && !noChat)
-                Rr(2, laptop ? "성능 한계 안내 (2코어 CPU)" : "CPU 업그레이드 상담",
+                R(2, laptop ? "성능 한계 안내 (2코어 CPU)" : "CPU 업그레이드 상담",
                     "CPU가 " + cores + "코어라서 여러 프로그램을 동시에 쓰면 느려질 수 있습니다.",
                     laptop ? "노트북은 CPU 교체가 안 되므로 SSD·메모리로 보완하고, 답답하면 교체를 상담해 드립니다."
                            : "메인보드가 지원하는 상위 CPU로 교체할 수 있는지 확인해 드립니다.");
 
             if (batWear >= 40)
-                Rr(1, "노트북 배터리 교체",
+                R(1, "노트북 배터리 교체",
                     "배터리가 새 제품 대비 " + (100 - batWear) + "% 용량만 남았습니다.",
                     "충전기 없이 쓰는 시간이 새것 수준으로 돌아옵니다. (모델별 부품 수급 확인 필요)");
 
             // Only desktops whose CPU is not old, with at least one real adapter and none counted
             // as discrete.
             if (!laptop && !hasDiscrete && gpuAll.Count > 0 && age == 0)
-                Rr(2, "그래픽카드 추가 (게임·영상 편집 시)",
+                R(2, "그래픽카드 추가 (게임·영상 편집 시)",
                     "현재 내장 그래픽만 사용 중입니다. 사무·영상 시청에는 충분합니다.",
                     "게임, 영상 편집, 3D 작업을 하신다면 그래픽카드 추가로 큰 차이가 납니다. 파워 용량도 함께 확인해 드립니다.");
 
             // 추천은 중요도순으로 정렬한다
-            var uord = rc.OrderBy(r => r.Level).ToList(); rc.Clear(); rc.AddRange(uord);
+            var sorted = rc.OrderBy(r => r.Level).ToList(); rc.Clear(); rc.AddRange(sorted);
             // The stable OrderBy above keeps insertion order within a level, so rc[0] is the first
             // most-urgent item added. Fill, Print and the log all rely on this order.
             headline = rc.Count == 0
@@ -872,7 +870,7 @@ try {
                         "업그레이드진단서_" + DateTime.Now.ToString("yyMMdd-HHmmss") + (safe.Length > 0 ? "_" + safe : string.Empty) + ".html");
                     // Written as UTF-8 with a BOM, so the Korean text is decoded correctly even
                     // without reading the meta tag.
-                    File.WriteAllText(path, h.ToString(), new System.Text.UTF8Encoding(true));
+                    File.WriteAllText(path, h.ToString(), new UTF8Encoding(true));
                 }
                 catch (Exception ex) { err = ex.Message; path = null; }
             }, delegate
