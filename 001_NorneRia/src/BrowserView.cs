@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
@@ -429,12 +428,12 @@ namespace NorneRia
 
         static string FindExe(Browser b)
         {
-            string base_ = b.Proc + ".exe";
+            string exeName = b.Proc + ".exe";
             foreach (var root in new[] { Registry.CurrentUser, Registry.LocalMachine })
             {
                 try
                 {
-                    using (RegistryKey k = root.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\" + base_))
+                    using (RegistryKey k = root.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\" + exeName))
                     {
                         // GetValue(null) reads the App Paths key's default value, which may be
                         // quoted.

@@ -12,7 +12,7 @@ namespace NorneRia
     // ─ 현장에서 눈으로 확인하던 '보안 가시성' 항목
     //   (1)백신 (2)OS 지원 기간·버전 (3)로컬 계정 (4)윈도우 업데이트 여부 (5)브라우저 버전
     //   + 방화벽·UAC·BitLocker·옛날 방식 파일 공유·원격 데스크톱·자동실행·보안 부팅
-    // ─ 점검은 설정을 읽기만 합니다(changes-nothing). 되돌릴 수 있는 조치는
+    // ─ 점검은 설정을 읽기만 합니다. 되돌릴 수 있는 조치는
     //   모두 확인창과 UAC를 거치며, 고객과 합의가 필요한 항목은 안내만 합니다.
     public class SecurityView : ToolView
     {
@@ -364,15 +364,15 @@ foreach ($b in @(@('Chrome', 'chrome.exe'), @('Edge', 'msedge.exe'), @('Firefox'
                 }
                 else if (defOn)
                 {
-                    int def = N(F(mp, 3), -1);
+                    int sigAge = N(F(mp, 3), -1);
                     // Signature age: over 14 days is BAD, 6–14 is WARN, 5 or less is OK. -1 (no
                     // date) is also OK but without the age text.
-                    if (def > 14)
-                    { add(BAD, "백신 (바이러스 검사)", "Windows Defender 켜짐 · 바이러스 정의가 " + def + "일 전 것", "[백신 업데이트 + 빠른 검사]를 눌러 최신으로 올려 주세요."); }
-                    else if (def > 5)
-                    { add(WARN, "백신 (바이러스 검사)", "Windows Defender 켜짐 · 바이러스 정의가 " + def + "일 전 것", "[백신 업데이트 + 빠른 검사]를 눌러 최신으로 올려 주세요."); }
+                    if (sigAge > 14)
+                    { add(BAD, "백신 (바이러스 검사)", "Windows Defender 켜짐 · 바이러스 정의가 " + sigAge + "일 전 것", "[백신 업데이트 + 빠른 검사]를 눌러 최신으로 올려 주세요."); }
+                    else if (sigAge > 5)
+                    { add(WARN, "백신 (바이러스 검사)", "Windows Defender 켜짐 · 바이러스 정의가 " + sigAge + "일 전 것", "[백신 업데이트 + 빠른 검사]를 눌러 최신으로 올려 주세요."); }
                     else
-                    { add(OK, "백신 (바이러스 검사)", "Windows Defender 실시간 보호 켜짐" + (def >= 0 ? " · 정의 업데이트 " + (def == 0 ? "오늘" : def + "일 전") : string.Empty), string.Empty); }
+                    { add(OK, "백신 (바이러스 검사)", "Windows Defender 실시간 보호 켜짐" + (sigAge >= 0 ? " · 정의 업데이트 " + (sigAge == 0 ? "오늘" : sigAge + "일 전") : string.Empty), string.Empty); }
                     int qa = N(F(mp, 4), -1);
                     // An age above 3650 days or negative counts as "no scan record". 31–3650 gives
                     // INFO, and 30 or less adds nothing.
@@ -542,8 +542,8 @@ foreach ($b in @(@('Chrome', 'chrome.exe'), @('Edge', 'msedge.exe'), @('Firefox'
                 // U fields: 1 name, 2 enabled, 3 SID, 4 "PasswordLastSet is null" (empty in the
                 // CIM fallback), 5 PasswordRequired. ME fields: 1 DOMAIN\name, 2 SID.
                 var users = all("U");
-                var ps = one("ME");
-                string meSid = F(ps, 2);
+                var me = one("ME");
+                string meSid = F(me, 2);
                 Func<string, string[]> userBySid = sid => users.FirstOrDefault(u => F(u, 3) == sid);
                 // Guest is found by the well-known RID 501. With no user rows at all, no Guest
                 // item is added.
@@ -555,8 +555,8 @@ foreach ($b in @(@('Chrome', 'chrome.exe'), @('Edge', 'msedge.exe'), @('Firefox'
                 if (admins.Count > 0)
                 {
                     var named = new List<string>();
-                    var oddOne = new List<string>();
-                    bool extraAdminAdmins = false;
+                    var otherAdmins = new List<string>();
+                    bool defaultAdminOn = false;
                     // ADM field 1 may be DOMAIN\name. Field 2 is empty when the ADSI fallback
                     // could not read a SID. Members are matched to local users by SID when
                     // present, otherwise by short name.
@@ -572,19 +572,19 @@ foreach ($b in @(@('Chrome', 'chrome.exe'), @('Edge', 'msedge.exe'), @('Firefox'
                         bool isDefaultAdmin = sid.EndsWith("-500") || (matchedUser != null && F(matchedUser, 3).EndsWith("-500"));
                         // Without a SID the current user is recognised by the name suffix of ME,
                         // case-insensitive.
-                        bool isMySid = sid.Length > 0 ? (sid == meSid) : F(ps, 1).EndsWith("\\" + shortName, StringComparison.OrdinalIgnoreCase);
-                        named.Add(shortName + (isMySid ? "(현재 사용자)" : (isDefaultAdmin ? "(기본 관리자)" : string.Empty)));
-                        if (isDefaultAdmin) extraAdminAdmins = true;
-                        else if (!isMySid) oddOne.Add(shortName);
+                        bool isCurrentUser = sid.Length > 0 ? (sid == meSid) : F(me, 1).EndsWith("\\" + shortName, StringComparison.OrdinalIgnoreCase);
+                        named.Add(shortName + (isCurrentUser ? "(현재 사용자)" : (isDefaultAdmin ? "(기본 관리자)" : string.Empty)));
+                        if (isDefaultAdmin) defaultAdminOn = true;
+                        else if (!isCurrentUser) otherAdmins.Add(shortName);
                     }
                     string who = string.Join(", ", named.ToArray());
                     // Any admin that is neither the current user nor RID 500 gives WARN first. An
                     // enabled RID 500 alongside others also gives WARN. RID 500 alone, or only the
                     // current user, is OK.
-                    if (oddOne.Count > 0)
+                    if (otherAdmins.Count > 0)
                         add(WARN, "관리자 계정", "관리자 " + named.Count + "개: " + who,
-                            "현재 사용자 말고도 관리자 권한 계정이 있습니다(" + string.Join(", ", oddOne.ToArray()) + "). 고객이 아는 계정인지 확인하고, 모르는 계정이면 삭제·점검이 필요합니다.");
-                    else if (extraAdminAdmins && named.Count > 1)
+                            "현재 사용자 말고도 관리자 권한 계정이 있습니다(" + string.Join(", ", otherAdmins.ToArray()) + "). 고객이 아는 계정인지 확인하고, 모르는 계정이면 삭제·점검이 필요합니다.");
+                    else if (defaultAdminOn && named.Count > 1)
                         add(WARN, "관리자 계정", "관리자 " + named.Count + "개: " + who, "숨겨져 있어야 할 기본 Administrator 계정이 켜져 있습니다. 쓰지 않으면 꺼 두는 것이 안전합니다.");
                     else add(OK, "관리자 계정", "관리자: " + who, string.Empty);
                 }
@@ -606,8 +606,8 @@ foreach ($b in @(@('Chrome', 'chrome.exe'), @('Edge', 'msedge.exe'), @('Firefox'
                 {
                     // True here means AutoPlay is reported off: NoDriveTypeAutoRun ≥ 255 in either
                     // hive, or DisableAutoplay "1". Missing or non-numeric values parse to 0.
-                    bool on = N(F(a, 1), 0) >= 255 || N(F(a, 2), 0) >= 255 || F(a, 3) == "1";
-                    if (on) add(OK, "USB 자동 실행(AutoPlay)", "꺼짐", string.Empty);
+                    bool autoPlayOff = N(F(a, 1), 0) >= 255 || N(F(a, 2), 0) >= 255 || F(a, 3) == "1";
+                    if (autoPlayOff) add(OK, "USB 자동 실행(AutoPlay)", "꺼짐", string.Empty);
                     else add(INFO, "USB 자동 실행(AutoPlay)", "켜짐 (윈도우 기본값)", "모르는 USB를 자주 꽂는 PC라면 설정 → Bluetooth 및 장치 → 자동 실행에서 끄는 것을 권합니다.");
                 }
             }
@@ -634,9 +634,9 @@ foreach ($b in @(@('Chrome', 'chrome.exe'), @('Edge', 'msedge.exe'), @('Firefox'
                 var old = brs.Where(b => N(F(b, 3), 0) > 90).ToList();
                 if (brs.Count > 0)
                 {
-                    string list2 = string.Join(", ", brs.Select(b => BrowserName(F(b, 1)) + " " + F(b, 2).Split('.')[0] + (N(F(b, 3), 0) > 90 ? "(" + N(F(b, 3), 0) + "일 전 버전)" : string.Empty)).ToArray());
-                    if (old.Count > 0) add(WARN, "인터넷 브라우저", list2, "석 달 넘게 업데이트되지 않은 브라우저가 있습니다. 브라우저 메뉴 → 도움말 → 정보에서 업데이트하세요. 쓰지 않는 브라우저는 지워도 됩니다.");
-                    else add(OK, "인터넷 브라우저", list2 + " · 최근 버전", string.Empty);
+                    string versions = string.Join(", ", brs.Select(b => BrowserName(F(b, 1)) + " " + F(b, 2).Split('.')[0] + (N(F(b, 3), 0) > 90 ? "(" + N(F(b, 3), 0) + "일 전 버전)" : string.Empty)).ToArray());
+                    if (old.Count > 0) add(WARN, "인터넷 브라우저", versions, "석 달 넘게 업데이트되지 않은 브라우저가 있습니다. 브라우저 메뉴 → 도움말 → 정보에서 업데이트하세요. 쓰지 않는 브라우저는 지워도 됩니다.");
+                    else add(OK, "인터넷 브라우저", versions + " · 최근 버전", string.Empty);
                 }
             }
             return r;
