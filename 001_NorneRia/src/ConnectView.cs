@@ -46,7 +46,7 @@ namespace NorneRia
         };
 
         private bool busy;
-        private List<Control> actions;
+        private List<Control> actionControls;
 
         public ConnectView()
         {
@@ -77,7 +77,7 @@ namespace NorneRia
             Controls.Add(root);
 
             // These buttons are disabled while a job runs so that two jobs cannot overlap.
-            actions = new List<Control> { btnScan, btnShares, btnMap, btnOpenOnly, btnGuestFix, btnDisconnect, btnDriveRefresh };
+            actionControls = new List<Control> { btnScan, btnShares, btnMap, btnOpenOnly, btnGuestFix, btnDisconnect, btnDriveRefresh };
 
             // 이벤트
             btnScan.Click += delegate { Scan(); };
@@ -236,7 +236,7 @@ namespace NorneRia
             // running is silently ignored.
             if (busy) return;
             busy = true;
-            foreach (Control c in actions) c.Enabled = false;
+            foreach (Control c in actionControls) c.Enabled = false;
             Cursor = Cursors.WaitCursor;
             if (title != null) Log(title + "…");
             var th = new Thread(delegate()
@@ -250,7 +250,7 @@ namespace NorneRia
                 try { BeginInvoke(new Action(delegate
                 {
                     busy = false;
-                    foreach (Control c in actions) c.Enabled = true;
+                    foreach (Control c in actionControls) c.Enabled = true;
                     Cursor = Cursors.Default;
                     if (after != null) after();
                 })); } catch (InvalidOperationException) { }
@@ -350,7 +350,7 @@ namespace NorneRia
         private static List<System.Net.IPAddress> Neighbors(out HashSet<string> mine)
         {
             mine = new HashSet<string>();
-            var set = new List<System.Net.IPAddress>();
+            var all = new List<System.Net.IPAddress>();
             foreach (var nic in System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces())
             {
                 if (nic.OperationalStatus != System.Net.NetworkInformation.OperationalStatus.Up) continue;
@@ -374,13 +374,13 @@ namespace NorneRia
                     // Starting at net + 1 and stopping before bcast skips the network and
                     // broadcast addresses. For a /31 or /32 mask the range is empty and nothing is
                     // added for that address.
-                    for (uint v = net + 1; v < bcast; v++) set.Add(FromUint(v));
+                    for (uint v = net + 1; v < bcast; v++) all.Add(FromUint(v));
                 }
             }
             // Two adapters on the same subnet would list every address twice, so duplicates are
             // removed by their text form. This PC's own addresses stay in the list so the scan can
             // label them.
-            return set.GroupBy(a => a.ToString()).Select(g => g.First()).ToList();
+            return all.GroupBy(a => a.ToString()).Select(g => g.First()).ToList();
         }
 
         private void Scan()

@@ -65,11 +65,11 @@ namespace NorneRia {
             try {
                 foreach (NetworkInterface ni in NetworkInterface.GetAllNetworkInterfaces()) {
                     if (ni.OperationalStatus != OperationalStatus.Up || ni.NetworkInterfaceType == NetworkInterfaceType.Loopback) continue;
-                    IPInterfaceProperties ip = ni.GetIPProperties();
+                    IPInterfaceProperties props = ni.GetIPProperties();
                     // MyIPs uses the same filters as Neighbors, so both agree on which interfaces
                     // count.
-                    if (ip.GatewayAddresses.Count == 0) continue;   // 기본게이트웨이 없는 가상 어댑터 제외(Hyper-V 등)
-                    foreach (UnicastIPAddressInformation u in ip.UnicastAddresses) {
+                    if (props.GatewayAddresses.Count == 0) continue;   // 기본게이트웨이 없는 가상 어댑터 제외(Hyper-V 등)
+                    foreach (UnicastIPAddressInformation u in props.UnicastAddresses) {
                         if (u.Address.AddressFamily == AddressFamily.InterNetwork && !u.Address.ToString().StartsWith("169.254")) list.Add(u.Address.ToString());
                     }
                 }
@@ -83,9 +83,9 @@ namespace NorneRia {
             List<IPAddress> all = new List<IPAddress>();
             foreach (NetworkInterface ni in NetworkInterface.GetAllNetworkInterfaces()) {
                 if (ni.OperationalStatus != OperationalStatus.Up || ni.NetworkInterfaceType == NetworkInterfaceType.Loopback) continue;
-                IPInterfaceProperties ip = ni.GetIPProperties();
-                if (ip.GatewayAddresses.Count == 0) continue;
-                foreach (UnicastIPAddressInformation u in ip.UnicastAddresses) {
+                IPInterfaceProperties props = ni.GetIPProperties();
+                if (props.GatewayAddresses.Count == 0) continue;
+                foreach (UnicastIPAddressInformation u in props.UnicastAddresses) {
                     if (u.Address.AddressFamily != AddressFamily.InterNetwork || u.Address.ToString().StartsWith("169.254")) continue;
                     uint me = ToUint(u.Address);
                     uint mask = 0xFFFFFF00;

@@ -1,18 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics.Eventing.Reader;
-using System.Drawing;
-using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
-using System.Security.Cryptography;
-using System.Security.Principal;
-using System.Diagnostics.Tracing;
 using System.Windows.Forms;
-using System.Xml.Xsl;
-using LibreHardwareMonitor.Hardware;
 
 namespace NorneRia
 {
@@ -231,8 +223,7 @@ namespace NorneRia
                     // The connect is given at most 2 seconds. A timeout or a refused connection
                     // counts as unreachable.
                     IAsyncResult ar = c.BeginConnect(host, port, null, null);
-                    bool ok = ar.AsyncWaitHandle.WaitOne(2000) && c.Connected;
-                    return ok;
+                    return ar.AsyncWaitHandle.WaitOne(2000) && c.Connected;
                 }
             }
             catch { return false; }

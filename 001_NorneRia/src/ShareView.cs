@@ -3,16 +3,11 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Text;
-using System.Runtime.InteropServices;
 using System.Threading;
-using System.Security.Principal;
 using System.Windows.Forms;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
-using System.ComponentModel;
-using LibreHardwareMonitor.Hardware;
 namespace NorneRia
 {
     public class ShareView : UserControl
@@ -365,7 +360,7 @@ namespace NorneRia
             Cursor = Cursors.WaitCursor;
             Log(title + "…");
 
-            var th = new System.Threading.Thread(delegate()
+            var th = new Thread(delegate()
             {
                 try { work(); }
                 catch (Exception ex) { Log("✗ 오류: " + ex.Message); }
@@ -730,13 +725,12 @@ Save $new
 ";
 
         /// <summary>
-        /// The parameter log shadows the log TextBox field in this method. It only controls whether
-        /// a failed check is written to the log.
+        /// logFailure only controls whether a failed check is written to the log.
         /// </summary>
-        void RefreshStatus(bool log = true)
+        void RefreshStatus(bool logFailure = true)
         {
             /* 상태 확인은 자식 PowerShell 을 돌리므로 백그라운드에서 해서 화면이 멈추지 않게 한다. */
-            var th = new System.Threading.Thread(delegate()
+            var th = new Thread(delegate()
             {
                 var r = Sys.PowerShell(PsStatus, 90000);
                 var kv = new Dictionary<string, string>();
@@ -770,7 +764,7 @@ Save $new
                         Set(lblPassword, pwOff ? "꺼짐 (암호 없이 접속 가능)" : "켜짐 (이 PC 계정으로 로그인 필요)", pwOff ? Brand.Warn : Brand.Accent);
 
                         // An empty dictionary means the script printed nothing in key=value form.
-                        if (log && kv.Count == 0) Log("⚠ 네트워크 상태를 확인하지 못했습니다: " + r.Output);
+                        if (logFailure && kv.Count == 0) Log("⚠ 네트워크 상태를 확인하지 못했습니다: " + r.Output);
                     }));
                 }
                 catch { }
