@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Text;
 using System.Windows.Forms;
 
 namespace NorneRia
@@ -290,8 +289,8 @@ try {
                 // The marker is the password as a quoted literal, so only scripts that contain
                 // this exact password are deleted. All errors are swallowed, so cleanup never
                 // hides the real outcome.
-                string w = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "NorneRia", "scripts");
-                foreach (var p in Directory.GetFiles(w, "drasario_*.ps1"))
+                string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "NorneRia", "scripts");
+                foreach (var p in Directory.GetFiles(dir, "drasario_*.ps1"))
                 {
                     try { if (File.ReadAllText(p).Contains(marker)) File.Delete(p); } catch { }
                 }

@@ -1,4 +1,3 @@
-using System.IO.Compression;
 using System.Windows.Forms;
 
 namespace NorneRia

@@ -63,15 +63,15 @@ namespace NorneRia
             top.Controls.Add(Hint("USB 메모리나 외장 하드를 연결한 뒤 [새로 고침]을 누르세요. 윈도우가 설치된 드라이브는 포맷하면 함께 지워지므로 목록에 나오지 않습니다. 외장 하드는 '로컬 디스크'로 보일 수 있습니다.", 760));
 
             foreach (var p in Parts()) lstParts.Items.Add(p, true);
-            var pL = new Panel();
+            var partsPanel = new Panel();
             var bar = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 84, FlowDirection = FlowDirection.TopDown, WrapContents = false, Padding = new Padding(0, 8, 0, 0) };
             bar.Controls.Add(Btn("백업 시작", true, StartBackup));
             bar.Controls.Add(Hint("드라이브에 '자료백업_PC이름_날짜' 폴더를 만들어 체크한 항목을 모읍니다. 와이파이 암호와 드라이버는 관리자 권한 확인 창이 뜹니다. 와이파이 암호는 글자 그대로 저장되니 백업한 드라이브는 고객에게 꼭 돌려주세요.", 760));
             // The list is added before the bottom bar so the bar is docked first.
-            pL.Controls.Add(lstParts); pL.Controls.Add(bar);
+            partsPanel.Controls.Add(lstParts); partsPanel.Controls.Add(bar);
 
             root.Controls.Add(Card("백업할 드라이브", top), 0, 0);
-            root.Controls.Add(Card("백업할 항목", pL), 0, 1);
+            root.Controls.Add(Card("백업할 항목", partsPanel), 0, 1);
             root.Controls.Add(Card("작업 기록", LogBox), 0, 2);
             Controls.Add(root);
 

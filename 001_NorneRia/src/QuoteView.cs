@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Drawing;
 using System.Globalization;
 using System.IO;
@@ -102,8 +101,7 @@ namespace NorneRia
 
             foreach (var tpl in Templates)
             {
-                var t = tpl;
-                tplMenu.Items.Add(t[0] + " PC", null, (s, e) => ApplyTemplate(t));
+                tplMenu.Items.Add(tpl[0] + " PC", null, (s, e) => ApplyTemplate(tpl));
             }
             tplMenu.Font = Brand.F(9.5f, FontStyle.Regular);
             // The variable is declared first so the click lambda can refer to the button when it
@@ -577,12 +575,12 @@ namespace NorneRia
             var root = doc.DocumentElement;
             // A null return is counted as an unreadable file by LoadSaved.
             if (root == null || root.Name != "quote") return null;
-            Func<string, string> name = n => { var e = root.SelectSingleNode(n); return e == null ? string.Empty : e.InnerText; };
+            Func<string, string> text = n => { var e = root.SelectSingleNode(n); return e == null ? string.Empty : e.InnerText; };
             var q = new Quote
             {
                 No = SafeNo(root.GetAttribute("no")),
                 Date = root.GetAttribute("date"),
-                Name = name("name"), Phone = name("phone"), Discount = name("discount"), Bank = name("bank"), Note = name("note")
+                Name = text("name"), Phone = text("phone"), Discount = text("discount"), Bank = text("bank"), Note = text("note")
             };
             // When the "no" attribute is missing or sanitises to empty, the number falls back to
             // the file name. A file that still ends up with no number is returned as null.

@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
@@ -229,11 +227,11 @@ namespace NorneRia
                 doc.Load(x);
             var root = doc.DocumentElement;
             if (root == null || root.Name != "repair") return null;
-            Func<string, string> name = n => { var e = root.SelectSingleNode(n); return e == null ? string.Empty : e.InnerText; };
+            Func<string, string> text = n => { var e = root.SelectSingleNode(n); return e == null ? string.Empty : e.InnerText; };
             var r = new Repair
             {
                 No = QuoteView.SafeNo(root.GetAttribute("no")), Date = root.GetAttribute("date"), State = root.GetAttribute("state"),
-                Name = name("name"), Phone = name("phone"), Model = name("model"), Symptom = name("symptom"), Note = name("note")
+                Name = text("name"), Phone = text("phone"), Model = text("model"), Symptom = text("symptom"), Note = text("note")
             };
             if (r.No.Length == 0) r.No = QuoteView.SafeNo(Path.GetFileNameWithoutExtension(path));
             return r.No.Length > 0 ? r : null;
