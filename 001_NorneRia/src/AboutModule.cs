@@ -53,11 +53,11 @@ namespace NorneRia
             // server. Check returns null both when up to date and on any failure, so offline also
             // shows "latest".
             up.Click += delegate(object s, EventArgs e) {
-                // This version literal must match the ones in the title label and the message
+                // Program.Version must match the version in the title label and the message
                 // below.
-                var u = RalteVel.Updater.Check("utility", new Version("2.3.1"), true);
+                var u = Updater.Check("utility", new Version(Program.Version), true);
                 if (u == null) MessageBox.Show("최신 버전입니다. (2.3.1)", "누리테크 유틸리티");
-                else if (RalteVel.Updater.Prompt(p.FindForm(), "누리테크 유틸리티", u)) Application.Exit();
+                else if (Updater.Prompt(p.FindForm(), "누리테크 유틸리티", u)) Application.Exit();
             };
             p.Controls.Add(up);
             add(" ", 6, FontStyle.Regular, Brand.Muted);
@@ -130,7 +130,7 @@ namespace NorneRia
             }
             catch { }
             // Reached when neither copy was found or starting one threw.
-            if (MessageBox.Show("이 PC에 '빠른 지원' 앱이 없습니다. Microsoft Store에서 설치할까요? (무료)", "누리테크 유틸리티", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == System.Windows.Forms.DialogResult.Yes)
+            if (MessageBox.Show("이 PC에 '빠른 지원' 앱이 없습니다. Microsoft Store에서 설치할까요? (무료)", "누리테크 유틸리티", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
                 Sys.OpenShell("ms-windows-store://pdp/?productid=9P7BP5VNWKX5");
         }
     }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 
@@ -124,7 +123,7 @@ namespace NorneRia
                 int lstat = -1;
                 string chan = string.Empty;
                 long graceMin = 0;
-                var tasks = new List<string>();
+                var traces = new List<string>();
                 // Cleared on every refresh so a key read earlier cannot outlive a rescan.
                 oa3Key = string.Empty; oa3Desc = string.Empty;
                 foreach (string lineRaw in output.Split('\n'))
@@ -148,7 +147,7 @@ namespace NorneRia
                         case 'G': long.TryParse(rest, out graceMin); break;
                         case 'K': oa3Key = rest.Trim(); break;
                         case 'D': oa3Desc = rest.Trim(); break;
-                        case 'T': tasks.Add(rest); break;
+                        case 'T': traces.Add(rest); break;
                     }
                 }
                 bool activated = lstat == 1;
@@ -178,17 +177,17 @@ namespace NorneRia
                 // GracePeriodRemaining is in minutes: 525600 = 365 × 24 × 60.
                 if (isMas && activated && graceMin > 525600) // 1년을 넘는 유예 기간
                 {
-                    tasks.Add("KMS38 방식 (기업용 KMS 키로 2038년까지 인증된 상태)");
+                    traces.Add("KMS38 방식 (기업용 KMS 키로 2038년까지 인증된 상태)");
                 }
                 else if (isMas)
                 {
-                    tasks.Add("볼륨(KMS) 인증 채널 — 회사 PC가 아니라면 비정품 인증 도구를 쓴 경우가 대부분입니다");
+                    traces.Add("볼륨(KMS) 인증 채널 — 회사 PC가 아니라면 비정품 인증 도구를 쓴 경우가 대부분입니다");
                 }
 
-                if (tasks.Count > 0)
+                if (traces.Count > 0)
                 {
-                    Add("비정품 인증 흔적", tasks.Count + "건 발견", Brand.Error);
-                    foreach (string t in tasks)
+                    Add("비정품 인증 흔적", traces.Count + "건 발견", Brand.Error);
+                    foreach (string t in traces)
                     {
                         Add(string.Empty, "  " + t, Brand.Error);
                     }
@@ -197,8 +196,8 @@ namespace NorneRia
                 {
                     Add("비정품 인증 흔적", "발견되지 않음", Color.FromArgb(22, 128, 61));
                 }
-                Log((activated ? "✓ " : "✗ ") + StatusText(lstat) + (oa3Key.Length > 0 ? " / 내장 키 있음(" + (oaEd.Length > 0 ? oaEd : oa3Desc) + ")" : " / 내장 키 없음") + (tasks.Count > 0 ? " / 비정품 흔적 " + tasks.Count + "건" : string.Empty));
-                if (tasks.Count > 0)
+                Log((activated ? "✓ " : "✗ ") + StatusText(lstat) + (oa3Key.Length > 0 ? " / 내장 키 있음(" + (oaEd.Length > 0 ? oaEd : oa3Desc) + ")" : " / 내장 키 없음") + (traces.Count > 0 ? " / 비정품 흔적 " + traces.Count + "건" : string.Empty));
+                if (traces.Count > 0)
                 {
                     Log("  ⚠ 비정품 흔적이 있으면 고객에게 안내하고, 정품 키로 다시 인증하는 것을 권합니다. (KMS 서버 지정은 slmgr /ckms 로 해제됩니다)");
                 }

@@ -428,13 +428,13 @@ if ($col.Count -gt 0) {
                         Log("⚠ 재부팅해야 새 드라이버가 적용됩니다.");
                     }
                 }
-            }, () => { SearchWuQuiet(); Scan(); });
+            }, () => { ClearWuList(); Scan(); });
         }
 
         /// <summary>
         /// This only clears the list and does not search again.
         /// </summary>
-        void SearchWuQuiet()
+        void ClearWuList()
         {
             if (wuList.Items.Count > 0) wuList.Items.Clear();
         }

@@ -1,5 +1,3 @@
-using System;
-using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
 
@@ -105,20 +103,20 @@ namespace NorneRia
 
             // 좌: 윈도우 기본 설정
             var pL = new Panel();
-            var oL = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 46, WrapContents = false, Padding = new Padding(0, 8, 0, 0) };
-            oL.Controls.Add(Btn("선택한 설정 적용", true, ApplyOpts));
-            oL.Controls.Add(Btn("윈도우 업데이트 열기", false, delegate { Sys.OpenShell("ms-settings:windowsupdate"); }));
+            var barL = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 46, WrapContents = false, Padding = new Padding(0, 8, 0, 0) };
+            barL.Controls.Add(Btn("선택한 설정 적용", true, ApplyOpts));
+            barL.Controls.Add(Btn("윈도우 업데이트 열기", false, delegate { Sys.OpenShell("ms-settings:windowsupdate"); }));
             // The list is added before the bottom button bar so the bar gets docked first and the
             // Fill list only takes the space that is left.
-            pL.Controls.Add(lstOpts); pL.Controls.Add(oL);
+            pL.Controls.Add(lstOpts); pL.Controls.Add(barL);
             root.Controls.Add(ToolView.Card("윈도우 기본 설정", pL), 0, 0);
 
             // 우: 프로그램 설치
             var pR = new Panel();
-            var oR = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 46, WrapContents = false, Padding = new Padding(0, 8, 0, 0) };
-            oR.Controls.Add(Btn("선택한 프로그램 설치", true, InstallApps));
-            oR.Controls.Add(Btn("설치된 프로그램 모두 업데이트", false, UpgradeAll));
-            pR.Controls.Add(lstApps); pR.Controls.Add(oR);
+            var barR = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 46, WrapContents = false, Padding = new Padding(0, 8, 0, 0) };
+            barR.Controls.Add(Btn("선택한 프로그램 설치", true, InstallApps));
+            barR.Controls.Add(Btn("설치된 프로그램 모두 업데이트", false, UpgradeAll));
+            pR.Controls.Add(lstApps); pR.Controls.Add(barR);
             root.Controls.Add(ToolView.Card("프로그램 설치 (공식 배포처에서 최신 버전)", pR), 1, 0);
 
             // 아래: 로그
@@ -173,8 +171,7 @@ namespace NorneRia
         // ---- 프로그램 설치 ----
         private bool HasWinget()
         {
-            var r = Sys.Run("winget.exe", "--version", 30000);
-            return r.Ok;
+            return Sys.Run("winget.exe", "--version", 30000).Ok;
         }
 
         /// <summary>

@@ -201,8 +201,8 @@ try {
             }
             var hists = new List<Hist>();
             var fixes = new List<Fix>();
-            string pauseUntil = "", actHrs = "", actHre = "", lastDate = "";
-            bool reboot = false, reboot2 = false, pendReboot = false;
+            string pauseUntil = "", actStart = "", actEnd = "";
+            bool reboot = false, cbsReboot = false, pendReboot = false;
             // Reset on every scan, so a missing D line means driver updates are shown as on.
             driverOff = false;
             foreach (var raw in o.Split('\n')) {
@@ -214,11 +214,11 @@ try {
                     string bld = f[3] + (f[4].Trim().Length > 0 ? "." + f[4].Trim() : "");
                     Set(lblVer, f[1].Trim() + (f[2].Trim().Length > 0 ? "  ·  버전 " + f[2].Trim() : "") + "  ·  빌드 " + bld, Brand.Text);
                 } else if (f[0] == "R" && f.Length >= 4) {
-                    reboot = f[1] == "1"; reboot2 = f[2] == "1"; pendReboot = f[3] == "1";
+                    reboot = f[1] == "1"; cbsReboot = f[2] == "1"; pendReboot = f[3] == "1";
                 } else if (f[0] == "P" && f.Length >= 2) {
                     pauseUntil = f[1].Trim();
                 } else if (f[0] == "A" && f.Length >= 3) {
-                    actHrs = f[1].Trim(); actHre = f[2].Trim();
+                    actStart = f[1].Trim(); actEnd = f[2].Trim();
                 } else if (f[0] == "D" && f.Length >= 2) {
                     driverOff = f[1].Trim() == "1";
                 } else if (f[0] == "E" && f.Length >= 2) {
@@ -310,7 +310,7 @@ try {
 
             // RebootRequired takes precedence for the source tag. A pending file rename alone is
             // shown as non-urgent.
-            if (reboot || reboot2) Set(lblReboot, "⚠ 다시 시작 필요: 업데이트 설치를 마치려면 PC를 다시 시작해야 합니다." + (reboot ? " (업데이트)" : " (윈도우 구성 요소)"), Brand.Warn);
+            if (reboot || cbsReboot) Set(lblReboot, "⚠ 다시 시작 필요: 업데이트 설치를 마치려면 PC를 다시 시작해야 합니다." + (reboot ? " (업데이트)" : " (윈도우 구성 요소)"), Brand.Warn);
             else if (pendReboot) Set(lblReboot, "다시 시작 대기: 파일 교체가 예약되어 있습니다. (프로그램 설치 뒤에 흔하며 급하지 않습니다)", Brand.Muted);
             else Set(lblReboot, "✓ 다시 시작 대기 없음", Ok);
 
@@ -320,7 +320,7 @@ try {
             bool paused = pauseUntil.Length > 0 && DateTime.TryParse(pauseUntil, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AdjustToUniversal | System.Globalization.DateTimeStyles.AssumeUniversal, out DateTime pu) && pu > DateTime.UtcNow;
             pauseStr = paused ? "⚠ 업데이트 일시 중지됨 (" + DateTime.Parse(pauseUntil, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AdjustToUniversal | System.Globalization.DateTimeStyles.AssumeUniversal).ToLocalTime().ToString("yyyy-MM-dd") + "까지)" : "업데이트 자동 설치 중";
             int hs, he;
-            if (int.TryParse(actHrs, out hs) && int.TryParse(actHre, out he) && hs >= 0 && hs < 24 && he >= 0 && he < 24) {
+            if (int.TryParse(actStart, out hs) && int.TryParse(actEnd, out he) && hs >= 0 && hs < 24 && he >= 0 && he < 24) {
                 pauseStr += "   ·   사용 시간 " + hs + "시~" + he + "시";
                 // The hour pickers follow the values stored in the registry, so applying without
                 // changes keeps them.
@@ -332,7 +332,7 @@ try {
 
             Log("확인 완료: 업데이트 기록 " + hists.Count + "개, 설치된 업데이트 " + fixes.Count + "개"
                 + (failed > 0 ? ", ✗ 실패 " + failed + "건" : ", 실패 없음")
-                + (reboot || reboot2 ? ", ⚠ 다시 시작 필요" : ""));
+                + (reboot || cbsReboot ? ", ⚠ 다시 시작 필요" : ""));
         }
 
         /// <summary>
