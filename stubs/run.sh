@@ -6,7 +6,7 @@
 set -u
 S=$(cd "$(dirname "$0")" && pwd); ROOT=$(dirname "$S")
 case "${1:-}" in
-  NorneRia) exe=$ROOT/001_NorneRia/src/bin/Debug/net48/NorneRia.exe ;;
+  NorneRia) exe=$ROOT/NorneRia/src/bin/Debug/net48/NorneRia.exe ;;
   PelneLin) exe=$ROOT/RalteVel/src/PelneLin/bin/Debug/net48/PelneLin.exe ;;
   test) exe=${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe ;;
   *) echo "usage: $0 NorneRia|PelneLin|test [args]" >&2; exit 2 ;;
@@ -30,7 +30,7 @@ export ComSpec=$S/bin/cmd.exe
 while IFS='=' read -r k v; do [ -n "$k" ] && [ "${k#\#}" = "$k" ] && export "$k=$v"; done < "$S/machine/env.txt"
 mkdir -p "$HOME/Desktop" "$HOME/Documents" "$TEMP" "$APPDATA" "$ProgramData"
 # The native stand-in (libwinstub.so) is built next to NorneRia.exe; test runs load it from there.
-export LD_LIBRARY_PATH="$ROOT/001_NorneRia/src/bin/Debug/net48${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
+export LD_LIBRARY_PATH="$ROOT/NorneRia/src/bin/Debug/net48${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 # Mono's X input method crashes on Hangul keys (Xutf8LookupString): the programs run without it.
 export MONO_WINFORMS_XIM_STYLE=disabled
 export MONO_IOMAP=all MONO_REGISTRY_PATH=$FAKEPC/registry SHELL_LOG=$FAKEPC/shell.log

@@ -13,7 +13,7 @@ mkdir -p "$_up_net/tls"
 export UPDATES_SITE="$_up_net/updates"
 # A releases.json already in a kept fake PC folder stays (to start with a newer version published).
 mkdir -p "$UPDATES_SITE" && cp -rn "$_up_repo/stubs/updates/site/." "$UPDATES_SITE/"
-for _f in 001_NorneRia/src/bin/Debug/net48/NorneRia.exe RalteVel/src/PelneLin/bin/Debug/net48/PelneLin.exe; do
+for _f in NorneRia/src/bin/Debug/net48/NorneRia.exe RalteVel/src/PelneLin/bin/Debug/net48/PelneLin.exe; do
   [ -f "$_up_repo/$_f" ] && cp "$_up_repo/$_f" "$UPDATES_SITE/"
 done
 _up_addr=${UPDATES_ADDR:-127.$((RANDOM % 200 + 20)).$((RANDOM % 250 + 1)).$((RANDOM % 250 + 1))}
